@@ -1,0 +1,3 @@
+namespace TALRORO.DriveMapping.Code.ActivatorClass
+{
+}

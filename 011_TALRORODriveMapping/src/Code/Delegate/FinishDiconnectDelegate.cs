@@ -1,0 +1,11 @@
+using System;
+using TALRORO.DriveMapping.Code.WebDAV;
+
+namespace TALRORO.DriveMapping.Code.Delegate
+{
+    /// <summary>
+    /// Notify in the MainWindow.FinishDisconnect() process has ended. Therefore, 
+    /// you need to display the interface list of network drive information.
+    /// </summary>
+    public delegate void FinishDiconnectDelegate(Control.DriveInfoItem item, string msg);
+}

@@ -1,0 +1,7 @@
+namespace TALRORO.DriveMapping
+{
+    /// <summary>
+    /// Parameterless callback for work sent to the dispatcher.
+    /// </summary>
+    public delegate void DelegateDispatcher();
+}
