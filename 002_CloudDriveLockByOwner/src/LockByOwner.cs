@@ -1,7 +1,6 @@
 using System;
 using SharpShell.Attributes;
 using SharpShell.Interop;
-using SharpShell.Diagnostics;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using TALRORO.Common.Util;
@@ -55,7 +54,7 @@ namespace CloudDriveLockByOwner
                     cloudFileDB.CloseDB();
 
                     bool overLayOk = false;
-                    if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.LOCK_BY_OWNER)
+                    if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.lockOwner)
                     {
                         LogShellWrHelper.shellLogWriter.SaveLogEx("LockByOwner find that \"" + path + "\" is locked by owner.", true, true);
                         overLayOk = true;

@@ -61,7 +61,7 @@ namespace CloudDriveLockByOther
                     db.CloseDB();
                     // Only locks held by other users get this badge; other lock types return
                     // false.
-                    if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.ELT_BYOTHERS)
+                    if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.lockByOther)
                     {
                         LogShellWrHelper.shellLogWriter.SaveLogEx("LockByOther find that \"" + sCheckFile + "\" is locked by other",true,true);
                         return true;

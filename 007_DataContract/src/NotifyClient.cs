@@ -23,6 +23,7 @@ namespace DataContract
         public Action<LockUnlockMessage> LockUnlockMessageHandler;
         public Action<RefreshExplorerMessage> RefreshExplorerMessageHandler;
         public Action<ServiceMonitoringMessage> ServiceMonitoringMessageHandler;
+        public Action<LongPathMessage> LongPathMessageHandler;
         public Action RemoteClosedHandler;
         public string RemoteClient { get; set; }
 
@@ -383,6 +384,13 @@ namespace DataContract
                                 if (ServiceMonitoringMessageHandler != null)
                                 {
                                     ServiceMonitoringMessageHandler(cmd as ServiceMonitoringMessage);
+                                }
+                            }
+                            else if (cmd is LongPathMessage)
+                            {
+                                if (LongPathMessageHandler != null)
+                                {
+                                    LongPathMessageHandler(cmd as LongPathMessage);
                                 }
                             }
                         }

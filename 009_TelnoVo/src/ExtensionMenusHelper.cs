@@ -24,9 +24,9 @@ namespace TelnoVo
 
         /// <summary>
         /// Decides which one of Lock, Unlock, Force Unlock or the disabled "Locked by" item is
-        /// shown; enum_none gives Lock.
+        /// shown; defaultType gives Lock.
         /// </summary>
-        private LockCloudFileDB.ENUM_LOCK_TYPE lockType = LockCloudFileDB.ENUM_LOCK_TYPE.enum_none;
+        private LockCloudFileDB.ENUM_LOCK_TYPE lockType = LockCloudFileDB.ENUM_LOCK_TYPE.defaultType;
         public bool _bShowLockMenu = false;
 
         public string FileOwner
@@ -213,8 +213,8 @@ namespace TelnoVo
         #region Lock File
 
         /// <summary>
-        /// At most one lock item is added. enum_none gives Lock, enum_owner gives Unlock, and
-        /// enum_other gives Force Unlock when the file owner matches the current user
+        /// At most one lock item is added. defaultType gives Lock, lockOwner gives Unlock, and
+        /// lockByOther gives Force Unlock when the file owner matches the current user
         /// (case-insensitive), otherwise a disabled "Locked by" entry. Any other lock type adds
         /// nothing but the separator.
         /// </summary>
@@ -233,7 +233,7 @@ namespace TelnoVo
             {
                 LockFileAction();
             };
-            if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.enum_none)
+            if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.defaultType)
             {
                 menuItem.DropDownItems.Add(itemLock);
             }
@@ -248,12 +248,12 @@ namespace TelnoVo
                 UnlockFileOwnerAction();
             };
 
-            if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.enum_owner)
+            if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.lockOwner)
             {
                 menuItem.DropDownItems.Add(itemUnLock);
             }
 
-            if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.enum_other)
+            if (lockType == LockCloudFileDB.ENUM_LOCK_TYPE.lockByOther)
             {
                 // string.Compare with ignoreCase true treats two null values as equal, so a
                 // missing owner and a missing user still offer Force Unlock.

@@ -63,19 +63,19 @@ namespace TelnoVo
         {
             // Exactly one lock entry is chosen from the state. Any other state adds none, but the
             // list entry below is always added.
-            if (this.lockType == LockCloudFileDB.ENUM_LOCK_TYPE.NOT_LOCK)
+            if (this.lockType == LockCloudFileDB.ENUM_LOCK_TYPE.defaultType)
             {
                 var lockFileMenuItem = new ToolStripMenuItem { Text = "Lock", Image = Resource.MenuLock };
                 lockFileMenuItem.Click += (sender, args) => LockFileAction();
                 menuItem.DropDownItems.Add(lockFileMenuItem);
             }
-            else if (this.lockType == LockCloudFileDB.ENUM_LOCK_TYPE.LOCKED_BY_CURRENT_USER)
+            else if (this.lockType == LockCloudFileDB.ENUM_LOCK_TYPE.lockOwner)
             {
                 var ulockFileMenuItem = new ToolStripMenuItem { Text = "Unlock", Image = Resource.MenuLock };
                 ulockFileMenuItem.Click += (sender, args) => UnlockFileOwnerAction();
                 menuItem.DropDownItems.Add(ulockFileMenuItem);
             }
-            else if (this.lockType == LockCloudFileDB.ENUM_LOCK_TYPE.LOCKED_BY_OTHERS)
+            else if (this.lockType == LockCloudFileDB.ENUM_LOCK_TYPE.lockByOther)
             {
                 // Only the file owner, compared without case, may force-unlock a lock held by
                 // someone else; everyone else sees a disabled label.

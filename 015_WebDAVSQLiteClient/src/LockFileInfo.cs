@@ -1,5 +1,4 @@
 using TALRORO.APILibrary;
-using TALRORO.APILibrary.Service;
 using TALRORO.Common;
 using TALRORO.Common.Util;
 using SQLite;

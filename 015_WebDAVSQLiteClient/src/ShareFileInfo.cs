@@ -1,7 +1,5 @@
 using System;
 using WebDAV;
-using System.Data.SQLite;
-using WellaNo.Common;
 using System.Security.AccessControl;
 
 namespace WebDAV.SQLiteClient

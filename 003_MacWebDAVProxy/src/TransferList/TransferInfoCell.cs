@@ -381,7 +381,7 @@ namespace MacWebDAVProxy.TransferList
             }
             // A size is shown only for file uploads and downloads. Every other action leaves the
             // size field blank.
-            if (item.Action == TransferAction.UploadFile || item.Action == TransferAction.DownloadFile)
+            if (item.Action == TransferAction.Upload || item.Action == TransferAction.Download)
             {
                 sizeTextField.StringValue = TransferListCommonFunction.StrFileSize(item.ObjSize);
             }

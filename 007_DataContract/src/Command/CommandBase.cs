@@ -3,7 +3,7 @@ using ProtoBuf;
 namespace DataContract.Command
 {
     /// <summary>
-    /// Subtype tags 100 to 105 identify the concrete command on the wire; changing one breaks
+    /// Subtype tags 100 to 106 identify the concrete command on the wire; changing one breaks
     /// compatibility with the service.
     /// </summary>
     [ProtoContract]
@@ -13,6 +13,7 @@ namespace DataContract.Command
     [ProtoInclude(103, typeof(LockUnlockMessage))]
     [ProtoInclude(104, typeof(RefreshExplorerMessage))]
     [ProtoInclude(105, typeof(ServiceMonitoringMessage))]
+    [ProtoInclude(106, typeof(LongPathMessage))]
     public class CommandBase
     {
         /// <summary>

@@ -80,6 +80,37 @@ namespace DataContract.Command
         NeedReopenFile,
         ShowOverwriteMessage,
         ErrorPasswordMessage,
-        CheckIfLockedFileIsClosed
+        CheckIfLockedFileIsClosed,
+        DETECT_CLOUD_FILE_MODIFIED,
+        SECURITY_ENCRYPT,
+        SECURITY_INFOLDER_UNLOCK,
+        NEW_CLOUD_BOX,
+        NEW_CLOUD_FOLDER,
+        RENAME_BOX,
+        RENAME_FOLDER,
+        DELETE_BOX,
+        DELETE_FOLDER,
+        MOVE_FOLDER,
+        UploadResume,
+        DownloadResume,
+        ClearResume,
+        CopyComplete,
+        MoveComplete,
+        DeleteComplete,
+        RetryAuthorize,
+        Unknown
+    }
+
+    /// <summary>
+    /// Values of TransferItem.Status.
+    /// </summary>
+    public enum TransferItemStatus
+    {
+        None
+    }
+
+    public static class TransferStatus
+    {
+        public const int PROCESSING = 1;
     }
 }

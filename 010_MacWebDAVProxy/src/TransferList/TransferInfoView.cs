@@ -136,8 +136,8 @@ namespace MacWebDAVProxy.TransferList
                     progressBar.DoubleValue = 0;
                 }
 
-                if(item.Action == TransferAction.Uploaded 
-                    || item.Action == TransferAction.Downloaded)
+                if(item.Action == TransferAction.Upload 
+                    || item.Action == TransferAction.Download)
                 {
                    sizeTextField.StringValue = TransferListCommonFunction.StrFileSize(item.ObjSize);
                 }

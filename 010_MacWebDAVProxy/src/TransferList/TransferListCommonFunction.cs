@@ -14,32 +14,32 @@ namespace MacWebDAVProxy.TransferList
 		public static NSImage GetActionImage(TransferAction action)
 		{
 			NSImage nsImage = null;
-			if (action == TransferAction.ACTION_UPLOAD)
+			if (action == TransferAction.Upload)
 			{
 				nsImage = NSImage.ImageNamed("upload");
 			}
-			else if (action == TransferAction.ACTION_DOWNLOAD)
+			else if (action == TransferAction.Download)
 			{
 				nsImage = NSImage.ImageNamed("download");
 
 			}
-			else if (action == TransferAction.ACTION_DELETE)
+			else if (action == TransferAction.Delete)
 			{
 				nsImage = NSImage.ImageNamed("delete");
 			}
-			else if (action == TransferAction.ACTION_COPY)
+			else if (action == TransferAction.Copy)
 			{
 				nsImage = NSImage.ImageNamed("copy");
 			}
-			else if (action == TransferAction.ACTION_RENAME)
+			else if (action == TransferAction.Move)
 			{
 				nsImage = NSImage.ImageNamed("move");
 			}
-			else if (action == TransferAction.INFO)
+			else if (action == TransferAction.Warning)
 			{
 				nsImage = NSImage.ImageNamed("alert");
 			}
-			else if (action == TransferAction.ERROR)
+			else if (action == TransferAction.Error)
 			{
 				nsImage = NSImage.ImageNamed("error");
 			}

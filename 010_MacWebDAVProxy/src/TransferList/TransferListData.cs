@@ -92,7 +92,7 @@ namespace MacWebDAVProxy.TransferList
 				{
 					// A download with percentage 404 removes its entry from both lists and returns
 					// before any event is raised.
-					if(item.Action == TransferAction.ACTION_DOWNLOAD && item.Precentage == 404)
+					if(item.Action == TransferAction.Download && item.Precentage == 404)
 					{
 						Console.WriteLine($"--remove 404,path:{item.ObjPath}, donesize:{item.ObjDoneSize}, percent:{item.Precentage}, filesize:{item.ObjSize}, speed:{item.Speed}, leftTime:{item.TransferTime}");
 						storeItems.RemoveAll(checkItem => checkItem.TransferItemID == item.TransferItemID);
@@ -105,7 +105,7 @@ namespace MacWebDAVProxy.TransferList
 				}
 				else
 				{
-					if (item.Action == TransferAction.ACTION_DOWNLOAD && item.Precentage == 404)
+					if (item.Action == TransferAction.Download && item.Precentage == 404)
 					{
 						Console.WriteLine($"--skip add 404,path:{item.ObjPath}, donesize:{item.ObjDoneSize}, percent:{item.Precentage}, filesize:{item.ObjSize}, speed:{item.Speed}, leftTime:{item.TransferTime}");
 						return;
@@ -113,7 +113,7 @@ namespace MacWebDAVProxy.TransferList
 					// A new download ID on the same path is merged into an earlier entry when
 					// neither has a message and it is at most 60 seconds newer, e.g. 30 s apart
 					// merges but 61 s apart inserts a new row.
-					index = storeItems.FindIndex(checkItem => checkItem.ObjPath == item.ObjPath && string.IsNullOrEmpty(item.Message) && string.IsNullOrEmpty(checkItem.Message) && item.Action == TransferAction.ACTION_DOWNLOAD && checkItem.Action == TransferAction.ACTION_DOWNLOAD
+					index = storeItems.FindIndex(checkItem => checkItem.ObjPath == item.ObjPath && string.IsNullOrEmpty(item.Message) && string.IsNullOrEmpty(checkItem.Message) && item.Action == TransferAction.Download && checkItem.Action == TransferAction.Download
 							&& item.TransferTime.Subtract(checkItem.TransferTime).TotalSeconds <= 60);
 
 					if (index >= 0)

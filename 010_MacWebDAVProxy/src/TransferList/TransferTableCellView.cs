@@ -100,7 +100,7 @@ namespace MacWebDAVProxy.TransferList
             {
                 // Create-collection and delete actions use the status view. All other actions show
                 // transfer progress.
-                if (item.Action == TransferAction.CreateCollection ||
+                if (item.Action == TransferAction.NEW_CLOUD_FOLDER ||
                     item.Action == TransferAction.Delete)
                 {
                     ShowTransferInfoView(false);

@@ -89,8 +89,8 @@ namespace MacWebDAVProxy.TransferList
                     return checkItem.ObjPath == item.ObjPath &&
                         string.IsNullOrEmpty (item.Message) &&
                         string.IsNullOrEmpty (checkItem.Message) &&
-                        item.Action == TransferAction.Update &&
-                        checkItem.Action == TransferAction.Update;
+                        item.Action == TransferAction.Upload &&
+                        checkItem.Action == TransferAction.Upload;
                 });
 
                 if (updateRow >= 0)

@@ -49,8 +49,8 @@ namespace TALRORO.DriveMapping.Control
             tbName.ToolTip = "File name: " + objName;
             tbPath.Text = _listItem.ObjPath;
             tbPath.ToolTip = "File path:" + tbPath.Text;
-            if (_listItem.Action == TransferAction.DriveUpLoadFileExecute
-                || _listItem.Action == TransferAction.DriveDownLoadFileExecute)
+            if (_listItem.Action == TransferAction.Upload
+                || _listItem.Action == TransferAction.Download)
             {
                 // A size of -1 marks an unknown size and is shown as "(Unknown)" instead of being
                 // formatted.
@@ -71,15 +71,15 @@ namespace TALRORO.DriveMapping.Control
             }
             tbAction.Text = _listItem.Action.ToString();
             imgAction.ToolTip = _listItem.Action.ToString();
-            if (_listItem.Action == TransferAction.DriveUpLoadFileExecute)
+            if (_listItem.Action == TransferAction.Upload)
                 imgAction.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/Resources/transferlist/upload.png", UriKind.Relative));
-            else if (_listItem.Action == TransferAction.DriveDownLoadFileExecute)
+            else if (_listItem.Action == TransferAction.Download)
                 imgAction.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/Resources/transferlist/download.png", UriKind.Relative));
-            else if (_listItem.Action == TransferAction.DriveDeleteFileExcute)
+            else if (_listItem.Action == TransferAction.Delete)
                 imgAction.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/Resources/transferlist/delete.png", UriKind.Relative));
-            else if (_listItem.Action == TransferAction.DriveCopyFileExcute)
+            else if (_listItem.Action == TransferAction.Copy)
                 imgAction.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/Resources/transferlist/copy.png", UriKind.Relative));
-            else if (_listItem.Action == TransferAction.DriveMoveFileExcute)
+            else if (_listItem.Action == TransferAction.Move)
                 imgAction.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/Resources/transferlist/move.png", UriKind.Relative));
             else
                 imgAction.Source = null;

@@ -48,8 +48,8 @@ namespace TALRORO.DriveMapping.Control
             }
 
             tbName.ToolTip = "File path: " + _listItem.ObjPath;
-            if (_listItem.Action == TransferAction.DriveUpLoadFileExecute
-                || _listItem.Action == TransferAction.DriveDownLoadFileExecute)
+            if (_listItem.Action == TransferAction.Upload
+                || _listItem.Action == TransferAction.Download)
             {
                 // -1 means the size is unknown.
                 if (_listItem.ObjSize != -1)
@@ -69,15 +69,15 @@ namespace TALRORO.DriveMapping.Control
             }
 
             imgAction.ToolTip = _listItem.Action.ToString();
-            if (_listItem.Action == TransferAction.DriveUpLoadFileExecute)
+            if (_listItem.Action == TransferAction.Upload)
                 imgAction.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/Resources/transferlist/upload.png", UriKind.Relative));
-            else if(_listItem.Action==TransferAction.DriveDownLoadFileExecute)
+            else if(_listItem.Action==TransferAction.Download)
                 imgAction.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/Resources/transferlist/download.png", UriKind.Relative));
-            else if(_listItem.Action==TransferAction.DriveDeleteFileExcute)
+            else if(_listItem.Action==TransferAction.Delete)
                 imgAction.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/Resources/transferlist/delete.png", UriKind.Relative));
-            else if(_listItem.Action==TransferAction.DriveCopyFileExcute)
+            else if(_listItem.Action==TransferAction.Copy)
                 imgAction.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/Resources/transferlist/copy.png", UriKind.Relative));
-            else if(_listItem.Action==TransferAction.DriveMoveFileExcute)
+            else if(_listItem.Action==TransferAction.Move)
                 imgAction.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/Resources/transferlist/move.png", UriKind.Relative));
             else
                 imgAction.Source = null;
@@ -155,7 +155,7 @@ namespace TALRORO.DriveMapping.Control
             if (!string.IsNullOrEmpty(_listItem.Message))
             {
                 DoneUIChange();
-                if (_listItem.Action != TransferAction.DriveRenameFileExecute)
+                if (_listItem.Action != TransferAction.Move)
                 {
                     prbProgress.Foreground = new SolidColorBrush(Colors.Red);
                     imgCompleted.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/Resources/transferlist/error.png", UriKind.Relative));

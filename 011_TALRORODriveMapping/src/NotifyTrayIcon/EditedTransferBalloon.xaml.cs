@@ -39,15 +39,15 @@ namespace TALRORO.DriveMapping.NotifyTrayIcon
         {
             _item = item;
             this.tbTitle.Text = "Files " + item.Action.ToString();
-            if (item.Action == TransferAction.SAFE_LOCK)
+            if (item.Action == TransferAction.Lock)
             {
                 this.tbTitle.Text = ResManager.GetResString("LockNotifyDlgTitle");
             }
-            else if (item.Action == TransferAction.SAFE_UNLOCK)
+            else if (item.Action == TransferAction.Unlock)
             {
                 this.tbTitle.Text = ResManager.GetResString("UnlockNotifyDlgTitle");
             }
-            else if (item.Action == TransferAction.SAFE_VERIFYFILE)
+            else if (item.Action == TransferAction.NeedReopenFile)
             {
                 this.tbTitle.Text = ResManager.GetResString("NeedToReopenFileTitle");
             }
@@ -59,7 +59,7 @@ namespace TALRORO.DriveMapping.NotifyTrayIcon
             {
                 this.tbTitle.Text = ResManager.GetResString("UnlockNotifyDlgTitle");
             }
-            else if (item.Action == TransferAction.UPLOAD)
+            else if (item.Action == TransferAction.Upload)
             {
                 this.tbTitle.Text = ResManager.GetResString("UploadNotifyDlgTitle");
             }

@@ -4,22 +4,18 @@ using TALRORO.WindowsPhoneDataEntities.MOD;
 using WebDAVProxyCore.Command;
 using WebDAVProxyCore.Exceptions;
 using WebDAVProxyCore.Http;
-using WebDAVProxyCore.Properties;
 using WebDAVProxyCore.StorageProvider;
 using WebDAVProxyCore.Util;
-using WebDAVProxyCore.XmlHelper;
 using WebDAVProxyCore.Notify;
 using DataContract.Command;
 using System.Diagnostics;
-using TALROROWebAPILibrary.Response;
 using TALRORO.Common;
 using TALRORO.Common.Util.LongFile;
 using TALRORO.Common.Encryption;
-using WebDAVProxyCore.MyCredential;
 
 namespace WebDAVProxyCore.CommandHandler
 {
-    public abstract class CommandHandlerBase : CommandBase
+    public abstract class CommandHandlerBase : WebDAVProxyCore.Command.CommandBase
     {
         protected WebDAVProxyCore.StorageProvider.IStorageProvider storageProvider;
 

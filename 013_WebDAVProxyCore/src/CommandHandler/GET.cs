@@ -5,10 +5,9 @@ using TALRORO.Common.Util.LongFile;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using WebDAVProxyCore.Exceptions;
 using WebDAVProxyCore.Http;
-using WebDAVProxyCore.Properties;
+using LogUtil = WebDAVProxyCore.Util.LogUtil;
 using System.IO;
 using WebDAVProxyCore.Util;
-using WebDAVProxyCore.MyCredential;
 using WebDAVProxyCore.Notify;
 using DataContract.Command;
 using TALRORO.Common.Encryption;
@@ -157,7 +156,7 @@ namespace WebDAVProxyCore.CommandHandler
                             MaxPathLengthCanTolerate) +
                             "Please shorten your file/folder names. Otherwise, you cannot open or edit the file."
                             ;
-                        NotifyManager.Instance.SendNotification(TransferAction.ShowWarning, 0, "", "", warningMessage, _request.WindowsSSID);
+                        NotifyManager.Instance.SendNotification(TransferAction.Warning, 0, "", "", warningMessage, _request.WindowsSSID);
                     }
                     // A cached stream marks the transfer so the speed report can tell cache reads
                     // apart.
@@ -260,10 +259,10 @@ namespace WebDAVProxyCore.CommandHandler
                             }
                             SendProgress(readSize);
                         }
-                        catch (Exception exp)
+                        catch (Exception exp) when (!(exp is EnterEncKeyCancelException || exp is EncKeyIncorrectException))
                         {
-                            // Every write failure is reported as a client disconnect, keeping the
-                            // inner message.
+                            // Every other write failure is reported as a client disconnect, keeping
+                            // the inner message; the key errors DecStream raises go to their own catches.
                             throw new ClientDisconnectException("The data was successfully downloaded from WellaNo, but WebClient service refused to write data to your local disk. \r\n\r\n" + exp.Message + "\r\n");
                         }
 
@@ -312,7 +311,7 @@ namespace WebDAVProxyCore.CommandHandler
                 _response.CloseRequeset();
                 WindowsWebDAVBugFix.ClearWebClientServiceCacheByFullName(obj.ObjName, -60);
                 string errorMessage = "Failed to decrypt the file, user did not enter decryption key.";
-                SendNotification(TransferAction.MessageBox, 0, errorMessage);
+                SendNotification(TransferAction.Error, 0, errorMessage);
             }
             catch (EncKeyIncorrectException ex)
             {
@@ -320,7 +319,7 @@ namespace WebDAVProxyCore.CommandHandler
                 _response.CloseRequeset();
                 WindowsWebDAVBugFix.ClearWebClientServiceCacheByFullName(obj.ObjName, -60);
                 string errorMessage = "Failed to decrypt the file, the decryption key is incorrect.";
-                SendNotification(TransferAction.MessageBox, 0, errorMessage);
+                SendNotification(TransferAction.Error, 0, errorMessage);
             }
             catch (Exception ex)
             {
@@ -349,7 +348,7 @@ namespace WebDAVProxyCore.CommandHandler
                         "Please add \"{1}\" to your anti-virus software's white list. You can also change (or uninstall) your anti-virus software. " +
                         "Windows 10 already includes Windows Defender anti-virus software.";
                     errorMessage = string.Format(errorMessage, cacheFolder, mapperApp);
-                    SendNotification(TransferAction.MessageBox, 0, errorMessage);
+                    SendNotification(TransferAction.Error, 0, errorMessage);
 
                     ReqCache.TrytoFixCacheFolder();
                 }
@@ -379,7 +378,7 @@ namespace WebDAVProxyCore.CommandHandler
         public void UpdateProgress(Progress progress)
         {
             DataContract.Command.TransferItem item = new DataContract.Command.TransferItem();
-            item.Action = TransferAction.UpdateProgress;
+            item.Action = TransferAction.Download;
             item.Status = 0;
             item.TransferItemID = downloadID;
             item.ObjSize = progress.TotalSize;
@@ -397,7 +396,7 @@ namespace WebDAVProxyCore.CommandHandler
         public void UpdateProgressWith404(Progress progress)
         {
             DataContract.Command.TransferItem item = new DataContract.Command.TransferItem();
-            item.Action = TransferAction.UpdateProgress;
+            item.Action = TransferAction.Download;
             item.Status = 0;
             item.TransferItemID = downloadID;
 

@@ -166,12 +166,12 @@ namespace WebDAVProxyCore.CommandHandler
             }
             catch (System.IO.IOException ex)
             {
-                SendNotification(DataContract.Command.TransferAction.UPLOAD, 100, "Failed to save file, " + ex.Message);
+                SendNotification(DataContract.Command.TransferAction.Upload, 100, "Failed to save file, " + ex.Message);
                 _response.Output403("Forbidden");
             }
             catch (System.Security.SecurityException ex)
             {
-                SendNotification(DataContract.Command.TransferAction.UPLOAD, 100, "Failed to save file, " + ex.Message);
+                SendNotification(DataContract.Command.TransferAction.Upload, 100, "Failed to save file, " + ex.Message);
                 _response.Output403("Forbidden");
             }
             catch (TALRORO.Common.Encryption.EnterEncKeyCancelException ex)
@@ -181,18 +181,18 @@ namespace WebDAVProxyCore.CommandHandler
                 // at the key prompt.
                 _response.CloseRequeset();
                 string controlMessage = "Failed to encrypt the file, user did not enter encryption key.";
-                SendNotification(DataContract.Command.TransferAction.UPLOAD_ERROR, 0, controlMessage);
+                SendNotification(DataContract.Command.TransferAction.Error, 0, controlMessage);
             }
             catch (TALRORO.Common.Encryption.EncKeyIncorrectException ex)
             {
                 LogUtil.LogError(ex);
                 _response.CloseRequeset();
                 string controlMessage = "Failed to encrypt the file, the encryption key is incorrect.";
-                SendNotification(DataContract.Command.TransferAction.UPLOAD_ERROR, 0, controlMessage);
+                SendNotification(DataContract.Command.TransferAction.Error, 0, controlMessage);
             }
             catch (Exception ex)
             {
-                SendNotification(DataContract.Command.TransferAction.UPLOAD, 100, "Failed to save file, " + ex.Message);
+                SendNotification(DataContract.Command.TransferAction.Upload, 100, "Failed to save file, " + ex.Message);
                 this._response.Output404();
             }
         }

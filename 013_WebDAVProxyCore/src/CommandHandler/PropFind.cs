@@ -11,6 +11,8 @@ using System.Xml;
 using WebDAVProxyCore.CommandHandler.Entity;
 using WebDAVProxyCore.Notify;
 using WebDAVProxyCore.Util;
+using LogUtil = WebDAVProxyCore.Util.LogUtil;
+using StringUtil = WebDAVProxyCore.Util.StringUtil;
 
 namespace WebDAVProxyCore.CommandHandler
 {

@@ -6,6 +6,8 @@ using DataContract;
 using DataContract.Command;
 using TALRORO.Common.Util;
 using WebDAVProxyCore.Util;
+using LogUtil = WebDAVProxyCore.Util.LogUtil;
+using StringUtil = TALRORO.Common.Util.StringUtil;
 
 namespace WebDAVProxyCore.Notify
 {
@@ -217,7 +219,7 @@ namespace WebDAVProxyCore.Notify
                             // Entries are removed before their handlers run, so each handler fires
                             // at most once here. A throwing handler is logged and the loop moves
                             // on to the rest.
-                            action(new StopTransfer() { TransferItemID = item, TransStopAct = StopAction.Cancel }); }
+                            action(new StopTransfer() { TransferItemID = item, TransStopAct = StopAction.Stop }); }
                     }
                     catch (Exception ex)
                     {
@@ -238,7 +240,7 @@ namespace WebDAVProxyCore.Notify
             // Add to client side to see
             if (progress.TotalSize == 0) { return; }
             var item = new TransferItem();
-            item.Action = TransferAction.PutSingleFile;
+            item.Action = TransferAction.Upload;
             item.Status = 0;
             item.TransferItemID = uploadID;
             item.ObjSize = progress.TotalSize;

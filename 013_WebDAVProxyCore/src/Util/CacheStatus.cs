@@ -1,8 +1,6 @@
 using TALRORO.APILibrary.MOD;
 using TALRORO.Common;
-using TALRORO.Common.M;
 using TALRORO.WindowsPhoneDataEntities.MOD;
-using WebDAVSqliteClient;
 using CacheStatus = WebDAVProxyCore.Util.CacheStatus;
 
 

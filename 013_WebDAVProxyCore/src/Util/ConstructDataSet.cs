@@ -62,7 +62,7 @@ namespace WebDAVProxyCore.Util
                             if (string.Compare(psw, psd, true) == 0)
                             {
                                 string msg = "Your username or password is incorrect, Please log on WellaNo WebDAV Mapping Tool again.";
-                                obj.Value.SendNotification(DataContract.Command.TransferAction.ShowFailMsg, msg);
+                                obj.Value.SendNotification(DataContract.Command.TransferAction.Error, msg);
                                 LogUtil.LogError("The server returned a login-error message. Successfully send a message to the UI to logout.");
                                 return;
                             }
@@ -188,7 +188,7 @@ namespace WebDAVProxyCore.Util
             {
                 if (count == 0)
                 {
-                    SendNotification(TransferAction.ShowException, "Please log on WellaNo WebDAV Mapping Tool again after 1 minute.");
+                    SendNotification(TransferAction.Error, "Please log on WellaNo WebDAV Mapping Tool again after 1 minute.");
                     LogUtil.LogError("Log on frequency is too fast, will try to log on after 1 minute.");
                 }
                 count++;
@@ -211,14 +211,14 @@ namespace WebDAVProxyCore.Util
 
                     if (string.IsNullOrEmpty(userLogname))
                     {
-                        SendNotification(TransferAction.ShowException, string.Format("Cannot get username. times: {0}", times + 1));
+                        SendNotification(TransferAction.Error, string.Format("Cannot get username. times: {0}", times + 1));
                         LogUtil.LogError(string.Format("Cannot get username. times: {0}", times + 1));
                         Thread.Sleep(200);
                         continue;
                     }
                     if (string.IsNullOrEmpty(password))
                     {
-                        SendNotification(TransferAction.ShowException, string.Format("Cannot get password. times: {0}", times + 1));
+                        SendNotification(TransferAction.Error, string.Format("Cannot get password. times: {0}", times + 1));
                         LogUtil.LogError(string.Format("Cannot get password. times: {0}", times + 1));
                         continue;
                     }
@@ -302,11 +302,11 @@ namespace WebDAVProxyCore.Util
 
                     if (fRet.status == (int)DHQAPIStatus.WEBDAV_INVALID_USER || fRet.status == (int)DHQAPIStatus.ST_INVALID_USER)
                     {
-                        SendNotification(TransferAction.ShowFailMsg, msg);
+                        SendNotification(TransferAction.Error, msg);
                     }
                     else
                     {
-                        SendNotification(TransferAction.ShowException, msgOut);
+                        SendNotification(TransferAction.Error, msgOut);
                     }
 
                     string custIDStr = configHelper.GetValue("customerid");

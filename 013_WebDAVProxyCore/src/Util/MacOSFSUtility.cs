@@ -5,7 +5,6 @@ using System.IO;
 
 using TALRORO.WindowsPhoneDataEntities.MOD;
 
-using TALRORO.WindowsPhoneDataEntities.DAL;
 using System.Threading;
 using System.Threading.Tasks;
 using TALRORO.Common;

@@ -212,7 +212,11 @@ namespace WebDAVProxyCore.Util
             return result;
         }
 
-        public static bool ClearWebClientServiceCacheByFullName(string fullName)
+        /// <summary>
+        /// addSeconds &lt; 0 clears only entries written within that many seconds (e.g. -60: the
+        /// last minute).
+        /// </summary>
+        public static bool ClearWebClientServiceCacheByFullName(string fullName, int addSeconds = 0)
         {
             if (SystemUtil.isWindowsOS)
             {
@@ -223,13 +227,13 @@ namespace WebDAVProxyCore.Util
                 {
                     // Only the part before the first "." is used as the search term, so one call
                     // can remove several cached variants of the same name.
-                    return WindowsWebDAVBugFix.ClearWebClientServiceCache(FileSystemUtil.GetFileNameWithoutExtension(fileName, "."));
+                    return WindowsWebDAVBugFix.ClearWebClientServiceCache(FileSystemUtil.GetFileNameWithoutExtension(fileName, "."), addSeconds);
                 }
             }
             return false; ;
         }
 
-        public static bool ClearWebClientServiceCache(string fileName = "")
+        public static bool ClearWebClientServiceCache(string fileName = "", int addSeconds = 0)
         {
             string cachePath = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData, System.Environment.SpecialFolderOption.None), "TfsStore", "Tfs_DAV");
             // The per-user local application data folder is tried first. The LocalService profile
@@ -278,7 +282,7 @@ namespace WebDAVProxyCore.Util
                     {
                         // A file that is locked or already gone is skipped, and the rest are still
                         // deleted. The method returns true even if some deletions failed.
-                        if (File.Exists(file))
+                        if (File.Exists(file) && (addSeconds >= 0 || File.GetLastWriteTime(file) >= DateTime.Now.AddSeconds(addSeconds)))
                             File.Delete(file);
                     }
                     catch (System.Exception)

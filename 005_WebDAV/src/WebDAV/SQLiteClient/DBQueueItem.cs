@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TALRORO.Common;
+using TALRORO.APILibrary.Db;
 using TALRORO.Common.Util;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 

@@ -3,7 +3,6 @@ using System.Text;
 using TALRORO.Common.Util;
 using TALRORO.APILibrary.MOD;
 using TALRORO.Common;
-using TALRORO.Common.IM;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 
 namespace TALRORO.APILibrary.API

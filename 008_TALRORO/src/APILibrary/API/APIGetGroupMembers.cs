@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using TALRORO.Common;
 using TALRORO.APILibrary.MOD;
 using TALRORO.WindowsPhoneDataEntities.MOD;
-using TALRORO.Common.IM;
 using TALRORO.Common.Util;
 
 namespace TALRORO.APILibrary.API

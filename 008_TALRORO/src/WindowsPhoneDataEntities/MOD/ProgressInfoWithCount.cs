@@ -1,4 +1,3 @@
-using TALRORO.Common.Business;
 using TALRORO.Common.Util;
 
 namespace TALRORO.WindowsPhoneDataEntities.MOD

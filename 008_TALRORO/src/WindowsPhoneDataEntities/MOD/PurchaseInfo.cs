@@ -1,5 +1,4 @@
 using System;
-using TALRORO.Common.Business;
 using TALRORO.Common.Enums;
 
 namespace TALRORO.WindowsPhoneDataEntities.MOD

@@ -1,4 +1,3 @@
-using TALRORO.Common.Business;
 namespace TALRORO.WindowsPhoneDataEntities.MOD
 {
     /// <summary>

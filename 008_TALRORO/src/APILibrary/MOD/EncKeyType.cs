@@ -1,0 +1,8 @@
+namespace TALRORO.APILibrary.MOD
+{
+    public enum EncKeyType
+    {
+        MainEncKey,
+        History
+    }
+}

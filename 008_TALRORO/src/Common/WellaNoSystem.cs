@@ -1,0 +1,97 @@
+using System;
+using TALRORO.Common.Util;
+
+namespace TALRORO.Common
+{
+    /// <summary>
+    /// Process-wide state of the client: cloud host and scheme, the signed-in customer and
+    /// session, and the hooks the API layer raises on session and password events.
+    /// </summary>
+    public class WellaNoSystem
+    {
+        /// <summary>
+        /// Settings.ini keys that, when present, replace the host and scheme given to StartApp,
+        /// so a run can point every client at another cloud server without a code change.
+        /// </summary>
+        public const string SETTING_KEY_CLOUDHOST = "CloudHost";
+        public const string SETTING_KEY_CLOUDUSESSL = "CloudUseSSL";
+
+        private static readonly WellaNoSystem instance = new WellaNoSystem();
+
+        public static WellaNoSystem Instance
+        {
+            get { return instance; }
+        }
+
+        private string appID;
+        private string appKey;
+
+        /// <summary>
+        /// Host name of the cloud web API, with an optional ":port" (no scheme).
+        /// </summary>
+        public string Host { get; set; }
+
+        public bool UseSSL { get; set; }
+
+        /// <summary>
+        /// "https://Host" or "http://Host"; API paths are appended to it.
+        /// </summary>
+        public string UrlBase
+        {
+            get { return (UseSSL ? "https://" : "http://") + Host; }
+        }
+
+        public string SessionID { get; set; }
+
+        public ICustomers Customer { get; set; }
+
+        public bool IsShuttingDown { get; set; }
+
+        public string username { get; set; }
+
+        public string password { get; set; }
+
+        /// <summary>
+        /// Version or source tag of the running client.
+        /// </summary>
+        public string SrcID { get; set; }
+
+        /// <summary>
+        /// macOS: the shared container folder the Mac app runs in.
+        /// </summary>
+        public string WebDAVGoupContainerPath { get; set; }
+
+        /// <summary>
+        /// Raised by the API layer when the server rejects the stored password: (user name,
+        /// password, API status).
+        /// </summary>
+        public Action<string, string, int> changePasswordHandler;
+
+        /// <summary>
+        /// Raised by the API layer when a logon renews a customer's session: (customer, new session id).
+        /// </summary>
+        public Action<ICustomers, string> UpdateCustomSessionHandler;
+
+        /// <summary>
+        /// Sets the cloud host and application identity. Settings.ini keys CloudHost and
+        /// CloudUseSSL, when set, win over the values passed in.
+        /// </summary>
+        public void StartApp(string srcID, string host, string appID, string appKey, bool useSSL, bool startNow)
+        {
+            if (!string.IsNullOrEmpty(srcID))
+                SrcID = srcID;
+            this.appID = appID;
+            this.appKey = appKey;
+            Host = host;
+            UseSSL = useSSL;
+
+            string cfgHost = DictUtil.GetValue(SETTING_KEY_CLOUDHOST);
+            if (!string.IsNullOrEmpty(cfgHost))
+                Host = cfgHost;
+            string cfgSSL = DictUtil.GetValue(SETTING_KEY_CLOUDUSESSL);
+            if (!string.IsNullOrEmpty(cfgSSL))
+                UseSSL = StringUtil.StrToBool(cfgSSL, UseSSL);
+            LogUtil.LogInfo(string.Format("StartApp host={0}, ssl={1}", Host, UseSSL));
+        }
+    }
+}

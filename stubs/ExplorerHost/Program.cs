@@ -1,0 +1,140 @@
+// Stand-in for Explorer, the host program of the shell extensions, which cannot run here. It asks
+// the two lock overlays (002, 006) and the context menu (009) about files it creates on a mapped
+// drive, as Explorer does, builds the menu and clicks two of its items. Started by a menu click
+// as MapDrive.exe (its own copy in the install folder), it only records the command it was given.
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using SharpShell.Interop;
+
+namespace ExplorerHost
+{
+    public static class Program
+    {
+        public const string MapDriveRecord = "MapDrive-received.txt";
+
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            if (args.Length == 3 && args[0] == "ShellExtensionMenu")
+            {
+                File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, MapDriveRecord), args[1] + " " + args[2] + Environment.NewLine);
+                return 0;
+            }
+            Run(args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "ExplorerHost"));
+            return 0;
+        }
+
+        static void Run(string workDir)
+        {
+            if (Directory.Exists(workDir))
+                Directory.Delete(workDir, true);
+            Directory.CreateDirectory(workDir);
+            Environment.SetEnvironmentVariable(TALRORO.Common.Util.WebDAVCacheDir.ENV_CACHE_ROOT, Path.Combine(workDir, "cache"));
+            TALRORO.Common.Util.LogUtil.SetLogRoot(workDir);
+            TALRORO.Common.Util.LogUtil.Start();
+            // Windows paths such as X:\Projects\plan.txt are plain file names here, in this folder.
+            Directory.SetCurrentDirectory(workDir);
+
+            const long customer = 1001;
+            string install = Path.Combine(workDir, "install");
+            File.Copy(typeof(Program).Assembly.Location, Desktop.MapDriveExePath(install));
+            Desktop.EnableShellExtensions(install);
+            Desktop.SignIn("alice", customer);
+            Desktop.MapDrive(customer, "X", "/");
+            Desktop.CreateShellDatabase();
+            string folder = Desktop.AddItem(@"X:\Projects", 100, true);
+            string mine = Desktop.AddItem(@"X:\Projects\plan.txt", 101, false);
+            string others = Desktop.AddItem(@"X:\Projects\budget.xlsx", 102, false);
+            string free = Desktop.AddItem(@"X:\Projects\notes.txt", 103, false);
+            Desktop.AddLock(mine, "alice", "alice");
+            Desktop.AddLock(others, "alice", "bob");
+            Desktop.AddShare(folder, 1, "bob");
+            Console.WriteLine("Explorer stand-in in " + workDir + ": user alice, customer " + customer + ", drive X: mapped to /");
+
+            var byOwner = (IShellIconOverlayIdentifier)new CloudDriveLockByOwner.LockByOwner();
+            var byOther = (IShellIconOverlayIdentifier)new CloudDriveLockByOther.LockByOther();
+            Console.WriteLine("overlays (priority LockByOwner " + byOwner.GetPriority() + ", LockByOther " + byOther.GetPriority() + ", icons " + (byOwner.GetOverlayInfo() != null && byOther.GetOverlayInfo() != null ? "loaded" : "missing") + "):");
+            foreach (string path in new[] { mine, others, free })
+            {
+                Console.WriteLine("  {0,-26} LockByOwner: {1,-3}  LockByOther: {2}", path,
+                    byOwner.IsMemberOf(path, FILE_ATTRIBUTE.FILE_ATTRIBUTE_NORMAL) ? "yes" : "no",
+                    byOther.IsMemberOf(path, FILE_ATTRIBUTE.FILE_ATTRIBUTE_NORMAL) ? "yes" : "no");
+            }
+
+            ContextMenuStrip fileMenu = ShowMenu(free);
+            ShowMenu(folder);
+            foreach (string text in new[] { "Lock", "Copy Share Link" })
+                Click(fileMenu, text, workDir);
+        }
+
+        /// <summary>
+        /// Right-click on one item: the menu Explorer would show, or null.
+        /// </summary>
+        public static ContextMenuStrip QueryMenu(string path)
+        {
+            var menu = new TelnoVo.ShellExtensionMenu();
+            ((IShellExtInit)menu).Initialize(new[] { path });
+            return ((IContextMenu)menu).QueryContextMenu();
+        }
+
+        static ContextMenuStrip ShowMenu(string path)
+        {
+            ContextMenuStrip strip = QueryMenu(path);
+            Console.WriteLine("menu for " + path + ": CanShowMenu = " + (strip != null));
+            if (strip != null)
+                Print(strip.Items, "  ");
+            return strip;
+        }
+
+        static void Print(ToolStripItemCollection items, string indent)
+        {
+            foreach (ToolStripItem item in items)
+            {
+                Console.WriteLine(indent + (item is ToolStripSeparator ? "----" : item.Text + (item.Enabled ? "" : " (disabled)")));
+                if (item is ToolStripMenuItem sub && sub.DropDownItems.Count > 0)
+                    Print(sub.DropDownItems, indent + "  ");
+            }
+        }
+
+        public static ToolStripMenuItem Find(ToolStripItemCollection items, string text)
+        {
+            foreach (ToolStripMenuItem item in items.OfType<ToolStripMenuItem>())
+            {
+                if (item.Text == text)
+                    return item;
+                ToolStripMenuItem found = Find(item.DropDownItems, text);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Clicks the item and prints what the sender logged and, if it fell back to starting
+        /// MapDrive.exe, the command that copy received.
+        /// </summary>
+        static void Click(ContextMenuStrip strip, string text, string workDir)
+        {
+            string log = TALRORO.Common.Util.LogUtil.LogFilePath;
+            int logLines = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
+            string record = Path.Combine(workDir, MapDriveRecord);
+            int received = File.Exists(record) ? File.ReadAllLines(record).Length : 0;
+
+            Console.WriteLine("click \"" + text + "\":");
+            Find(strip.Items, text).PerformClick();
+            if (File.Exists(log))
+            {
+                foreach (string line in File.ReadAllLines(log).Skip(logLines).Where(l => l.Contains("SendMessage_CODEC")))
+                    Console.WriteLine("  " + line.Substring(line.IndexOf("SendMessage_CODEC")));
+            }
+            for (int i = 0; i < 100 && (!File.Exists(record) || File.ReadAllLines(record).Length <= received); i++)
+                Thread.Sleep(100);
+            string sent = File.Exists(record) ? File.ReadAllLines(record).Skip(received).FirstOrDefault() : null;
+            Console.WriteLine(sent == null ? "  MapDrive.exe was not started"
+                : "  fell back to starting MapDrive.exe, which received: ShellExtensionMenu " + sent);
+        }
+    }
+}
