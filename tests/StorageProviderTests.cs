@@ -17,6 +17,7 @@ namespace Tests
     /// CloudStorageProvider against the stand-in cloud server: listing, ranged and cached
     /// downloads, and an upload through the background queue.
     /// </summary>
+    [Collection("CloudServer")]
     public class StorageProviderTests : IClassFixture<CloudServerFixture>
     {
         private const long CustID = 4242;
@@ -76,6 +77,7 @@ namespace Tests
             ObjItem obj = provider.GetInfo("/Up/new.txt", false);
             Assert.Equal(SyncStatus.Pending, obj.SyncStatus);
             Assert.Equal(5, obj.ObjSize);
+            Assert.Equal("hello", ReadAll(provider.Get(obj, 0, 0)));
 
             for (int i = 0; i < 100 && obj.SyncStatus != SyncStatus.Synced; i++)
             {
@@ -85,6 +87,18 @@ namespace Tests
             Assert.Equal(SyncStatus.Synced, obj.SyncStatus);
             Assert.Equal("hello", File.ReadAllText(Path.Combine(cloud.UserFolder, "Up", "new.txt")));
             Assert.True(provider.GetCacheFileInfo(obj).Exists);
+        }
+
+        [Fact]
+        public void LockIsRecordedAndUnlockReleasesIt()
+        {
+            var lockInfo = new WebDAVProxyCore.CommandHandler.Entity.LockInfo { ExpirationInSecond = 300 };
+            Assert.True(provider.TrytoLockfileByPath("/Docs/b.txt", lockInfo));
+            Assert.False(string.IsNullOrEmpty(lockInfo.LockToken));
+            Assert.Equal(lockInfo.LockToken, provider.GetLock("/Docs/b.txt", false).LockToken);
+
+            provider.UnLock("/Docs/b.txt", lockInfo.LockToken);
+            Assert.Null(provider.GetLock("/Docs/b.txt", false));
         }
 
         [Fact]

@@ -9,6 +9,7 @@ using WebDAV.SQLiteClient;
 using SharpShell.Interop;
 using TALRORO.Common.Util;
 using Microsoft.Win32;
+using StringUtil = TALRORO.Common.Util.StringUtil;
 
 namespace CloudDriveLockByOther
 {

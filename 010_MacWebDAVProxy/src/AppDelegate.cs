@@ -15,6 +15,8 @@ using System.Diagnostics;
 using System.Text.RegularExpressions;
 using MacWebDAVProxy.TransferList;
 using LogUtil = TALRORO.Common.Util.LogUtil;
+using Action = System.Action;
+using StringUtil = TALRORO.Common.Util.StringUtil;
 
 namespace MacWebDAVProxy
 {
@@ -688,7 +690,7 @@ namespace MacWebDAVProxy
             {
                 CloseProgressInfoPopover();
             }
-            else if (action == EditedTransferBalloonControllerAction.openTransferListAction)
+            else if (action == EditedTransferBalloonControllerAction.moreInfoAction)
             {
                 CloseProgressInfoPopover();
                 if (!statusBar.IsShowTransferListWindow())

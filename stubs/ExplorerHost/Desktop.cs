@@ -18,14 +18,6 @@ namespace ExplorerHost
 
         private static long customerID;
 
-        /// <summary>
-        /// Where SendCommandBase looks for MapDrive.exe under this install path.
-        /// </summary>
-        public static string MapDriveExePath(string installPath)
-        {
-            return installPath + "\\MapDrive.exe";
-        }
-
         public static void EnableShellExtensions(string installPath)
         {
             var registry = new RegistryHelper();
@@ -76,11 +68,12 @@ namespace ExplorerHost
             var item = new ObjItemBase
             {
                 ObjID = objID,
-                ObjName = localPath.Substring(localPath.LastIndexOf('\\') + 1),
+                ObjName = Path.GetFileName(localPath),
                 ObjPath = ServerPath(localPath),
                 ObjType = folder ? ObjType.Folder : ObjType.File,
                 Permission = 7,
-                CustomerID = customerID
+                CustomerID = customerID,
+                Uid = customerID
             };
             var objects = new DBObjItem(customerID);
             objects.AddDBObjItem(item, null);
@@ -111,9 +104,19 @@ namespace ExplorerHost
             shares.Insert(new ShareFileInfo
             {
                 ShareID = shareID,
-                ShareName = localPath.Substring(localPath.LastIndexOf('\\') + 1),
-                ObjPath = ServerPath(localPath),
+                ShareName = Path.GetFileName(localPath),
+                ShareDescr = "",
+                SharePassword = "",
+                CreateTime = "",
+                ModifyTime = "",
                 Users = users,
+                PricePerFile = "",
+                Searchable = "",
+                ShareStatus = "",
+                ObjPath = ServerPath(localPath),
+                Filters = "",
+                DisableComment = "",
+                ExpirationDate = "",
                 PermissionID = 7,
                 CreatorID = customerID,
                 CustomerID = customerID,

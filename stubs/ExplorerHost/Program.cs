@@ -20,7 +20,8 @@ namespace ExplorerHost
         {
             if (args.Length == 3 && args[0] == "ShellExtensionMenu")
             {
-                File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, MapDriveRecord), args[1] + " " + args[2] + Environment.NewLine);
+                // The sender starts it in the working folder of the host, which reads the record there.
+                File.AppendAllText(MapDriveRecord, args[1] + " " + args[2] + Environment.NewLine);
                 return 0;
             }
             Run(args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "ExplorerHost"));
@@ -35,20 +36,21 @@ namespace ExplorerHost
             Environment.SetEnvironmentVariable(TALRORO.Common.Util.WebDAVCacheDir.ENV_CACHE_ROOT, Path.Combine(workDir, "cache"));
             TALRORO.Common.Util.LogUtil.SetLogRoot(workDir);
             TALRORO.Common.Util.LogUtil.Start();
-            // Windows paths such as X:\Projects\plan.txt are plain file names here, in this folder.
+            // Drive X: is the folder "X:" here: X:/Projects/plan.txt is a path in this folder.
             Directory.SetCurrentDirectory(workDir);
 
             const long customer = 1001;
             string install = Path.Combine(workDir, "install");
-            File.Copy(typeof(Program).Assembly.Location, Desktop.MapDriveExePath(install));
+            Directory.CreateDirectory(install);
+            File.Copy(typeof(Program).Assembly.Location, Path.Combine(install, "MapDrive.exe"));
             Desktop.EnableShellExtensions(install);
             Desktop.SignIn("alice", customer);
             Desktop.MapDrive(customer, "X", "/");
             Desktop.CreateShellDatabase();
-            string folder = Desktop.AddItem(@"X:\Projects", 100, true);
-            string mine = Desktop.AddItem(@"X:\Projects\plan.txt", 101, false);
-            string others = Desktop.AddItem(@"X:\Projects\budget.xlsx", 102, false);
-            string free = Desktop.AddItem(@"X:\Projects\notes.txt", 103, false);
+            string folder = Desktop.AddItem("X:/Projects", 100, true);
+            string mine = Desktop.AddItem("X:/Projects/plan.txt", 101, false);
+            string others = Desktop.AddItem("X:/Projects/budget.xlsx", 102, false);
+            string free = Desktop.AddItem("X:/Projects/notes.txt", 103, false);
             Desktop.AddLock(mine, "alice", "alice");
             Desktop.AddLock(others, "alice", "bob");
             Desktop.AddShare(folder, 1, "bob");
@@ -67,7 +69,7 @@ namespace ExplorerHost
             ContextMenuStrip fileMenu = ShowMenu(free);
             ShowMenu(folder);
             foreach (string text in new[] { "Lock", "Copy Share Link" })
-                Click(fileMenu, text, workDir);
+                Click(fileMenu, text);
         }
 
         /// <summary>
@@ -116,11 +118,11 @@ namespace ExplorerHost
         /// Clicks the item and prints what the sender logged and, if it fell back to starting
         /// MapDrive.exe, the command that copy received.
         /// </summary>
-        static void Click(ContextMenuStrip strip, string text, string workDir)
+        static void Click(ContextMenuStrip strip, string text)
         {
             string log = TALRORO.Common.Util.LogUtil.LogFilePath;
             int logLines = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
-            string record = Path.Combine(workDir, MapDriveRecord);
+            string record = Path.GetFullPath(MapDriveRecord);
             int received = File.Exists(record) ? File.ReadAllLines(record).Length : 0;
 
             Console.WriteLine("click \"" + text + "\":");

@@ -10,6 +10,9 @@ using System.Text;
 using System.Text.RegularExpressions;
 using TALRORO.Common;
 
+// WellaNoSystem, the session settings and the cache root are process-wide: test classes run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     public sealed class CloudServerFixture : IDisposable

@@ -382,10 +382,18 @@ namespace TALRORO.DriveMapping.Code
     /// </summary>
     public enum DriveMappingSettingUser
     {
+        // Kinds named by App, WebDAVSettingsConfigHelper and the mapping window; the default kinds
+        // sort below SpecifiedUser and ExtraDrive above the rest.
+        Public = -5,
+        Backup = -4,
+        Default = -3,
+        AllUser = -2,
+        Normal = -1,
         SpecifiedUser,
         SubGroup,
         History,
         OnPremiseADUsername,
         LoginAdmin,
+        ExtraDrive,
     }
 }

@@ -9,7 +9,6 @@ using System.Windows.Threading;
 using System.Windows.Interop;
 using TALRORO.Common.Util;
 using Microsoft.Web.WebView2.Core;
-using WPFLocalizeExtension.Engine;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using TALRORO.DriveMapping.Code;
 using TALRORO.DriveMapping.Control;

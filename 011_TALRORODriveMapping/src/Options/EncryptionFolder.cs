@@ -1,7 +1,6 @@
 using TALRORO.Common.Encryption;
 using TALRORO.DriveMapping.Code.Options;
 using TALRORO.DriveMapping.Control;
-using TALRORO.DriveMapping.Skin;
 using System.Windows;
 using System.Windows.Controls;
 

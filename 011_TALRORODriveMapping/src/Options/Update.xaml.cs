@@ -3,7 +3,6 @@ using System;
 using System.Reflection;
 using Microsoft.Win32;
 using System.Windows;
-using WPFLocalizeExtension.Engine;
 using TALRORO.DriveMapping.ViewModel;
 using TALRORO.DriveMapping.Code;
 using TALRORO.Common.Util;

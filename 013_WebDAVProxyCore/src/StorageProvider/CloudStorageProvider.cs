@@ -97,14 +97,12 @@ namespace WebDAVProxyCore.StorageProvider
             string cacheFile = Utility.GetLocalPath(obj.ObjPath, custID);
             CustFileInfo cacheInfo = LongFile.GetInfo(cacheFile);
             long count = length > 0 ? length : obj.ObjSize - start;
+            // A file still waiting for upload is read from its upload body.
+            string uploadFile = obj.SyncStatus != SyncStatus.Synced ? QueueThread.Singleton.FindUploadFile(custID, obj.ObjPath) : null;
+            if (uploadFile != null && LongFile.Exists(uploadFile))
+                return OpenLocal(uploadFile, start, length, count, obj.ModifyTime);
             if (cacheInfo.Exists && cacheInfo.Size == obj.ObjSize && Utility.CompareTimeIgnoreMilliseconds(cacheInfo.LastModifyTime, obj.ModifyTime) == 0)
-            {
-                CustFileStream fileStream = new CustFileStream(cacheFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                if (start == 0 && length == 0)
-                    return fileStream;
-                fileStream.Seek(start, SeekOrigin.Begin);
-                return new DFintermediaStream(fileStream, count, null, obj.ModifyTime);
-            }
+                return OpenLocal(cacheFile, start, length, count, obj.ModifyTime);
 
             FuncResult<Stream> fres = api.Download(obj.ObjPath, start, length);
             if (!fres.Result || fres.ObjValue == null)
@@ -113,6 +111,15 @@ namespace WebDAVProxyCore.StorageProvider
                 return null;
             }
             return new DFintermediaStream(fres.ObjValue, count, start == 0 && length == 0 ? cacheFile : null, obj.ModifyTime);
+        }
+
+        private static Stream OpenLocal(string file, long start, long length, long count, DateTime modifyTime)
+        {
+            CustFileStream fileStream = new CustFileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            if (start == 0 && length == 0)
+                return fileStream;
+            fileStream.Seek(start, SeekOrigin.Begin);
+            return new DFintermediaStream(fileStream, count, null, modifyTime);
         }
 
         /// <summary>

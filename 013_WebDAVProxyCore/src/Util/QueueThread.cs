@@ -41,6 +41,7 @@ namespace WebDAVProxyCore.Util
         private readonly object locker = new object();
         private LinkedList<UploadItem> queue = new LinkedList<UploadItem>();
         private Thread worker;
+        private UploadItem current;
 
         /// <summary>
         /// A newer upload of the same path replaces a queued older one.
@@ -69,6 +70,23 @@ namespace WebDAVProxyCore.Util
                     worker.Start();
                 }
                 Monitor.PulseAll(locker);
+            }
+        }
+
+        /// <summary>
+        /// The ".upload" file of the newest queued or running upload of the path, or null.
+        /// </summary>
+        public string FindUploadFile(long custID, string cloudPath)
+        {
+            lock (locker)
+            {
+                UploadItem found = current != null && current.CustID == custID && string.Equals(current.CloudPath, cloudPath, StringComparison.OrdinalIgnoreCase) ? current : null;
+                foreach (UploadItem item in queue)
+                {
+                    if (item.CustID == custID && string.Equals(item.CloudPath, cloudPath, StringComparison.OrdinalIgnoreCase))
+                        found = item;
+                }
+                return found == null ? null : found.UploadFile;
             }
         }
 
@@ -103,6 +121,7 @@ namespace WebDAVProxyCore.Util
                     }
                     item = queue.First.Value;
                     queue.RemoveFirst();
+                    current = item;
                 }
                 try
                 {
@@ -112,6 +131,10 @@ namespace WebDAVProxyCore.Util
                 {
                     LogUtil.LogError(ex);
                     Retry(item, ex.Message);
+                }
+                lock (locker)
+                {
+                    current = null;
                 }
             }
         }

@@ -3,6 +3,9 @@ using System.Diagnostics;
 using System;
 using TALRORO.Common.Util;
 using WebDAVProxyCore.Util;
+using DictUtil = TALRORO.Common.Util.DictUtil;
+using LogUtil = WebDAVProxyCore.Util.LogUtil;
+using StringUtil = TALRORO.Common.Util.StringUtil;
 
 namespace WebDAVProxyCoreSvc.AutoFileLocking
 {

@@ -27,6 +27,34 @@ namespace TALRORO.Common.Util
 
         private static readonly Random random = new Random();
 
+        /// <summary>
+        /// Commands the Explorer menus send to the desktop app (SendCommandBase): the number is
+        /// the message type, so values must not change.
+        /// </summary>
+        public enum ENUM_SHELL_CMD_TYPE
+        {
+            CMD_LOCK_FILE = 1,
+            CMD_UNLOCK_FILE_OWNER = 2,
+            CMD_UNLOCK_FILE_OWNER_BY_OTHERS = 3,
+            CMD_SHOW_LOCK_LIST = 4,
+            CMD_SHARE_A_FOLDER = 5,
+            CMD_PUBLIC_A_FOLDER = 6,
+            CMD_MANAGE_SHARES = 7,
+            CMD_MANAGE_PUBLISHES = 8,
+            CMD_MANAGE_DROPBOX = 9,
+            CMD_SEARCH_TOPATH = 10,
+            CMD_PUBLIC_FILE_WITH_USERS = 11,
+            CMD_PUBLIC_FILE_WITH_USERS_EDIT = 12,
+            CMD_SHARE_FILE_WITH_USERS = 13,
+            CMD_SHARE_FILE_WITH_USERS_EDIT = 14,
+            CMD_RESHARE_WITH_USERS = 15,
+            CMD_RESHARE_WITH_USERS_EDIT = 16,
+            CMD_QUICK_SHARE_FILE_WITH_USERS = 17,
+            CMD_QUICK_SHARE_FILE_WITH_USERS_EDIT = 18,
+            CMD_GET_DROPBOX = 19,
+            CMD_GET_DROPBOX_REFRESH = 20
+        }
+
         // in Byte
         public static string FormatSize(this long size, string strunit = "B")
         {

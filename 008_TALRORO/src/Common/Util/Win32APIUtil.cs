@@ -73,7 +73,7 @@ namespace TALRORO.Common.Util
             }
             catch (Exception ex)
             {
-                LogUtil.LogInfo("SendMessage_CODEC: no window \"" + windowTitle + "\" answered (type " + type + "), window messages are not available: " + ex.Message);
+                LogUtil.LogInfo("SendMessage_CODEC: no window \"" + windowTitle + "\" answered (type " + type + "), window messages are not available (" + ex.GetType().Name + ")");
                 return false;
             }
 

@@ -9,12 +9,12 @@ using System.Collections.Concurrent;
 
 namespace TALRORO.DriveMapping.Code.ActivatorClass
 {
-    public class ActivatorBaseClass
+    public class FileIsClosedBase
     {
         private Type appType;
         private string progIDName;
         private dynamic comObject;
-        private CancellationTokenSource cancellationSource;
+        protected CancellationTokenSource cancellationSource;
         private CancellationToken cancellation;
         private long _processID;
         private int _sleepSeconds;
@@ -23,7 +23,14 @@ namespace TALRORO.DriveMapping.Code.ActivatorClass
         public string ProgIDName { get => progIDName; set => progIDName = value; }
         public dynamic COMObject { get => comObject; set => comObject = value; }
 
-        public ActivatorBaseClass(string progressID, int sleepSeconds, long processID)
+        /// <summary>
+        /// For watchers that keep their own process id and pause (OfficeFileIsClosed).
+        /// </summary>
+        public FileIsClosedBase() : this(null, 0, 0)
+        {
+        }
+
+        public FileIsClosedBase(string progressID, int sleepSeconds, long processID)
         {
             progIDName = progressID;
             _sleepSeconds = sleepSeconds;
@@ -60,7 +67,7 @@ namespace TALRORO.DriveMapping.Code.ActivatorClass
         /// This blocks the calling thread until a cancel request or a failed check, so it must run
         /// off the UI thread. bCancelScan is set to true on every exit path.
         /// </summary>
-        public void Scan()
+        public virtual void Scan()
         {            
             try
             {
@@ -133,12 +140,12 @@ namespace TALRORO.DriveMapping.Code.ActivatorClass
         }
     }
 
-    public class PhotoshopCOM : ActivatorBaseClass
+    public class AdobeCOM : FileIsClosedBase
     {
         private long recievedProcessID;
         public long RecievedProcessID { get => recievedProcessID; set => recievedProcessID = value; }
 
-        public PhotoshopCOM(long processID, int sleepSeconds, string strProcessName = "Photoshop.Application") : base(strProcessName, sleepSeconds, processID)
+        public AdobeCOM(long processID, int sleepSeconds, string strProcessName = "Photoshop.Application") : base(strProcessName, sleepSeconds, processID)
         {
             recievedProcessID = processID;
         }

@@ -1,7 +1,7 @@
 using TALRORO.Common.Util;
 using TALRORO.Common.WebDAV;
 using TALRORO.DriveMapping.Code.WebDAV.Service;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

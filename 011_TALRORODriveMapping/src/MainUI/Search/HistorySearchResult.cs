@@ -1,5 +1,4 @@
 using TALRORO.APILibrary.API;
-using TALRORO.APILibrary.Common;
 using TALRORO.APILibrary.MOD;
 using TALRORO.DriveMapping.Code;
 using System;
