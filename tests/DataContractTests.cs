@@ -16,7 +16,7 @@ namespace Tests
         /// wraps the accepted socket in a NotifyClient; frames then flow both ways.
         /// </summary>
         [Fact]
-        public void NotifyRoundTrip_TransferItemToClient_StopTransferToService()
+        public void NotifyRoundTrip_TransferItemAndLongPathToClient_StopTransferToService()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -45,6 +45,9 @@ namespace Tests
             TransferItem received = null;
             var client = new NotifyClient();
             client.NewTransferItemHandler += t => { received = t; gotItem.Set(); };
+            var gotLongPath = new ManualResetEvent(false);
+            LongPathMessage longPath = null;
+            client.LongPathMessageHandler += m => { longPath = m; gotLongPath.Set(); };
             Assert.True(client.ConnectToProxy("127.0.0.1", port));
 
             Assert.True(serviceReady.WaitOne(10000));
@@ -53,6 +56,12 @@ namespace Tests
             Assert.Equal("id1", received.TransferItemID);
             Assert.Equal(TransferAction.Download, received.Action);
             Assert.Same(client, received.NotifyClient);
+
+            var lpm = new LongPathMessage { MapPath = "\\a", HostWithPort = "127.0.0.1:40960" };
+            lpm.NameList.Add("very long name.txt");
+            service.SendMessage<CommandBase>(lpm);
+            Assert.True(gotLongPath.WaitOne(10000));
+            Assert.Equal(new[] { "very long name.txt" }, longPath.NameList);
 
             client.SendMessage(new StopTransfer { TransferItemID = "id1", TransStopAct = StopAction.Pause });
             Assert.True(gotStop.WaitOne(10000));
