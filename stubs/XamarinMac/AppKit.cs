@@ -270,7 +270,7 @@ namespace AppKit
             Trace.Write("launch " + application);
             if (!File.Exists(application))
                 return false;
-            Process.Start(new ProcessStartInfo(application) { UseShellExecute = false });
+            Process.Start(new ProcessStartInfo(application) { UseShellExecute = false }).Dispose();
             return true;
         }
 

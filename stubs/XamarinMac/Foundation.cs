@@ -210,7 +210,8 @@ namespace Foundation
             try
             {
                 string temp = useAuxiliaryFile ? path + ".tmp" : path;
-                doc.Save(temp);
+                using (var writer = System.Xml.XmlWriter.Create(temp, new System.Xml.XmlWriterSettings { Indent = true, Encoding = new System.Text.UTF8Encoding(false) }))
+                    doc.Save(writer);
                 if (useAuxiliaryFile)
                 {
                     File.Copy(temp, path, true);

@@ -29,7 +29,7 @@ namespace MacWebDAVProxy.TransferList
 				dictInfo.WriteToFile(path, true);
 			}else//文件存在
 			{
-				dictInfo = (NSMutableDictionary)NSDictionary.FromFile(path);
+				dictInfo = NSMutableDictionary.FromFile(path);
 			}
 		}
 

@@ -114,10 +114,10 @@ namespace TALRORO.DriveMapping.Code
                 dirInfo.cloudPath = cloudPath == null ? "" : cloudPath;
                 dirInfo.driveURL = driveURL == null ? "" : driveURL;
                 // Any DriveType other than exactly "WebDAV", including a missing one, is read as
-                // S3.
+                // Subst.
                 dirInfo.driveType = driveType == "WebDAV"
                     ? DirInfo.DirType.WebDAV
-                    : DirInfo.DirType.S3;
+                    : DirInfo.DirType.Subst;
                 // customerID is always the current customer, even when readingPath points to
                 // another customer's file.
                 dirInfo.customerID = Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID.ToString();
@@ -276,7 +276,7 @@ namespace TALRORO.DriveMapping.Code
                     dirInfo.driveURL = driveURL == null ? "" : driveURL;
                     dirInfo.driveType = driveType == "WebDAV"
                         ? DirInfo.DirType.WebDAV
-                        : DirInfo.DirType.S3;
+                        : DirInfo.DirType.Subst;
                     dirInfo.customerID = Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID.ToString();
                     driveList.Add(dirInfo);
                 }

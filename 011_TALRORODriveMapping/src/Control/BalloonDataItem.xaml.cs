@@ -14,7 +14,7 @@ namespace TALRORO.DriveMapping.Control
     public partial class BalloonDataItem : UserControl
     {
         public TransferItem _listItem = null;
-        private DataContract.NotifyClient _notifyClient = new DataContract.NotifyClient();
+        private DataContract.NotifyClient _notifyClient => MainWindow.notifyClient;
 
         /// <summary>
         /// Builds the compact popup row for one transfer entry. The item must be non-null; LoadData

@@ -1,4 +1,3 @@
-using CloudDrive.Code;
 using TALRORO.Common.Util;
 using TALRORO.DriveMapping.Code;
 using TALRORO.DriveMapping.MainUI;
@@ -18,6 +17,7 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Navigation;
 using System.Windows.Threading;
+using StringUtil = TALRORO.DriveMapping.Code.StringUtil;
 
 namespace TALRORO.DriveMapping.Control
 {
@@ -449,6 +449,19 @@ namespace TALRORO.DriveMapping.Control
             {
                 messageBox.Title = title;
             }
+            messageBox.Topmost = true;
+            return messageBox.ShowDialog();
+        }
+
+        /// <summary>
+        /// Modal without an owner, for start-up and the command-line verbs, when no window is open.
+        /// </summary>
+        public static bool? Show(string msg)
+        {
+            CustomMsgBox messageBox = new CustomMsgBox(false);
+            messageBox.Message = msg;
+            messageBox.Width = 545;
+            messageBox.WindowStartupLocation = WindowStartupLocation.CenterScreen;
             messageBox.Topmost = true;
             return messageBox.ShowDialog();
         }

@@ -15,7 +15,7 @@ namespace TALRORO.DriveMapping.Control
     public partial class DataItems : UserControl
     {
         public TransferItem _listItem = null;
-        private DataContract.NotifyClient _notifyClient = new DataContract.NotifyClient();
+        private DataContract.NotifyClient _notifyClient => MainWindow.notifyClient;
         private EditedTransferWindow _editedTransferWindow = null;
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace TALRORO.DriveMapping.Control
             LoadData();
         }
 
-        public void LoadData()
+        public virtual void LoadData()
         {
             string objName = "";
             if (string.IsNullOrEmpty(_listItem.ObjName))

@@ -20,6 +20,10 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using WebDAVProxyCore.Util;
+using LogUtil = TALRORO.Common.Util.LogUtil;
+using StringUtil = TALRORO.DriveMapping.Code.StringUtil;
+using APIUtil = TALRORO.DriveMapping.Code.APIUtil;
+using Action = System.Action;
 
 namespace TALRORO.DriveMapping.Control
 {
@@ -99,7 +103,7 @@ namespace TALRORO.DriveMapping.Control
 
                 AsyncUI.AsyncRun<FuncResult<bool>>(() =>
                 {
-                    return Singleton<APIUtil>.Instance.SendEmailToServer(_supportemail, _subject, _body);
+                    return Code.Singleton<APIUtil>.Instance.SendEmailToServer(_supportemail, _subject, _body);
                 },
                 (result) =>
                 {
@@ -528,7 +532,7 @@ namespace TALRORO.DriveMapping.Control
         {
             // The tick count makes every request URL unique. The query values are appended as they
             // are, without encoding.
-            string url = APIURLsPool.API_Uploadtodropbox + "?sesID=" + Singleton<WebDAVSystem>.Instance.SessionID + "&dropboxID=" + dropboxID +
+            string url = APIURLsPool.API_Uploadtodropbox + "?sesID=" + Code.Singleton<WebDAVSystem>.Instance.SessionID + "&dropboxID=" + dropboxID +
                 "&Name=" + productName + "&Subfolder=" + cloudParentPath + "&uniqueID=" + uniqueID + "&t=" + DateTime.Now.Ticks.ToString() + "&AutoCreateParentFolder=true";
             url += "&offset=" + offset.ToString();
 
@@ -562,7 +566,7 @@ namespace TALRORO.DriveMapping.Control
             // The email goes out synchronously on the UI thread before any file is copied. It
             // names the drop box folder in its body so the uploaded files can be matched to the
             // message.
-            Singleton<APIUtil>.Instance.SendEmailToServer(_supportemail, _subject, _body);
+            Code.Singleton<APIUtil>.Instance.SendEmailToServer(_supportemail, _subject, _body);
 
             // Copying and uploading run on a pool thread. Every UI update below therefore goes
             // through the Dispatcher.

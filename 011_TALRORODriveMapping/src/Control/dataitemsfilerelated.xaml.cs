@@ -16,7 +16,7 @@ namespace TALRORO.DriveMapping.Control
 	{
 		EditedTransferWindow _editedTransferWindow;
 
-		DataContract.NotifyClient _notifyClient = new DataContract.NotifyClient();
+		DataContract.NotifyClient _notifyClient => MainWindow.notifyClient;
 
 		/// <summary>
 		/// Takes the item to show and the window used as owner for the full error message box.

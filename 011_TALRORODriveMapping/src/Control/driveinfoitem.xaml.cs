@@ -10,6 +10,7 @@ using TALRORO.DriveMapping.Code.WebDAV;
 using TALRORO.DriveMapping.Code.WebDAV.Windows;
 using TALRORO.DriveMapping.Code.Delegate;
 using TALRORO.DriveMapping.Code;
+using AsyncUI = TALRORO.Common.Util.AsyncUI;
 
 namespace TALRORO.DriveMapping.Control
 {

@@ -90,7 +90,7 @@ namespace DriveMapping
                 {
                     LogUtil.LogInfo("IsProgramRuning(" + AssemName + ")");
                     //Bring current instance's main window to foreground
-                    Win32APIUtil.SendCustomMessage(sysTitle, 39170, "", 0);
+                    Win32APIUtil.SendCustomMessage(sysTitle, 39170, string.Join("\n", Environment.GetCommandLineArgs()), 0);
 
                     String[] arrMsg = Environment.GetCommandLineArgs();
                     var args = arrMsg.Length > 2 ? arrMsg[1] : "";
@@ -417,8 +417,16 @@ namespace DriveMapping
             }
         }
 
-        static void MyReceive(string[] msg)
+        internal static void MyReceive(string[] msg)
         {
+            // An Explorer menu command given to a second instance goes to the running window.
+            TALRORO.DriveMapping.Code.ShellMenuCommand shellCmd = TALRORO.DriveMapping.Code.ShellMenuCommand.FromArgs(msg);
+            if (shellCmd != null)
+            {
+                if (TALRORO.DriveMapping.MainWindow._mainW != null) TALRORO.DriveMapping.MainWindow._mainW.RunShellCommand(shellCmd);
+                else TALRORO.DriveMapping.Code.ShellMenuCommand.Pending = shellCmd;
+                return;
+            }
             List<string> lstMsg = msg.ToList();
             // A message with fewer than two tokens means a plain relaunch. "SecondInstance" is
             // appended so Startup_MainWork takes its no-op branch instead of printing help, and
@@ -532,6 +540,8 @@ namespace DriveMapping
             // chosen as for a plain launch.
             if (String.Compare(arrMsg.Length >= 2 ? arrMsg[1] : "", "ShellExtensionMenu", true) == 0)
             {
+                // The command runs once the main window is up after logon.
+                TALRORO.DriveMapping.Code.ShellMenuCommand.Pending = TALRORO.DriveMapping.Code.ShellMenuCommand.FromArgs(arrMsg);
                 Startup_MainWork(null, sender);
             }
             else

@@ -14,6 +14,7 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Input;
 using System.Windows.Navigation;
+using APIUtil = TALRORO.APILibrary.APIUtil;
 
 namespace TALRORO.DriveMapping.MainUI
 {
@@ -153,7 +154,7 @@ namespace TALRORO.DriveMapping.MainUI
                                         var writer = WebDAV.SQLiteClient.DBShareFileWriterHelper.InstanceShareFileWriter;
                                         // After a successful create, the locally stored share list
                                         // for the current customer is refreshed.
-                                        writer.RefreshShareList(Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
+                                        writer.RefreshShareList(Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
                                     }
                                     else
                                     {
@@ -339,7 +340,7 @@ namespace TALRORO.DriveMapping.MainUI
         /// </summary>
         private ObjItemBase GetFolderDetail(string path)
         {
-            var dbUtil = new WebDAVProxyCore.Data.DBUtil(Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
+            var dbUtil = new WebDAVProxyCore.Data.DBUtil(Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
             var funcDBUtil = dbUtil.GetObjItemByPathSync(path);
             if (funcDBUtil != null && funcDBUtil.Result && funcDBUtil.ObjValue != null && funcDBUtil.ObjValue.ObjID > 0)
                 return funcDBUtil.ObjValue;
@@ -356,7 +357,7 @@ namespace TALRORO.DriveMapping.MainUI
 
         private ObjItemBase GetFileDetail(string path)
         {
-            var dbUtil = new WebDAVProxyCore.Data.DBUtil(Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
+            var dbUtil = new WebDAVProxyCore.Data.DBUtil(Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
             var funcDBUtil = dbUtil.GetObjItemByPathSync(path);
             if (funcDBUtil != null && funcDBUtil.Result && funcDBUtil.ObjValue != null && funcDBUtil.ObjValue.ObjID > 0)
                 return funcDBUtil.ObjValue;

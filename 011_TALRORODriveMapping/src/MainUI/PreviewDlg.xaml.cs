@@ -16,6 +16,10 @@ using System.Threading;
 using System.Windows.Automation.Peers;
 using WebDAVProxyCore.Util;
 using TALRORO.DriveMapping.Code.Delegate;
+using TALRORO.Common;
+using LogUtil = TALRORO.Common.Util.LogUtil;
+using DictUtil = TALRORO.Common.Util.DictUtil;
+using Action = System.Action;
 
 namespace TALRORO.DriveMapping.MainUI
 {
@@ -335,7 +339,7 @@ namespace TALRORO.DriveMapping.MainUI
             ShowLoading(GetResString("LogonLogging"), true, cts, false);
             AsyncUI.AsyncRun<AsyncResult<bool>>(() =>
             {
-                AsyncResult<bool> authResult = Singleton<APIUtil>.Instance.Logon(username, password, false);
+                AsyncResult<bool> authResult = Code.Singleton<APIUtil>.Instance.Logon(username, password, false);
                 if (authResult.Result == true)
                 {
                     return authResult;
@@ -392,7 +396,7 @@ namespace TALRORO.DriveMapping.MainUI
                         break;
                     }
                     count++;
-                    authResult = Singleton<APIUtil>.Instance.Logon(username, password, false);
+                    authResult = Code.Singleton<APIUtil>.Instance.Logon(username, password, false);
                 }
                 return authResult;
             }, (AsyncResult<bool> result) =>
@@ -637,7 +641,7 @@ namespace TALRORO.DriveMapping.MainUI
             // The preview URL is built only when a session ID exists; without one the current page
             // stays. The cloud path is URL-encoded and the session ID is added as it is.
             String URLPathDef = "/file/FilePreview.aspx?";
-            string sessionID = Singleton<WebDAVSystem>.Instance.SessionID;
+            string sessionID = Code.Singleton<WebDAVSystem>.Instance.SessionID;
             if (!string.IsNullOrEmpty(sessionID))
             {
                 string hostAddr = APIUtil.api_host;

@@ -109,7 +109,7 @@ namespace TALRORO.DriveMapping.MainUI
 
         private void RefreshShareList()
         {
-            WebDAV.SQLiteClient.DBShareFileWriterHelper.InstanceShareFileWriter.RefreshShareList(Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
+            WebDAV.SQLiteClient.DBShareFileWriterHelper.InstanceShareFileWriter.RefreshShareList(Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
         }
 
         private void Button_OK_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -211,7 +211,7 @@ namespace TALRORO.DriveMapping.MainUI
             
             // Checked against the locally cached share list for this customer, so the result is
             // only as fresh as the last refresh.
-            if(WebDAV.SQLiteClient.DBShareFileWriterHelper.InstanceShareFileWriter.IsSameShareName(TextBox_PublishName.Text, _path, Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID))
+            if(WebDAV.SQLiteClient.DBShareFileWriterHelper.InstanceShareFileWriter.IsSameShareName(TextBox_PublishName.Text, _path, Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID))
             {
                 TALRORO.DriveMapping.Control.CustomMsgBox.Show("The publish name \""+ TextBox_PublishName.Text + "\" has been used. Please use a different name.", this);
                 return false;

@@ -60,11 +60,11 @@ namespace TALRORO.DriveMapping.MainUI
             var list = new List<ShareFileInfo>();
             if(_bReshare)
             {
-                list = WebDAV.SQLiteClient.DBShareFileWriterHelper.InstanceShareFileWriter.GetShareListWithCurrentUserID(Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
+                list = WebDAV.SQLiteClient.DBShareFileWriterHelper.InstanceShareFileWriter.GetShareListWithCurrentUserID(Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
             }
             else
             {
-                list = WebDAV.SQLiteClient.DBShareFileWriterHelper.InstanceShareFileWriter.GetShareListByPath(_path, Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
+                list = WebDAV.SQLiteClient.DBShareFileWriterHelper.InstanceShareFileWriter.GetShareListByPath(_path, Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
             }
 
             List<ShareItem> ItemList = new List<ShareItem>();
@@ -93,7 +93,7 @@ namespace TALRORO.DriveMapping.MainUI
                                 if (result!=null && result.Result)
                                 {
                                     objPath = result.ObjValue.ObjPath;
-                                    WebDAV.SQLiteClient.DBShareFileWriterHelper.InstanceShareFileWriter.UpdateObjPath(Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID,
+                                    WebDAV.SQLiteClient.DBShareFileWriterHelper.InstanceShareFileWriter.UpdateObjPath(Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID,
                                         shareItem.ShareName, objPath);
                                 }
 

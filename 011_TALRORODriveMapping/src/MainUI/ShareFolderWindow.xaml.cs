@@ -14,6 +14,7 @@ using System.Text.RegularExpressions;
 using System.IO;
 using System.Security.Cryptography;
 using WebDAVProxyCore.Util;
+using LogUtil = TALRORO.Common.Util.LogUtil;
 
 namespace TALRORO.DriveMapping.MainUI
 {
@@ -73,7 +74,7 @@ namespace TALRORO.DriveMapping.MainUI
 
         private void RefreshShareList()
         {            
-            DBShareFileWriterHelper.InstanceShareFileWriter.RefreshShareList(Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
+            DBShareFileWriterHelper.InstanceShareFileWriter.RefreshShareList(Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
         }
 
         private void setupViews()
@@ -431,7 +432,7 @@ namespace TALRORO.DriveMapping.MainUI
 
             // Checks for a duplicate share name for the current customer; the call also receives
             // _path.
-            if (DBShareFileWriterHelper.InstanceShareFileWriter.IsSameShareName(TextBox_ShareName.Text, _path, Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID))
+            if (DBShareFileWriterHelper.InstanceShareFileWriter.IsSameShareName(TextBox_ShareName.Text, _path, Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID))
             {
                 CustomMsgBox.Show("The share name \"" + TextBox_ShareName.Text + "\" has been used. Please use a different name.", this, "");
                 return false;

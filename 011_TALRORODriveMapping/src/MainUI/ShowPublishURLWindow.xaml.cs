@@ -55,13 +55,13 @@ namespace TALRORO.DriveMapping.MainUI
         private void LoadPublishList()
         {
             _publishList = new List<PublishItem>();
-            var shareFile = DBShareFileWriterHelper.InstanceShareFileWriter.GetPublish(_path, Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
+            var shareFile = DBShareFileWriterHelper.InstanceShareFileWriter.GetPublish(_path, Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
             if (shareFile != null)
             {
                 string fileName = Utility.GetThisName(_path);
                 // Both URLs are worked out once here. Toggling the view later only swaps which
                 // stored string is shown, and no new lookup is made.
-                string regularURL = GetPublishRegualrURL(Singleton<WebDAVSystem>.Instance.CurrentCustomer.Username, _path, _bFolder, COPYDATASTRUCT_TYPE_OF_DATA.GETPUBLISH_LINKURL_FOLDER, shareFile.ShareName);
+                string regularURL = GetPublishRegualrURL(Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.Username, _path, _bFolder, COPYDATASTRUCT_TYPE_OF_DATA.GETPUBLISH_LINKURL_FOLDER, shareFile.ShareName);
                 string safeURL = GetPublishSafeURL(_path, _bFolder);
 
                 _publishList.Add(new PublishItem
@@ -92,7 +92,7 @@ namespace TALRORO.DriveMapping.MainUI
         /// </summary>
         private ObjItemBase GetFolderDetail(string path)
         {
-            var result = new DBUtil(Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID).GetObjItemByPathSync(path);
+            var result = new DBUtil(Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID).GetObjItemByPathSync(path);
             if (result != null && result.Result && result.ObjValue != null)
             {
                 return result.ObjValue;
@@ -108,7 +108,7 @@ namespace TALRORO.DriveMapping.MainUI
 
         private ObjItemBase GetFileDetail(string path)
         {
-            var result = new DBUtil(Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID).GetObjItemByPathSync(path);
+            var result = new DBUtil(Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID).GetObjItemByPathSync(path);
             if (result != null && result.Result && result.ObjValue != null)
             {
                 return result.ObjValue;
@@ -169,7 +169,7 @@ namespace TALRORO.DriveMapping.MainUI
          private string GetPublishRegualrURL(string userName, string path, bool bFolder, TALRORO.Common.Util.COPYDATASTRUCT_TYPE_OF_DATA type, string shareName)
         {
             string relativePath = "";
-            var shareList = DBShareFileWriterHelper.InstanceShareFileWriter.GetShareList(Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
+            var shareList = DBShareFileWriterHelper.InstanceShareFileWriter.GetShareList(Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
             // There is no break, so when several ALL_MEMBERS shares contain the path, the last
             // match in the list sets relativePath.
             foreach (var share in shareList)
@@ -219,7 +219,7 @@ namespace TALRORO.DriveMapping.MainUI
             string retUrl = "";
             bool isShare = false;
 
-            var shareList = DBShareFileWriterHelper.InstanceShareFileWriter.GetShareList(Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
+            var shareList = DBShareFileWriterHelper.InstanceShareFileWriter.GetShareList(Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID);
             // shareID keeps the last containing share, unless the path is exactly a share root,
             // which stops the loop at once.
             foreach (var share in shareList)

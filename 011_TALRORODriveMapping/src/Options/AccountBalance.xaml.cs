@@ -6,6 +6,7 @@ using DataContract;
 using TALRORO.DriveMapping.Code;
 using TALRORO.DriveMapping.Code.Options;
 using TALRORO.DriveMapping.Control;
+using AsyncUI = TALRORO.Common.Util.AsyncUI;
 
 namespace TALRORO.DriveMapping.Options
 {

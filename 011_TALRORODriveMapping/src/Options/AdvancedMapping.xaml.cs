@@ -42,13 +42,13 @@ namespace TALRORO.DriveMapping.Options
         {
             // The URL is built at click time so it carries the current session ID for auto-logon
             // and then goes to the lock list page.
-            Uri linkUrl = new Uri(string.Format(APIUtil.api_host + "/secure/autologon.aspx?sesID={0}&gotoURL=/file/locklist.aspx", Singleton<WebDAVSystem>.Instance.SessionID));
+            Uri linkUrl = new Uri(string.Format(APIUtil.api_host + "/secure/autologon.aspx?sesID={0}&gotoURL=/file/locklist.aspx", Code.Singleton<WebDAVSystem>.Instance.SessionID));
             Process.Start(linkUrl.AbsoluteUri);
         }
 
         private void hyperFolderOptionstLink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            Uri linkUrl = new Uri(string.Format(APIUtil.api_host + "/secure/autologon.aspx?sesID={0}&gotoURL=/secure/CustOption.aspx", Singleton<WebDAVSystem>.Instance.SessionID));
+            Uri linkUrl = new Uri(string.Format(APIUtil.api_host + "/secure/autologon.aspx?sesID={0}&gotoURL=/secure/CustOption.aspx", Code.Singleton<WebDAVSystem>.Instance.SessionID));
             Process.Start(linkUrl.AbsoluteUri);
         }
 

@@ -479,7 +479,7 @@ namespace TALRORO.DriveMapping.Options
                     MessageBox.Show("You are in test mode, your logs will send to your test email (" + testEmail + ")!\r" + "If you want to quit test mode, just remove the 'supportEmail' in your settings.");
                 }
                 string subject = "WebDAV Drive Mapping Event Log  -- ";
-                if (Singleton<WebDAVSystem>.Instance.IsStoreApp)
+                if (Code.Singleton<WebDAVSystem>.Instance.IsStoreApp)
                 {
                     subject = "WebDAV Drive Mapping Store Edition Event Log  -- ";
                 }

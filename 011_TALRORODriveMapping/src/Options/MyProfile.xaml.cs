@@ -29,7 +29,7 @@ namespace TALRORO.DriveMapping.Options
             {
                 try
                 {
-                    gridMyProfile.DataContext = Singleton<WebDAVSystem>.Instance.CurrentCustomer;
+                    gridMyProfile.DataContext = Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer;
 
                 }
                 catch (Exception ex)
@@ -58,7 +58,7 @@ namespace TALRORO.DriveMapping.Options
             // loading overlay and refreshes the main window's account view.
             AsyncUI.AsyncRun(() =>
             {
-                Singleton<APIUtil>.Instance.ApiGetMyProfile();
+                Code.Singleton<APIUtil>.Instance.ApiGetMyProfile();
                 StaticView.vmBasicInfo.LoadData();
                 return true;
             }, (res) =>

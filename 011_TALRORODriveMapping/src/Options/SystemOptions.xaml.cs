@@ -16,6 +16,7 @@ using System.Windows.Media;
 using System.Windows.Navigation;
 using WebDAVProxyCore.Util;
 using StringUtil = TALRORO.Common.Util.StringUtil;
+using LogUtil = TALRORO.Common.Util.LogUtil;
 
 namespace TALRORO.DriveMapping.Options
 {
@@ -181,7 +182,7 @@ namespace TALRORO.DriveMapping.Options
         {
             // The session ID goes into the query string so the browser lands on the lock list
             // already signed in.
-            Uri target = new Uri(string.Format(APIUtil.api_host + "/secure/autologon.aspx?sesID={0}&gotoURL=/file/locklist.aspx", Singleton<WebDAVSystem>.Instance.SessionID));
+            Uri target = new Uri(string.Format(APIUtil.api_host + "/secure/autologon.aspx?sesID={0}&gotoURL=/file/locklist.aspx", Code.Singleton<WebDAVSystem>.Instance.SessionID));
             Process.Start(target.AbsoluteUri);
         }
 
@@ -385,7 +386,7 @@ namespace TALRORO.DriveMapping.Options
 
                 this.IsEnabled = false;
 
-                long customerId = Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID;
+                long customerId = Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID;
                 // The proxy receives the cache root and the customer ID in one argument, joined by
                 // "|". The "?? \"\"" has no effect because the concatenation is never null.
                 rootPath = rootPath + "|" + customerId.ToString() ?? "";
@@ -430,7 +431,7 @@ namespace TALRORO.DriveMapping.Options
         /// </summary>
         private void InitCacheInfo()
         {
-            long custId = Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID;
+            long custId = Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID;
 
             string cachePath = "";
             cachePath = WebDAVConfigHelper.Singleleton.GetValue("CachePathRoot");

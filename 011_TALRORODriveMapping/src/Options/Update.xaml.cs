@@ -9,6 +9,7 @@ using TALRORO.Common.Util;
 using System.Diagnostics;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using TALRORO.APILibrary.MOD;
+using StringUtil = TALRORO.DriveMapping.Code.StringUtil;
 
 namespace TALRORO.DriveMapping.Options
 {
@@ -88,7 +89,7 @@ namespace TALRORO.DriveMapping.Options
                 ShowLoading("Checking for updates...");
                 AsyncUI.AsyncRun<FuncResult<WebDAVUpdateModel>>(() =>
                 {
-                    return Singleton<APIUtil>.Instance.APIUpdateOBRAZO(1, "latest");
+                    return Code.Singleton<APIUtil>.Instance.APIUpdateOBRAZO(1, "latest");
                 },
                (result) =>
                {

@@ -200,7 +200,7 @@ namespace TALRORO.DriveMapping.Options
                 string updatePassword = this.txtNewPassword.Password;
 
                 var customer = new TALRORO.WindowsPhoneDataEntities.MOD.Customers();
-                customer.Username = Singleton<WebDAVSystem>.Instance.CurrentCustomer.Username;
+                customer.Username = Code.Singleton<WebDAVSystem>.Instance.CurrentCustomer.Username;
                 WellaNoSystem.Instance.Customer = new TALRORO.WindowsPhoneDataEntities.MOD.Customers();
                 // The current password goes into the customer object that is passed to the change
                 // request.
@@ -291,7 +291,7 @@ namespace TALRORO.DriveMapping.Options
                             // This runs only on the path that reaches the change request.
                             if (Config.IsResellerVersion)
                             {
-                                WellaNoSystem.Instance.Host = Singleton<WebDAVSystem>.Instance.resellerInfo.WebSiteHost;
+                                WellaNoSystem.Instance.Host = Code.Singleton<WebDAVSystem>.Instance.resellerInfo.WebSiteHost;
                             }
                         });
                     }

@@ -135,7 +135,7 @@ namespace WebDAVProxyCore.Util
             }
         }
 
-        static bool DisableNetworkAutoConfig()
+        public static bool DisableNetworkAutoConfig()
         {
             RegistryHelper regHelper = new RegistryHelper();
 

@@ -26,6 +26,21 @@ namespace Win32
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         public static extern IntPtr SendMessage(IntPtr hWnd, int Msg, IntPtr wParam, ref COPYDATASTRUCT lParam);
+
+        [DllImport("user32.dll")]
+        public static extern IntPtr GetForegroundWindow();
+
+        [DllImport("user32.dll")]
+        public static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        public static extern int GetWindowText(IntPtr hWnd, System.Text.StringBuilder lpString, int nMaxCount);
+
+        [DllImport("user32.dll")]
+        public static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);
+
+        [DllImport("user32.dll")]
+        public static extern bool SetForegroundWindow(IntPtr hWnd);
     }
 }
 
@@ -93,6 +108,87 @@ namespace TALRORO.Common.Util
                 CopyDataCodec.Free(cds);
             }
             return true;
+        }
+
+        /// <summary>
+        /// True when another process of this name (without ".exe") runs in this session.
+        /// </summary>
+        public static bool IsProgramRuning(string procName)
+        {
+            var current = System.Diagnostics.Process.GetCurrentProcess();
+            foreach (var process in System.Diagnostics.Process.GetProcessesByName(procName))
+            {
+                if (process.Id != current.Id && process.SessionId == current.SessionId)
+                    return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Sends data as WM_COPYDATA with dwData = code (the text as in SendMessage_CODEC) and
+        /// wParam = param to the window with this title; false when there is none.
+        /// </summary>
+        public static bool SendCustomMessage(string windowTitle, int code, string data, int param)
+        {
+            IntPtr hWnd = FindWindowByTitle(windowTitle);
+            if (hWnd == IntPtr.Zero)
+                return false;
+            COPYDATASTRUCT cds = CopyDataCodec.Encode(code, data);
+            try
+            {
+                NativeMethods.SendMessage(hWnd, NativeMethods.WM_COPYDATA, new IntPtr(param), ref cds);
+            }
+            finally
+            {
+                CopyDataCodec.Free(cds);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Sends a text message of this type to the window with this title (WM_COPYDATA).
+        /// </summary>
+        public static bool SendMessage(string windowTitle, string msg, int type)
+        {
+            return SendMessage_CODEC(windowTitle, msg, type);
+        }
+
+        /// <summary>
+        /// Puts the window above all others and gives it the focus.
+        /// </summary>
+        public static void SetWindowTopMostAndActive(IntPtr hWnd)
+        {
+            const uint SWP_NOSIZE = 0x0001, SWP_NOMOVE = 0x0002, SWP_SHOWWINDOW = 0x0040;
+            NativeMethods.SetWindowPos(hWnd, new IntPtr(-1), 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_SHOWWINDOW);
+            NativeMethods.SetForegroundWindow(hWnd);
+        }
+
+        public static IntPtr GetForegroundWindow()
+        {
+            return NativeMethods.GetForegroundWindow();
+        }
+
+        public static uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId)
+        {
+            return NativeMethods.GetWindowThreadProcessId(hWnd, out processId);
+        }
+
+        public static int GetWindowText(IntPtr hWnd, System.Text.StringBuilder text, int maxCount)
+        {
+            return NativeMethods.GetWindowText(hWnd, text, maxCount);
+        }
+
+        private static IntPtr FindWindowByTitle(string windowTitle)
+        {
+            try
+            {
+                return NativeMethods.FindWindow(null, windowTitle);
+            }
+            catch (Exception ex)
+            {
+                LogUtil.LogInfo("FindWindow \"" + windowTitle + "\": window messages are not available (" + ex.GetType().Name + ")");
+                return IntPtr.Zero;
+            }
         }
     }
 }

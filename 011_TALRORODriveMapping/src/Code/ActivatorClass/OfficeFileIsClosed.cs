@@ -7,6 +7,7 @@ using TALRORO.Common.Util;
 using TALRORO.DriveMapping.Code.WebDAV;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using WebDAVProxyCore.Util;
+using LogUtil = TALRORO.Common.Util.LogUtil;
 
 namespace TALRORO.DriveMapping.Code.ActivatorClass
 {

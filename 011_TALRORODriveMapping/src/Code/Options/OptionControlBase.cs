@@ -48,7 +48,7 @@ namespace TALRORO.DriveMapping.Code.Options
                 btns.Add(e);
             }
 
-            foreach (UIElement btn in btns)
+            foreach (Button btn in btns)
             {
                 // A UIElement can have only one visual parent, so it must leave the panel before
                 // the host window can take it.

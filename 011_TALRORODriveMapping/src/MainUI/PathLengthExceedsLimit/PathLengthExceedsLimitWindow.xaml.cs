@@ -16,6 +16,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using WebDAV.SQLiteClient;
 using WebDAVProxyCore.Util;
+using LogUtil = TALRORO.Common.Util.LogUtil;
 
 namespace TALRORO.DriveMapping.MainUI.PathLengthExceedsLimit
 {

@@ -170,7 +170,7 @@ namespace TALRORO.DriveMapping.MainUI.Search
 
             CreateSubscriptionFullTextHyperlink();
 
-            if (Singleton<WebDAVSystem>.Instance.IsSupportFullTextSearch || _isSharePathSupportFullTextSearch)
+            if (Code.Singleton<WebDAVSystem>.Instance.IsSupportFullTextSearch || _isSharePathSupportFullTextSearch)
             {
                 TextBox_searchContent.Visibility = Visibility.Visible;
                 TextBox_searchContent.IsEnabled = true;
@@ -320,7 +320,7 @@ namespace TALRORO.DriveMapping.MainUI.Search
         /// </summary>
         private void CreateSubscriptionFullTextHyperlink()
         {
-            if (Singleton<WebDAVSystem>.Instance.IsSupportFullTextSearch || _isSharePathSupportFullTextSearch)
+            if (Code.Singleton<WebDAVSystem>.Instance.IsSupportFullTextSearch || _isSharePathSupportFullTextSearch)
             {
                 subscriptionFullTextLabl.Visibility = Visibility.Hidden;
             }
@@ -329,7 +329,7 @@ namespace TALRORO.DriveMapping.MainUI.Search
                 var textBlock = new TextBlock();
                 Hyperlink ipseLink = new Hyperlink
                 {
-                    NavigateUri = new Uri($"{Code.APIUtil.api_host}/secure/autologon.aspx?sesID={Singleton<WebDAVSystem>.Instance.SessionID}&gotoURL=/features/fulltextsearch.aspx?srcID=394500&refID=46162"),
+                    NavigateUri = new Uri($"{Code.APIUtil.api_host}/secure/autologon.aspx?sesID={Code.Singleton<WebDAVSystem>.Instance.SessionID}&gotoURL=/features/fulltextsearch.aspx?srcID=394500&refID=46162"),
                     Inlines = { ResManager.GetResString("SubscriptionFullTextSearch") }
                 };
                 ipseLink.RequestNavigate += SubscriptionFullTextHyperlink_RequestNavigate;
@@ -933,7 +933,7 @@ namespace TALRORO.DriveMapping.MainUI.Search
             info.SearchName = TextBox_searchName.Text;
             // Without full-text support the content box is cleared here. Stale text therefore
             // never reaches a query or a history key.
-            if (!Singleton<WebDAVSystem>.Instance.IsSupportFullTextSearch && !_isSharePathSupportFullTextSearch)
+            if (!Code.Singleton<WebDAVSystem>.Instance.IsSupportFullTextSearch && !_isSharePathSupportFullTextSearch)
             {
                 TextBox_searchContent.Text = "";
             }

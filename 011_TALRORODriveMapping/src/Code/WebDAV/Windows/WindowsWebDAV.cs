@@ -377,7 +377,7 @@ namespace TALRORO.DriveMapping.Code.WebDAV.Windows
             {
                 try
                 {
-                    if (di.driveType == DirInfo.DirType.Mapped)
+                    if (di.driveType == DirInfo.DirType.WebDAV)
                     {
                         WindowsWebDAV wDAV = new WindowsWebDAV();
                         wDAV._webDAVURL = di.driveURL;
@@ -472,7 +472,7 @@ namespace TALRORO.DriveMapping.Code.WebDAV.Windows
             {
                 try
                 {
-                    if (di.driveType == DirInfo.DirType.Mapped)
+                    if (di.driveType == DirInfo.DirType.WebDAV)
                     {
                         string dLetter = GetDriveLetterByURL(di.driveURL);
                         WindowsWebDAV wDAV = new WindowsWebDAV();
@@ -1155,7 +1155,7 @@ namespace TALRORO.DriveMapping.Code.WebDAV.Windows
             OfficeHelper oh = new OfficeHelper();
             oh.FixWebDAVIssues();
 
-            WindowsWebDAVBugFix.DisableNetworkAutoConfig();
+            WebDAVProxyCore.Util.WindowsWebDAVBugFix.DisableNetworkAutoConfig();
         }
 
 

@@ -1,0 +1,107 @@
+// Tests of the tray app's start (011, issue 7) that run without WPF windows: the Explorer menu
+// command dispatch, logon through APIUtil against the stand-in cloud server, and log-off reaching
+// the proxy's control port and the cloud.
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using TALRORO.Common.Util;
+using TALRORO.DriveMapping.Code;
+using Xunit;
+
+namespace Tests
+{
+    public class TrayStartTests : IClassFixture<CloudServerFixture>
+    {
+        public TrayStartTests(CloudServerFixture cloud)
+        {
+            CommonTests.EnsureCacheRoot();
+            Config.SecureUrlBase = "http://" + cloud.Host;
+            APIUtil.api_host = Config.SecureUrlBase;
+        }
+
+        [Fact]
+        public void ShellMenuIdAndDataPickTheAction()
+        {
+            ShellMenuCommand link = ShellMenuCommand.Parse("17", "1|6.5|42|Z:\\Team");
+            Assert.Equal(ShellMenuAction.GetALink, link.Action);
+            Assert.True(link.IsFolder);
+            Assert.Equal(6.5, link.Permission);
+            Assert.Equal(42, link.ObjID);
+            Assert.Equal("Z:\\Team", link.Path);
+
+            ShellMenuCommand unlock = ShellMenuCommand.Parse("3", "Z:\\a.docx|alice");
+            Assert.Equal(ShellMenuAction.ForceUnlock, unlock.Action);
+            Assert.Equal("Z:\\a.docx", unlock.Path);
+            Assert.Equal("alice", unlock.LockBy);
+
+            // the command line form reaches the same parse; a '|' in the url stays in the url
+            ShellMenuCommand drop = ShellMenuCommand.FromArgs(new[] { "MapDrive.exe", "ShellExtensionMenu", "20", "1|Z:\\Box|http://h/d?k=1|2" });
+            Assert.Equal(ShellMenuAction.DropBoxLink, drop.Action);
+            Assert.Equal("Z:\\Box", drop.Path);
+            Assert.Equal("http://h/d?k=1|2", drop.Url);
+
+            Assert.Equal(ShellMenuAction.None, ShellMenuCommand.Parse("99", "x").Action);
+            Assert.Null(ShellMenuCommand.FromArgs(new[] { "MapDrive.exe", "autorun" }));
+        }
+
+        [Fact]
+        public void LogonAcceptedKeepsSessionAndUser()
+        {
+            AsyncResult<bool> ret = TraySession.Logon(CloudServerFixture.User, CloudServerFixture.Password);
+            Assert.True(ret.Result, ret.Description);
+            Assert.Equal(0, ret.StatusCode);
+            Assert.False(string.IsNullOrEmpty(WebDAVSystem.Instance.SessionID));
+            Assert.Equal(CloudServerFixture.User, WebDAVConfigHelper.Singleleton.GetValue("Username"));
+        }
+
+        [Fact]
+        public void LogonRefusedKeepsNothing()
+        {
+            WebDAVConfigHelper.Singleleton.SetValue("Password", "");
+            AsyncResult<bool> ret = TraySession.Logon(CloudServerFixture.User, "wrong");
+            Assert.False(ret.Result);
+            Assert.Equal(2, ret.StatusCode);
+            Assert.Equal("", WebDAVConfigHelper.Singleleton.GetValue("Password") ?? "");
+        }
+
+        [Fact]
+        public void LogOffClearsTheProxyAndCloudSession()
+        {
+            Assert.True(TraySession.Logon(CloudServerFixture.User, CloudServerFixture.Password).Result);
+            string sesID = WebDAVSystem.Instance.SessionID;
+
+            // plays the proxy's control port 127.<ssid>.254.254 in non-service mode
+            var proxy = new TcpListener(IPAddress.Parse("127." + APIUtil.WindowSSID + ".254.254"), 0);
+            proxy.Start();
+            WebDAVConfigHelper.Singleleton.SetValue("ProxyRunningNonSvcModel", "true");
+            WebDAVConfigHelper.Singleleton.SetValue("ServiceProxyPort", ((IPEndPoint)proxy.LocalEndpoint).Port.ToString());
+            Task<string> request = Task.Run(() =>
+            {
+                using (TcpClient c = proxy.AcceptTcpClient())
+                {
+                    string line = new StreamReader(c.GetStream()).ReadLine();
+                    byte[] ok = Encoding.ASCII.GetBytes("100\r\n");
+                    c.GetStream().Write(ok, 0, ok.Length);
+                    return line;
+                }
+            });
+            try
+            {
+                TraySession.LogOff();
+            }
+            finally
+            {
+                WebDAVConfigHelper.Singleleton.SetValue("ProxyRunningNonSvcModel", "false");
+                WebDAVConfigHelper.Singleleton.SetValue("ServiceProxyPort", "");
+                proxy.Stop();
+            }
+
+            Assert.Equal("UNREGISTER /DELETESESSIONID HTTP/1.1", request.Result);
+            Assert.Equal("", WebDAVSystem.Instance.SessionID);
+            string reply = APIUtil.SimpleRequest(APIUtil.api_host + "/api/secure/customerinfo.aspx?sesID=" + sesID);
+            Assert.Equal("1", APIUtil.Instance.GetAPIValue(reply, "STATUS"));
+        }
+    }
+}

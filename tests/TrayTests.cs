@@ -1,0 +1,92 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using TALRORO.DriveMapping.Code;
+using TALRORO.DriveMapping.Code.WebDAV;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The tray app's (011) non-UI jobs: the cloud's drive settings text and the per-customer
+    /// drive record.
+    /// </summary>
+    public class TrayTests
+    {
+        private static void SignIn(long customerID, string subGroup)
+        {
+            CommonTests.EnsureCacheRoot();
+            WebDAVSystem.Instance.CurrentCustomer = new Customer
+            {
+                CustomerID = customerID,
+                Username = "bob",
+                EmailAddr = "bob@example.com",
+                SubGroupNameBelongsTo = subGroup
+            };
+        }
+
+        [Fact]
+        public void SettingsText_MapsDefaultAndOwnSubGroupDrives()
+        {
+            SignIn(501, "Sales");
+            string text =
+                "# drives for everybody\r\n" +
+                "DefaultPathsToMap=\\Docs:H:Docs|\\Home\\$USERNAME$:U:Home\r\n" +
+                "MapDefaultDrivesAutomatically=true\r\n" +
+                "\r\n" +
+                "subgroupname=Sales\r\n" +
+                "UserPathsToMap=\\Sales:S:Sales\r\n" +
+                "ContinueMapDefaultDrives=true\r\n" +
+                "\r\n" +
+                "subgroupname=Support\r\n" +
+                "UserPathsToMap=\\Support:T:Support\r\n";
+
+            var settings = new WebDAVSettings();
+            Assert.True(settings.Parse(text));
+
+            var byLetter = settings.DefaultPathsToMap.ToDictionary(s => s.Drive_Letter);
+            Assert.Equal(new[] { 'H', 'S', 'U' }, byLetter.Keys.OrderBy(c => c));
+            Assert.Equal("\\Home\\bob", byLetter['U'].RemotePath);
+            Assert.Equal("Sales", byLetter['S'].DriveName);
+            Assert.True(byLetter['H'].MapDefaultDrivesAutomatically);
+        }
+
+        [Fact]
+        public void SettingsText_SubGroupThatStopsDefaults_DropsThem()
+        {
+            SignIn(502, "Sales");
+            string text =
+                "DefaultPathsToMap=\\Docs:H:Docs\r\n" +
+                "\r\n" +
+                "subgroupname=Sales\r\n" +
+                "UserPathsToMap=\\Sales:S:Sales\r\n" +
+                "ContinueMapDefaultDrives=false\r\n";
+
+            var settings = new WebDAVSettings();
+            settings.Parse(text);
+
+            Assert.Equal(new[] { 'S' }, settings.DefaultPathsToMap.Select(s => s.Drive_Letter));
+        }
+
+        [Fact]
+        public void DriveRecord_RoundTripsWebDAVAndSubstDrives()
+        {
+            SignIn(503, "");
+            var drives = new List<DirInfo>
+            {
+                new DirInfo { driveLetter = "W", driveName = "Work", cloudPath = "\\Work", driveURL = "http://127.0.0.3:40961/Work", driveType = DirInfo.DirType.WebDAV },
+                new DirInfo { driveLetter = "S", driveName = "Subst", cloudPath = "\\S", driveURL = "http://127.0.0.3:40961/S", driveType = DirInfo.DirType.Subst },
+                new DirInfo { driveLetter = "N", driveName = "", cloudPath = "\\N", driveURL = "http://127.0.0.3:40961/N", driveType = DirInfo.DirType.WebDAV }
+            };
+
+            Assert.True(XMLHelper.WriteXML(drives));
+            Assert.EndsWith(Path.Combine("Data", "503DriveRecord.xml"), XMLHelper.XMLDataPath());
+
+            var read = XMLHelper.ReadXML();
+            Assert.Equal(new[] { "W", "S" }, read.Select(d => d.driveLetter));
+            Assert.Equal(DirInfo.DirType.Subst, read[1].driveType);
+            Assert.Equal("http://127.0.0.3:40961/Work", read[0].driveURL);
+            Assert.Equal("503", read[0].customerID);
+        }
+    }
+}
