@@ -42,7 +42,7 @@ namespace Tests
                 if (Path.GetFileName(file) != DictUtil.SETTINGS_FILE_NAME)
                     File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
             foreach (string dir in Directory.GetDirectories(from))
-                if (!Path.GetFileName(dir).Contains(":")) // "C:\..." folders other tests leave under Mono
+                if (!dir.Contains(":")) // "C:\..." folders other tests leave under Mono
                     CopyTree(dir, Path.Combine(to, Path.GetFileName(dir)));
         }
 

@@ -2,9 +2,12 @@
 // command dispatch, logon through APIUtil against the stand-in cloud server, and log-off reaching
 // the proxy's control port and the cloud.
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using TALRORO.Common.Util;
 using TALRORO.DriveMapping.Code;
@@ -18,7 +21,10 @@ namespace Tests
         {
             CommonTests.EnsureCacheRoot();
             Config.SecureUrlBase = "http://" + cloud.Host;
+            // APIUtil keeps its URLs from its first use, which may have been in another test class
             APIUtil.api_host = Config.SecureUrlBase;
+            foreach (FieldInfo f in typeof(APIUtil).GetFields(BindingFlags.Static | BindingFlags.NonPublic).Where(f => f.Name.StartsWith("api_")))
+                f.SetValue(null, Regex.Replace((string)f.GetValue(null), "^https?://[^/]+", Config.SecureUrlBase));
         }
 
         [Fact]

@@ -749,7 +749,7 @@ namespace TALRORO.DriveMapping
 
         public void LogOffCommand()
         {
-            if (CustomMsgBox.ShowYesOrNoAndCheckBox(ResManager.GetResString("MsgAreSureLogOff"), this, "Delete my saved password", false) != true)
+            if (CustomMsgBox.ShowYesOrNoAndCheckBox(ResManager.GetResString("MsgAreSureLogOff"), this, "Delete my saved password", StringUtil.StrToBool(WebDAVConfigHelper.Singleleton.GetValue("IsDeleteUserInfo"))) != true)
                 return;
             ShowLoading("Logging off...", true);
             AsyncUI.AsyncRun(() =>

@@ -30,7 +30,11 @@ namespace TALRORO.DriveMapping.MainUI
             Logon.Run(this, username, password, true, (ok, error) =>
             {
                 if (!ok)
-                    new Logon().Show();
+                {
+                    Logon logon = new Logon();
+                    logon.Show();
+                    logon.tbError.Text = error;
+                }
                 Close();
             });
         }
