@@ -17,8 +17,11 @@ namespace Tests
 {
     public class TrayStartTests : IClassFixture<CloudServerFixture>
     {
+        readonly CloudServerFixture cloud;
+
         public TrayStartTests(CloudServerFixture cloud)
         {
+            this.cloud = cloud;
             CommonTests.EnsureCacheRoot();
             Config.SecureUrlBase = "http://" + cloud.Host;
             // APIUtil keeps its URLs from its first use, which may have been in another test class
@@ -70,6 +73,18 @@ namespace Tests
             Assert.False(ret.Result);
             Assert.Equal(2, ret.StatusCode);
             Assert.Equal("", WebDAVConfigHelper.Singleleton.GetValue("Password") ?? "");
+        }
+
+        [Fact]
+        public void ShareDialogResultIsCreatedOnTheCloud()
+        {
+            Directory.CreateDirectory(Path.Combine(cloud.UserFolder, "Team"));
+            Assert.True(TraySession.Logon(CloudServerFixture.User, CloudServerFixture.Password).Result);
+            var detail = new TALRORO.WindowsPhoneDataEntities.MOD.ShareListDetail { ShareName = "Team", ShareDescr = "Team", toUsers = CloudServerFixture.OtherUser + ";", permissionID = 3, ObjPath = "\\Team" };
+
+            Assert.Equal("", TraySession.CreateShare(detail, "\\Team"));
+            Assert.True(detail.ShareID > 0);
+            Assert.NotEqual("", TraySession.CreateShare(detail, "\\Team"));   // the name is taken now
         }
 
         [Fact]

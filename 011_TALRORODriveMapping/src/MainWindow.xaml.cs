@@ -292,14 +292,16 @@ namespace TALRORO.DriveMapping
                     CustomMsgBox.Show((ret != null && !string.IsNullOrEmpty(ret.Description) ? ret.Description : "The request failed.") + who, this);
                     return;
                 }
+                // the Explorer badges look the file up by the server path the shell extension derives
                 long custID = WebDAVSystem.Instance.CurrentCustomer.CustomerID;
+                string serverPath = global::WebDAV.SQLiteClient.UtilitySQLiteCommands.ConvertLocalPathtToServerPath(cmd.Path, custID) ?? cloudPath;
                 global::WebDAV.SQLiteClient.LockCloudFileDB db = global::WebDAV.SQLiteClient.LockCloudFileDBHelper.Instance;
-                db.DeletePath(cloudPath, custID);
+                db.DeletePath(serverPath, custID);
                 string user = WebDAVSystem.Instance.CurrentCustomer.Username;
                 DateTime lockTime = ret.ObjValue != null ? ret.ObjValue.LockTime : DateTime.Now;
                 if (bLock)
                 {
-                    db.Insert(new global::WebDAV.SQLiteClient.LockFileInfo { ServerPath = cloudPath, LockOwner = user, LockBy = user, LockTime = lockTime, ExpirationTime = ret.ObjValue != null ? ret.ObjValue.ExpirationTime : DateTime.MaxValue, CusID = custID });
+                    db.Insert(new global::WebDAV.SQLiteClient.LockFileInfo { ServerPath = serverPath, LockOwner = user, LockBy = user, LockTime = lockTime, ExpirationTime = ret.ObjValue != null ? ret.ObjValue.ExpirationTime : DateTime.MaxValue, CusID = custID });
                 }
                 CustomMsgBox.ShowLockUnlockDetailMessage("File Name:|File Path:|Locked by:|Lock Time:",
                     Path.GetFileName(cmd.Path) + "|" + cmd.Path + "|" + (bLock ? user : cmd.LockBy) + "|" + lockTime,
@@ -624,8 +626,10 @@ namespace TALRORO.DriveMapping
 
         private void OnTransferItem(TransferItem item)
         {
-            if (_transferWindow != null)
-                _transferWindow.AddTransferItem(item);
+            // the transfer list collects every row, shown or not
+            if (_transferWindow == null)
+                _transferWindow = new EditedTransferWindow();
+            _transferWindow.AddTransferItem(item);
             if (isHideBalloon5mins && DateTime.Now.Subtract(now).TotalMinutes >= 5)
             {
                 isHideBalloon5mins = false;

@@ -55,14 +55,15 @@ namespace TALRORO.DriveMapping.Code
 
         /// <summary>
         /// Creates the share (or, with toUsers "ALL_MEMBERS", the publish) that ShareFolderWindow or
-        /// PublishFolderWindow filled in, for cloudPath. Returns "" on success, else the reason.
+        /// PublishFolderWindow filled in, for its ObjPath (a published file gets its own folder) or
+        /// else cloudPath. Returns "" on success, else the reason.
         /// </summary>
         public static string CreateShare(ShareListDetail d, string cloudPath)
         {
             bool allMembers = string.Compare(d.toUsers, "ALL_MEMBERS", true) == 0;
             bool group = string.Compare(d.toUsers, "GROUP_MEMBERS", true) == 0;
             string url = APIUtil.api_host + "/api/share.aspx?sesID=" + Uri.EscapeDataString(Singleton<WebDAVSystem>.Instance.SessionID ?? "")
-                + "&folderPath=" + Uri.EscapeDataString(cloudPath ?? "")
+                + "&folderPath=" + Uri.EscapeDataString(string.IsNullOrEmpty(d.ObjPath) ? cloudPath ?? "" : d.ObjPath)
                 + "&shareName=" + Uri.EscapeDataString(d.ShareName ?? "")
                 + "&shareDescription=" + Uri.EscapeDataString(d.ShareDescr ?? "")
                 + "&permissionID=" + d.permissionID.ToString(System.Globalization.CultureInfo.InvariantCulture)

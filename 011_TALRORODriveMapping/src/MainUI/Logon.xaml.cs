@@ -68,8 +68,7 @@ namespace TALRORO.DriveMapping.MainUI
 
         /// <summary>
         /// The whole logon of the start pages: APIUtil.Logon; at status 69 the two-factor page
-        /// (WebBrowserPage) must report success; then the WebDAV URL, which fails with "ERR101"
-        /// when the device is not verified; then MainWindow is opened. done gets (true, "") or
+        /// (WebBrowserPage) must report success; then OpenMainWindow. done gets (true, "") or
         /// (false, the reason).
         /// </summary>
         public static void Run(WindowBase page, string username, string password, bool isAuto, Action<bool, string> done)
@@ -97,30 +96,69 @@ namespace TALRORO.DriveMapping.MainUI
                     }
                     TraySession.Remember(username, password);
                 }
-                page.ShowLoading(ResManager.GetResString("LogonLogging"), true);
-                AsyncUI.AsyncRun(() =>
+                OpenMainWindow(page, done);
+            });
+        }
+
+        /// <summary>
+        /// After a logon: the WebDAV URL (which fails with "ERR101" when the device is not
+        /// verified), then MainWindow.
+        /// </summary>
+        private static void OpenMainWindow(WindowBase page, Action<bool, string> done)
+        {
+            page.ShowLoading(ResManager.GetResString("LogonLogging"), true);
+            AsyncUI.AsyncRun(() =>
+            {
+                if (Config.IsResellerVersion)
+                    APIUtil.Instance.GetResellerInfo(WebDAVSystem.Instance.SessionID);
+                return APIUtil.Instance.GetWebDAVURL(true);
+            }, url =>
+            {
+                page.HideLoading();
+                if (string.IsNullOrEmpty(url) || url == "NORESPONSE")
                 {
-                    if (Config.IsResellerVersion)
-                        APIUtil.Instance.GetResellerInfo(WebDAVSystem.Instance.SessionID);
-                    return APIUtil.Instance.GetWebDAVURL(true);
-                }, url =>
+                    done(false, ResManager.GetResString("SysAPISvcNoResponse"));
+                    return;
+                }
+                if (url.StartsWith("ERR101"))
                 {
-                    page.HideLoading();
-                    if (string.IsNullOrEmpty(url) || url == "NORESPONSE")
-                    {
-                        done(false, ResManager.GetResString("SysAPISvcNoResponse"));
-                        return;
-                    }
-                    if (url.StartsWith("ERR101"))
-                    {
-                        done(false, url.Substring(url.IndexOf('\r') + 1));
-                        return;
-                    }
-                    MainWindow.WebDAVURL = url;
-                    MainWindow main = new MainWindow();
-                    Application.Current.MainWindow = main;
-                    main.Show();
-                    done(true, "");
+                    done(false, url.Substring(url.IndexOf('\r') + 1));
+                    return;
+                }
+                MainWindow.WebDAVURL = url;
+                MainWindow main = new MainWindow();
+                Application.Current.MainWindow = main;
+                main.Show();
+                done(true, "");
+            });
+        }
+
+        /// <summary>
+        /// Single sign-on: the sign-in page hands over a session (SSOLogon), the profile gives the
+        /// user, then as after a logon.
+        /// </summary>
+        private void btnSSO_Click(object sender, RoutedEventArgs e)
+        {
+            WebDAVSystem.Instance.SessionID = "";
+            new SSOLogon { Owner = this }.ShowDialog();
+            string sesID = WebDAVSystem.Instance.SessionID;
+            if (string.IsNullOrEmpty(sesID))
+                return;
+            APIUtil.Instance.SetSesID(sesID);
+            AsyncUI.AsyncRun(() => APIUtil.Instance.ApiGetMyProfile(), status =>
+            {
+                if (status != "0")
+                {
+                    tbError.Text = ResManager.GetResString("SysAPIInvalidUsrPwd");
+                    return;
+                }
+                TraySession.Remember(WebDAVSystem.Instance.CurrentCustomer.Username, WebDAVSystem.Instance.CurrentCustomer.Password);
+                OpenMainWindow(this, (ok, error) =>
+                {
+                    if (ok)
+                        Close();
+                    else
+                        tbError.Text = error;
                 });
             });
         }
