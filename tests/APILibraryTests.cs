@@ -61,7 +61,7 @@ namespace Tests
             Assert.Equal(@"\t\b.txt", byName["b.txt"].ObjPath);
             Assert.Equal(ObjItemType.Folder, byName["sub"].ObjType);
             Assert.Equal(ObjItemType.File, byName["a.txt"].ObjType);
-            Assert.Single(Call(new APIGetFileFolderList(@"\t", APIGetFileFolderList.LIST_FOLDERS, false, 0)).ObjValue);
+            Assert.Single(Call(new APIGetFileFolderList(@"\t", 0, false, 0)).ObjValue);
         }
 
         /// <summary>

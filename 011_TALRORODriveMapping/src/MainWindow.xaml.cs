@@ -33,15 +33,12 @@ namespace TALRORO.DriveMapping
     /// <summary>
     /// The tray app's main window, opened after logon. It holds the tray icon and its menu, the
     /// list of mapped drives with map, repair and disconnect, the link to the proxy (start,
-    /// NotifyClient and its notices) and the receivers of window messages: a second instance
-    /// (39170) and the Explorer menu (WM_COPYDATA, ids 1-22). Closing only hides it.
+    /// NotifyClient and its notices) and the receiver of WM_COPYDATA from a second instance
+    /// (dwData 39170) and the Explorer menu (ids 1-22), which find it by its title. Closing only
+    /// hides it.
     /// </summary>
     public partial class MainWindow : WindowBase
     {
-        /// <summary>
-        /// The title the Explorer menu and a second instance look for.
-        /// </summary>
-        public const string WindowTitle = "WebDAV Drive Mapping Tool";
         private const int WM_COPYDATA = 0x004A;
         private const int MSG_SECOND_INSTANCE = 39170;
 
@@ -78,7 +75,6 @@ namespace TALRORO.DriveMapping
             _mainW = this;
             _closeWindow = false;
             InitializeComponent();
-            Title = WindowTitle;
             string icon = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Icon.ico");
             taskbarIcon.Icon = File.Exists(icon) ? new System.Drawing.Icon(icon) : System.Drawing.SystemIcons.Application;
             // The tray commands find this window from the TaskbarIcon they are given.
@@ -173,12 +169,7 @@ namespace TALRORO.DriveMapping
         #region Window messages
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            if (msg == MSG_SECOND_INSTANCE)
-            {
-                ReceiveSecondInstance("");
-                handled = true;
-            }
-            else if (msg == WM_COPYDATA)
+            if (msg == WM_COPYDATA)
             {
                 Win32.COPYDATASTRUCT cds = (Win32.COPYDATASTRUCT)Marshal.PtrToStructure(lParam, typeof(Win32.COPYDATASTRUCT));
                 string data = cds.cbData > 0 ? Marshal.PtrToStringUni(cds.lpData, cds.cbData / 2).TrimEnd('\0') : "";

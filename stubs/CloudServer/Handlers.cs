@@ -33,14 +33,11 @@ namespace CloudServer
                 ["/api/mapdrive/settings.aspx"] = Settings,
                 ["/api/mapdrive/updatewebdav.aspx"] = UpdateWebDAV,
                 ["/api/sendemail.aspx"] = c => Append(c, "mail.log", "to=" + c.Q("to") + " subject=" + c.Q("subject") + " body=" + c.Q("body")),
-                ["/api/recordevent.aspx"] = c => Append(c, "events.log", c.Ctx.Request.RawUrl.Substring(c.Ctx.Request.RawUrl.IndexOf('?') + 1)),
                 ["/api/getfilefolderlist.aspx"] = List,
                 ["/api/getchildcount.aspx"] = ChildCount,
                 ["/api/getfolderdetail.aspx"] = c => Detail(c, true),
                 ["/api/getfiledetail.aspx"] = c => Detail(c, false),
                 ["/api/neweditfolder.aspx"] = NewEditFolder,
-                ["/api/delete.aspx"] = Delete,
-                ["/api/movecopy.aspx"] = MoveCopy,
                 ["/api/download.aspx"] = Download,
                 ["/api/upload.aspx"] = Upload,
                 ["/api/uploadtodropbox.aspx"] = DropBox,
@@ -49,8 +46,6 @@ namespace CloudServer
                 ["/api/searchfile.aspx"] = Search,
                 ["/api/publish.aspx"] = Publish,
                 ["/api/share.aspx"] = CreateShare,
-                ["/api/getsharedetails.aspx"] = ShareDetails,
-                ["/api/getsharelist.aspx"] = ShareMembers,
                 ["/api/getsharelistdetail.aspx"] = ShareListDetail,
                 ["/api/getsharemoreinfo.aspx"] = ShareMoreInfo,
                 ["/api/checkfulltextsearch.aspx"] = c => Existing(c, c.Q("path")),
@@ -218,7 +213,6 @@ namespace CloudServer
             if (!e.IsDir) { c.Status(2, "Not a folder."); return; }
             List<Entry> all = Children(c.User, e).Where(x => c.Q("type") != "0" || x.IsDir).ToList();
             int size = (int)c.N("pageSize", 3000);
-            c.Add("TOTAL", all.Count);
             foreach (Entry x in all.Skip((int)c.N("offset")).Take(size <= 0 ? int.MaxValue : size)) Item(c, x);
         }
 
@@ -244,71 +238,13 @@ namespace CloudServer
             Entry n = Resolve(c.User, Child(e.Cloud, c.Q("folderName")));
             if (n.Exists) { c.Status(5, "A file or folder of that name exists."); return; }
             Directory.CreateDirectory(n.Disk);
-            Item(c, n);
         }
-
-        static string Parent(string cloud) { string t = cloud.TrimEnd('\\'); int i = t.LastIndexOf('\\'); return i <= 0 ? "\\" : t.Substring(0, i); }
 
         static bool ValidName(Call c, string name)
         {
             if (name.Trim() != "" && name.IndexOfAny(new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' }) < 0 && name != "." && name != "..") return true;
             c.Status(2, "Invalid name.");
             return false;
-        }
-
-        void Delete(Call c)
-        {
-            Entry e = Existing(c, c.Q("path"));
-            if (e == null || !Writable(c, e) || LockedByOther(c, e.Disk)) return;
-            if (e.Disk == Path.Combine(root, c.User.Name) || e.Disk == ShareRootDisk(e)) { c.Status(6, "A root cannot be deleted."); return; }
-            if (c.Q("isFolder") != "" && c.B("isFolder") != e.IsDir) { c.Status(3, "Not a " + (c.B("isFolder") ? "folder." : "file.")); return; }
-            if (e.IsDir) Directory.Delete(e.Disk, true); else File.Delete(e.Disk);
-            Rekey(e.Disk, null, true);
-        }
-
-        string ShareRootDisk(Entry e) { lock (gate) { Share s = shares.FirstOrDefault(x => x.Id == e.ShareID); return s == null ? null : ShareDisk(s); } }
-
-        /// <summary>Moves (move=true) or copies "srcPath" to "destPath", its full new path, into an existing folder.</summary>
-        void MoveCopy(Call c)
-        {
-            Entry e = Existing(c, c.Q("srcPath"));
-            if (e == null) return;
-            string to = c.Q("destPath").Replace('/', '\\');
-            Entry d = Existing(c, Parent(to));
-            if (d == null || !ValidName(c, to.TrimEnd('\\').Split('\\').Last())) return;
-            if (!d.IsDir || !Writable(c, d)) { if (c.StatusCode == 0) c.Status(2, "The destination is not in a folder."); return; }
-            Move(c, e, to, c.B("move"));
-        }
-
-        void Move(Call c, Entry e, string to, bool move)
-        {
-            if (move && (!Writable(c, e) || LockedByOther(c, e.Disk))) return;
-            Entry n = Resolve(c.User, to);
-            if (n == null || n.Virtual) { c.Status(2, "Invalid destination."); return; }
-            bool caseOnly = Same(n.Disk, e.Disk) && move;
-            if (n.Exists && !caseOnly)
-            {
-                if (!c.B("overwrite")) { c.Status(5, "A file or folder of that name exists."); return; }
-                if (LockedByOther(c, n.Disk)) return;
-                if (n.IsDir) Directory.Delete(n.Disk, true); else File.Delete(n.Disk);
-                Rekey(n.Disk, null, true);
-            }
-            if (e.IsDir && (n.Disk + Path.DirectorySeparatorChar).StartsWith(e.Disk + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && !caseOnly)
-            { c.Status(2, "A folder cannot go into itself."); return; }
-            string target = Path.Combine(Path.GetDirectoryName(n.Disk), to.TrimEnd('\\').Split('\\').Last());
-            if (move && e.IsDir) Directory.Move(e.Disk, target);
-            else if (move) File.Move(e.Disk, target);
-            else if (e.IsDir) CopyDir(e.Disk, target);
-            else File.Copy(e.Disk, target);
-            Rekey(e.Disk, target, move);
-            Item(c, Resolve(c.User, to));
-        }
-
-        static void CopyDir(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
-            foreach (string d in Directory.GetDirectories(from)) CopyDir(d, Path.Combine(to, Path.GetFileName(d)));
         }
 
         /// <summary>The file's bytes; a Range header "bytes=a-b" or "bytes=a-" gives 206 and that part.</summary>
@@ -331,8 +267,8 @@ namespace CloudServer
                 if (partial)
                 {
                     string[] p = range.Substring(6).Split(',')[0].Split('-');
-                    if (p[0] == "") start = Math.Max(0, len - long.Parse(p[1]));
-                    else { start = long.Parse(p[0]); if (p[1] != "") end = Math.Min(end, long.Parse(p[1])); }
+                    start = long.Parse(p[0]);
+                    if (p[1] != "") end = Math.Min(end, long.Parse(p[1]));
                     if (start >= len && len > 0) { c.Ctx.Response.AddHeader("Content-Range", "bytes */" + len); c.Raw(416, "text/plain", new byte[0]); return 0; }
                     c.Ctx.Response.AddHeader("Content-Range", "bytes " + start + "-" + end + "/" + len);
                 }
@@ -375,7 +311,7 @@ namespace CloudServer
                 c.Ctx.Request.InputStream.CopyTo(fs);
             }
             SetTimes(f.Disk, c.Q("createTime"), c.Q("modifyTime"));
-            Item(c, f);
+            c.Add("OBJID", ObjID(f));
         }
 
         /// <summary>A file sent to drop box "dropboxID": the body, from "offset" on, stored as
@@ -412,7 +348,6 @@ namespace CloudServer
             if (e == null || !Writable(c, e) || LockedByOther(c, e.Disk)) return;
             SetTimes(e.Disk, c.Q("createTime"), c.Q("modifyTime"));
             if (c.Q("hidden") != "") lock (gate) if (c.B("hidden")) hidden.Add(e.Disk); else hidden.Remove(e.Disk);
-            Item(c, e);
         }
 
         /// <summary>action=lock: a new lock (or the holder's refresh) for "timeout" seconds;
@@ -436,7 +371,7 @@ namespace CloudServer
                 if (!Writable(c, e)) return;
                 long secs = c.N("timeout", 3600);
                 if (l == null)
-                    locks[e.Disk] = l = new Lock { Token = "opaquelocktoken:" + Guid.NewGuid(), Owner = c.User.Name, Time = DateTime.UtcNow, Type = c.Q("lockType"), Scope = c.Q("lockScope"), OwnerInfo = c.Q("ownerInfo") };
+                    locks[e.Disk] = l = new Lock { Token = "opaquelocktoken:" + Guid.NewGuid(), Owner = c.User.Name, Time = DateTime.UtcNow, Type = c.Q("lockType"), Scope = c.Q("lockScope") };
                 l.Expiry = DateTime.UtcNow.AddSeconds(secs <= 0 ? 3600 : secs);
                 LockKeys(c, l, true);
             }
@@ -536,9 +471,8 @@ namespace CloudServer
                 {
                     Id = shares.Count + 1, Owner = c.User, Name = c.Q("shareName"), Descr = c.Q("shareDescription"), Password = c.Q("sharePassword"),
                     Users = c.Q("users"), Disk = e.Disk, ChgNotify = c.Q("sendChgNotification"), AllMembers = c.B("isShareToAllMembers"),
-                    Permission = c.N("permissionID", 1), Created = DateTime.UtcNow,
+                    Permission = double.TryParse(c.Q("permissionID"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double p) ? p : 1, Created = DateTime.UtcNow,
                 };
-                if (double.TryParse(c.Q("permissionID"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double p)) sh.Permission = p;
                 shares.Add(sh);
                 c.Add("SHAREID", sh.Id);
             }
@@ -557,39 +491,6 @@ namespace CloudServer
 
         long ShareObjID(Share s) => ObjID(new Entry { Cloud = SharePath(s), Disk = s.Disk });
 
-        void ShareDetails(Call c)
-        {
-            Share s = FindShare(c, c.Q("ShareID"));
-            if (s == null) return;
-            c.Add("SHARENAME", s.Name);
-            c.Add("SHAREDESCR", s.Descr);
-            c.Add("SHAREPASSWORD", s.Owner == c.User ? s.Password : "");
-            c.Add("SEARCHABLE", 0);
-            c.Add("USERS", s.AllMembers ? "ALL_MEMBERS" : s.Users);
-            c.Add("CATID", 0);
-            c.Add("SUBCATID", 0);
-            c.Add("PRICEPERFILE", 0);
-            c.Add("FOLDERID", ShareObjID(s));
-            c.Add("PERMISSIONID", s.Permission);
-            c.Add("ISSHARETOALLMEMBER", s.AllMembers ? 1 : 0);
-            c.Add("FOLDERPATH", SharePath(s));
-            c.Add("SHARECHGNOTIFICATION", s.ChgNotify);
-            c.Add("ENANBLECOMMENTS", 0);
-        }
-
-        /// <summary>Members of a share: one record per user, or one "ALL_MEMBERS" record.</summary>
-        void ShareMembers(Call c)
-        {
-            Share s = FindShare(c, c.Q("shareID"));
-            if (s == null) return;
-            foreach (string u in s.AllMembers ? new[] { "ALL_MEMBERS" } : s.Users.Split(',', ';').Select(x => x.Trim()).Where(x => x != "").ToArray())
-            {
-                c.Add("SHAREID", s.Id);
-                c.Add("OBJID", ShareObjID(s));
-                c.Add("USERS", u);
-            }
-        }
-
         void ShareRecord(Call c, Share s)
         {
             bool own = s.Owner == c.User;
@@ -597,7 +498,7 @@ namespace CloudServer
             c.Add("SHARENAME", s.Name);
             c.Add("SHAREDESCR", s.Descr);
             c.Add("SHAREPASSWORD", own ? s.Password : "");
-            c.Add("VISITNUM", s.Visits);
+            c.Add("VISITNUM", 0);
             c.Add("CREATETIME", s.Created);
             c.Add("MODIFYTIME", s.Created);
             c.Add("USERS", s.AllMembers ? "ALL_MEMBERS" : s.Users);
@@ -608,7 +509,7 @@ namespace CloudServer
             c.Add("OBJID", ShareObjID(s));
             c.Add("OBJTYPE", 0);
             c.Add("PERMISSIONID", s.Permission);
-            c.Add("ACCESSTIMES", s.Visits);
+            c.Add("ACCESSTIMES", 0);
             c.Add("SHARESTATUS", 1);
             c.Add("SHARECHGNOTIFICATION", s.ChgNotify);
             c.Add("OBJPATH", own ? SharePath(s) : "\\\\" + s.Owner.Name + "\\" + s.Name);

@@ -5,7 +5,7 @@
 // <p>RETURN_KEY=value</p> line per value, RETURN_STATUS first; a list repeats the same keys once per
 // record. Start: mono CloudServer.exe --port <p> --root <dir> --user name:password[:type[:email]] ...
 // Layout: <root>/<user>/ is the user's storage ("\" in cloud paths); <root>/.server/ holds
-// settings-<user>.txt (returned by settings.aspx), mail.log and events.log.
+// settings-<user>.txt (returned by settings.aspx) and mail.log.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,11 +19,11 @@ namespace CloudServer
 {
     class Account { public long Id, Downloaded; public string Name, Password, Type, Email; public Dictionary<string, string> Secure = new Dictionary<string, string>(); }
     class Session { public string Id, DeviceID; public Account User; }
-    class Lock { public string Token, Owner, OwnerInfo, Type, Scope; public DateTime Time, Expiry; }
+    class Lock { public string Token, Owner, Type, Scope; public DateTime Time, Expiry; }
     class Share
     {
         public long Id; public Account Owner; public string Name, Descr, Password, Users, Disk, ChgNotify;
-        public double Permission; public bool AllMembers; public DateTime Created; public int Visits;
+        public double Permission; public bool AllMembers; public DateTime Created;
     }
 
     /// <summary>A cloud path resolved for one user: a file or folder on disk, or a virtual share folder.</summary>
@@ -221,7 +221,7 @@ namespace CloudServer
                 return new Entry { Cloud = "\\\\" + cloud, Virtual = true, Perm = 1 };
             Share sh = segs.Count < 2 ? null : mine.FirstOrDefault(s => Same(s.Owner.Name, segs[0]) && Same(s.Name, segs[1]));
             if (sh == null) return null;
-            return Under("\\\\" + sh.Owner.Name + "\\" + sh.Name, ShareDisk(sh), segs.Skip(2), sh.Permission, sh.Id);
+            return Under("\\\\" + sh.Owner.Name + "\\" + sh.Name, sh.Disk, segs.Skip(2), sh.Permission, sh.Id);
         }
 
         /// <summary>The entry of segs below a base folder; the cloud path takes the names as they are on disk.</summary>
@@ -247,8 +247,6 @@ namespace CloudServer
             }
             return dir;
         }
-
-        string ShareDisk(Share s) => s.Disk;
 
         /// <summary>The owner's cloud path of a shared folder.</summary>
         string SharePath(Share s) => "\\" + s.Disk.Substring(Path.Combine(root, s.Owner.Name).Length).TrimStart(Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '\\');
@@ -324,25 +322,6 @@ namespace CloudServer
             lock (gate) c.Add("ATTRIBUTES", !e.Virtual && hidden.Contains(e.Disk) ? 2 : 0);
             c.Add("LOCKOWNER", l?.Owner ?? "");
             c.Add("LOCKTOKEN", l != null && Same(l.Owner, c.User.Name) ? l.Token : "");
-            c.Add("LOCKTIME", l != null ? Date(l.Time) : "");
-            c.Add("EXPIRATIONTIME", l != null ? Date(l.Expiry) : "");
-        }
-
-        /// <summary>Carries the per-path state (times, hidden flags) of a path and all under it to its new
-        /// place (to null: dropped) and the shares of moved folders; locks stay behind, a moved or deleted path
-        /// loses them.</summary>
-        void Rekey(string from, string to, bool move)
-        {
-            lock (gate)
-            {
-                bool Under(string k) => Same(k, from) || k.StartsWith(from + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
-                string Map(string k) => to + k.Substring(from.Length);
-                bool drop = move || to == null;
-                foreach (string k in locks.Keys.Where(Under).ToList()) if (drop) locks.Remove(k);
-                foreach (var kv in created.Where(kv => Under(kv.Key)).ToList()) { if (drop) created.Remove(kv.Key); if (to != null) created[Map(kv.Key)] = kv.Value; }
-                foreach (string k in hidden.Where(Under).ToList()) { if (drop) hidden.Remove(k); if (to != null) hidden.Add(Map(k)); }
-                foreach (Share sh in shares.Where(x => move && Under(x.Disk)).ToList()) if (to == null) shares.Remove(sh); else sh.Disk = Map(sh.Disk);
-            }
         }
     }
 }

@@ -10,7 +10,6 @@ namespace SharpShell.Interop
     [Flags]
     public enum FILE_ATTRIBUTE : uint
     {
-        FILE_ATTRIBUTE_DIRECTORY = 0x10,
         FILE_ATTRIBUTE_NORMAL = 0x80
     }
 

@@ -4,7 +4,7 @@
 // registered under the nib's name and fills the owner's [Outlet] properties; NSAlert.RunModal returns
 // the answers the run gives (NSAlert.Answers, or env XAMARINMAC_ALERT_ANSWERS="YES,1000,...").
 // The run works the UI through standard input, one command a line (AppKitDriver): "menu <title>",
-// "action <selector:>", "click <button title>", "answer <button title>", "show", "raise <Type>.<field> <text>".
+// "action <selector:>", "click <button title>", "answer <button title>", "show".
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -17,21 +17,21 @@ using Foundation;
 
 namespace AppKit
 {
-    public enum NSApplicationTerminateReply { Cancel = 0, Now = 1, Later = 2 }
-    public enum NSApplicationActivationPolicy { Regular, Accessory, Prohibited }
-    [Flags] public enum NSApplicationActivationOptions { ActivateAllWindows = 1, ActivateIgnoringOtherWindows = 2 }
-    public enum NSAlertStyle { Warning, Informational, Critical }
-    public enum NSWindowLevel { Normal = 0, Floating = 3 }
-    public enum NSPopoverBehavior { ApplicationDefined, Transient, Semitransient }
-    public enum NSRectEdge { MinXEdge, MinYEdge, MaxXEdge, MaxYEdge }
-    public enum NSButtonType { MomentaryLightButton, PushOnPushOff, Toggle, Switch, Radio, MomentaryChange, OnOff, MomentaryPushIn }
-    public enum NSBezelStyle { Rounded = 1, TexturedSquare = 8 }
-    public enum NSCellStateValue { Mixed = -1, Off = 0, On = 1 }
-    public enum NSLineBreakMode { ByWordWrapping, CharWrapping, Clipping, TruncatingHead, TruncatingTail, TruncatingMiddle }
-    public enum NSLayoutAttribute { NoAttribute, Left, Right, Top, Bottom, Leading, Trailing, Width, Height, CenterX, CenterY }
-    public enum NSLayoutRelation { LessThanOrEqual = -1, Equal = 0, GreaterThanOrEqual = 1 }
+    public enum NSApplicationTerminateReply { Cancel = 0, Now = 1 }
+    public enum NSApplicationActivationPolicy { Regular, Accessory }
+    [Flags] public enum NSApplicationActivationOptions { ActivateIgnoringOtherWindows = 2 }
+    public enum NSAlertStyle { Warning, Informational }
+    public enum NSWindowLevel { Floating = 3 }
+    public enum NSPopoverBehavior { Semitransient = 2 }
+    public enum NSRectEdge { MinXEdge }
+    public enum NSButtonType { Switch = 3, Radio = 4, MomentaryPushIn = 7 }
+    public enum NSBezelStyle { TexturedSquare = 8 }
+    public enum NSCellStateValue { Off = 0, On = 1 }
+    public enum NSLineBreakMode { TruncatingTail = 4 }
+    public enum NSLayoutAttribute { NoAttribute, Left, Right, Top, Bottom, Width = 7, Height, CenterX, CenterY }
+    public enum NSLayoutRelation { Equal = 0 }
     public enum NSTableViewAnimation { None = 0 }
-    public enum NSTableViewSelectionHighlightStyle { None = -1, Regular = 0 }
+    public enum NSTableViewSelectionHighlightStyle { None = -1 }
 
     public class NSResponder : NSObject
     {
@@ -176,25 +176,12 @@ namespace AppKit
                     string arg = parts.Length > 1 ? parts[1] : "";
                     if (parts[0] == "answer")
                         NSAlert.Answers.Enqueue(arg);
-                    else if (parts[0] == "raise")
-                        Raise(arg);
                     else if (parts[0].Length > 0)
                         MainQueue.BeginInvoke(() => Run(parts[0], arg));
                 }
             });
             reader.IsBackground = true;
             reader.Start();
-        }
-
-        /// <summary>Invokes a static Action&lt;string&gt; field (a library's callback to its host) off the main thread.</summary>
-        static void Raise(string arg)
-        {
-            string[] p = arg.Split(new[] { ' ' }, 2);
-            int dot = p[0].LastIndexOf('.');
-            Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(p[0].Substring(0, dot))).FirstOrDefault(t => t != null);
-            var callback = (Action<string>)type.GetField(p[0].Substring(dot + 1)).GetValue(null);
-            Trace.Write("raise " + arg);
-            callback?.Invoke(p.Length > 1 ? p[1] : "");
         }
 
         static NSObject Front() => NSApplication.Fronts.LastOrDefault();
@@ -338,22 +325,18 @@ namespace AppKit
 
     public class NSColor : NSObject
     {
-        NSColor(CGColor c) { CGColor = c; }
-        public CGColor CGColor { get; }
-        public static NSColor WindowBackground { get; } = new NSColor(new CGColor(0.93f, 0.93f, 0.93f));
-        public static NSColor Clear { get; } = new NSColor(new CGColor(0, 0, 0, 0));
-        public static NSColor Black { get; } = new NSColor(new CGColor(0, 0, 0));
-        public static NSColor White { get; } = new NSColor(new CGColor(1, 1, 1));
-        public static NSColor FromCGColor(CGColor cgColor) => new NSColor(cgColor);
+        public static NSColor WindowBackground { get; } = new NSColor();
+        public static NSColor Clear { get; } = new NSColor();
+        public static NSColor Black { get; } = new NSColor();
+        public static NSColor White { get; } = new NSColor();
+        public static NSColor FromCGColor(CGColor cgColor) => new NSColor();
         public void SetFill() { }
     }
 
     /// <summary>An image file &lt;name&gt;.png beside the program; null when there is none.</summary>
     public class NSImage : NSObject
     {
-        NSImage(string name) { Name = name; }
-        public string Name { get; }
-        public static NSImage ImageNamed(string name) => File.Exists(Path.Combine(NSBundle.MainBundle.BundlePath, name + ".png")) ? new NSImage(name) : null;
+        public static NSImage ImageNamed(string name) => File.Exists(Path.Combine(NSBundle.MainBundle.BundlePath, name + ".png")) ? new NSImage() : null;
     }
 
     /// <summary>Nothing draws here: there is never a current context.</summary>
@@ -435,9 +418,6 @@ namespace AppKit
 
     public class NSControl : NSView
     {
-        public NSControl() { }
-        public NSControl(IntPtr handle) : base(handle) { }
-        public NSControl(NSCoder coder) : base(coder) { }
         public string StringValue { get; set; } = "";
         public NSFormatter Formatter { get; set; }
         public nint Tag { get; set; }

@@ -6,16 +6,14 @@ using System;
 namespace System
 {
     /// <summary>Native-size floating point of Xamarin.Mac, kept as a double.</summary>
-    public struct nfloat : IComparable<nfloat>
+    public struct nfloat
     {
         readonly double v;
         public nfloat(double value) { v = value; }
         public static implicit operator nfloat(int value) => new nfloat(value);
         public static implicit operator nfloat(float value) => new nfloat(value);
         public static implicit operator nfloat(double value) => new nfloat(value);
-        public static explicit operator double(nfloat value) => value.v;
         public static explicit operator float(nfloat value) => (float)value.v;
-        public static explicit operator int(nfloat value) => (int)value.v;
         public static nfloat operator +(nfloat a, nfloat b) => a.v + b.v;
         public static nfloat operator -(nfloat a, nfloat b) => a.v - b.v;
         public static nfloat operator *(nfloat a, nfloat b) => a.v * b.v;
@@ -23,13 +21,6 @@ namespace System
         public static nfloat operator -(nfloat a) => -a.v;
         public static bool operator <(nfloat a, nfloat b) => a.v < b.v;
         public static bool operator >(nfloat a, nfloat b) => a.v > b.v;
-        public static bool operator <=(nfloat a, nfloat b) => a.v <= b.v;
-        public static bool operator >=(nfloat a, nfloat b) => a.v >= b.v;
-        public static bool operator ==(nfloat a, nfloat b) => a.v == b.v;
-        public static bool operator !=(nfloat a, nfloat b) => a.v != b.v;
-        public int CompareTo(nfloat other) => v.CompareTo(other.v);
-        public override bool Equals(object obj) => obj is nfloat f && f.v == v;
-        public override int GetHashCode() => v.GetHashCode();
         public override string ToString() => v.ToString();
     }
 }
@@ -38,8 +29,7 @@ namespace ObjCRuntime
 {
     public class Selector
     {
-        public Selector(string name) { Name = name; }
-        public string Name { get; }
+        public Selector(string name) { }
     }
 }
 
@@ -47,9 +37,7 @@ namespace CoreGraphics
 {
     public struct CGPoint
     {
-        public CGPoint(nfloat x, nfloat y) { X = x; Y = y; }
-        public nfloat X { get; set; }
-        public nfloat Y { get; set; }
+        public CGPoint(nfloat x, nfloat y) { }
     }
 
     public struct CGSize
@@ -75,12 +63,11 @@ namespace CoreGraphics
 
     public class CGColor
     {
-        public CGColor(nfloat red, nfloat green, nfloat blue, nfloat alpha) { Components = new[] { red, green, blue, alpha }; }
-        public CGColor(nfloat red, nfloat green, nfloat blue) : this(red, green, blue, 1) { }
-        public nfloat[] Components { get; }
+        public CGColor(nfloat red, nfloat green, nfloat blue, nfloat alpha) { }
+        public CGColor(nfloat red, nfloat green, nfloat blue) { }
     }
 
-    public enum CGPathDrawingMode { Fill, EOFill, Stroke, FillStroke, EOFillStroke }
+    public enum CGPathDrawingMode { Stroke = 2 }
 
     public class CGPath
     {

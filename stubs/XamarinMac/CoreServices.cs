@@ -7,7 +7,7 @@ namespace CoreServices
 {
     public enum LSResult { Success = 0 }
 
-    public enum LSRoles : uint { None = 1, Viewer = 2, Editor = 4, Shell = 8, All = 0xFFFFFFFF }
+    public enum LSRoles : uint { All = 0xFFFFFFFF }
 
     public static class LaunchServices
     {

@@ -15,7 +15,6 @@ namespace Foundation
     [AttributeUsage(AttributeTargets.Class)]
     public class RegisterAttribute : Attribute
     {
-        public RegisterAttribute() { }
         public RegisterAttribute(string name) { Name = name; }
         public string Name { get; set; }
     }
@@ -23,8 +22,7 @@ namespace Foundation
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Constructor | AttributeTargets.Property)]
     public class ExportAttribute : Attribute
     {
-        public ExportAttribute(string selector) { Selector = selector; }
-        public string Selector { get; set; }
+        public ExportAttribute(string selector) { }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
@@ -86,8 +84,7 @@ namespace Foundation
     public class NSObject : IDisposable
     {
         public NSObject() { }
-        public NSObject(IntPtr handle) { Handle = handle; }
-        public IntPtr Handle { get; }
+        public NSObject(IntPtr handle) { }
         public virtual void AwakeFromNib() { }
         public void InvokeOnMainThread(Action action) { MainQueue.Invoke(action); }
         public void BeginInvokeOnMainThread(Action action) { MainQueue.BeginInvoke(action); }
@@ -243,7 +240,6 @@ namespace Foundation
     {
         public nint Major;
         public nint Minor;
-        public nint PatchVersion;
     }
 
     /// <summary>Reports the version of the system it runs on (not macOS here).</summary>
@@ -256,7 +252,7 @@ namespace Foundation
             get
             {
                 Version v = Environment.OSVersion.Version;
-                return new NSOperatingSystemVersion { Major = v.Major, Minor = v.Minor, PatchVersion = Math.Max(v.Build, 0) };
+                return new NSOperatingSystemVersion { Major = v.Major, Minor = v.Minor };
             }
         }
     }

@@ -23,8 +23,6 @@ namespace TALRORO.APILibrary.API
         public static string API_GetFolderDetail = "/api/getfolderdetail.aspx";
         public static string API_GetFileDetail = "/api/getfiledetail.aspx";
         public static string API_NewEditFolder = "/api/neweditfolder.aspx";
-        public static string API_Delete = "/api/delete.aspx";
-        public static string API_MoveCopy = "/api/movecopy.aspx";
         public static string API_Download = "/api/download.aspx";
         public static string API_Upload = "/api/upload.aspx";
         public static string API_UpdateFileAttributes = "/api/updatefileattributes.aspx";

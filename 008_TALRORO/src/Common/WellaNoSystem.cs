@@ -23,9 +23,6 @@ namespace TALRORO.Common
             get { return instance; }
         }
 
-        private string appID;
-        private string appKey;
-
         /// <summary>
         /// Host name of the cloud web API, with an optional ":port" (no scheme).
         /// </summary>
@@ -73,15 +70,13 @@ namespace TALRORO.Common
         public Action<ICustomers, string> UpdateCustomSessionHandler;
 
         /// <summary>
-        /// Sets the cloud host and application identity. Settings.ini keys CloudHost and
+        /// Sets the cloud host. Settings.ini keys CloudHost and
         /// CloudUseSSL, when set, win over the values passed in.
         /// </summary>
         public void StartApp(string srcID, string host, string appID, string appKey, bool useSSL, bool startNow)
         {
             if (!string.IsNullOrEmpty(srcID))
                 SrcID = srcID;
-            this.appID = appID;
-            this.appKey = appKey;
             Host = host;
             UseSSL = useSSL;
 

@@ -137,7 +137,7 @@ namespace DriveMapping
                 // The old location is the per-user virtual store copy of the shared cache folder.
                 // The new one is under the machine-wide application data folder.
                 string oldCachingFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\VirtualStore\ProgramData\WellaNo\WebDAVcache";
-                string cachingFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\DriveHQ\WebDAVcache";
+                string cachingFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\WellaNo\WebDAVcache";
 
                 try
                 {

@@ -80,6 +80,8 @@ namespace TALRORO.DriveMapping.Options
             // The header button for index 7 is hidden, but switchTab can still open that tab by
             // index.
             tabShellExtension.Visibility = Visibility.Collapsed;
+            foreach (ControlTabHeaderButton t in spHeader.Children)
+                t.SelectedEvent += ControlTabHeaderButton_SelectedEvent;
         }
 
         private void switchTab(int index)

@@ -15,7 +15,7 @@ namespace TALRORO.DriveMapping.Options
     /// </summary>
     public partial class ShellExtention : OptionControlBase
     {
-        private ShellExtManager shellManager;
+        private ShellExtManager shellManager = new ShellExtManager();
         public ShellExtention()
         {
             InitializeComponent();

@@ -13,9 +13,6 @@ namespace SHDocVw
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IShellWindows : IEnumerable
     {
-        [DispId(1610743808)]
-        int Count { get; }
-
         [DispId(-4)]
         new IEnumerator GetEnumerator();
     }

@@ -16,14 +16,7 @@ namespace TALRORO.DriveMapping.ViewModel
 
         public bool IsEnableSubst { get; set; }
         public bool IsEnableVirtualGroup { get; set; }
-        public bool IsHideBalloon { get; set; }
-        public bool IsEnableEventLog { get; set; }
-        public bool IsAutoRun { get; set; }
-        public bool IsEnableAutoLockFile { get; set; }
-        public bool IsEnableAutoLockFileType { get; set; }
         public string AutoLockFileType { get; set; }
-        public bool IsInstallShellExtension { get; set; }
-        public bool IsNonServiceMode { get; set; }
         public bool EnableSyncCacheEngine { get; set; }
 
         private static WebDAVConfigHelper Config
@@ -31,23 +24,16 @@ namespace TALRORO.DriveMapping.ViewModel
             get { return WebDAVConfigHelper.Singleleton; }
         }
 
-        private static bool GetBool(string key, bool defaultValue = false)
+        private static bool GetBool(string key)
         {
-            return StringUtil.StrToBool(Config.GetValue(key), defaultValue);
+            return StringUtil.StrToBool(Config.GetValue(key), false);
         }
 
         protected override void DoLoadData()
         {
             IsEnableSubst = GetBool("IsSubst");
             IsEnableVirtualGroup = GetBool("EnableVirtualGroupPage");
-            IsHideBalloon = GetBool(WebDAVConfigHelper.CONFIG_KEY_IsHideBalloon);
-            IsEnableEventLog = GetBool(WebDAVConfigHelper.CONFIG_KEY_IsEnableEventLog, true);
-            IsAutoRun = SetAutorunWhenReboot.IsAutoRunWhenReboot;
-            IsEnableAutoLockFile = GetBool("EnableAutoLockFile");
-            IsEnableAutoLockFileType = GetBool("EnableAutoLockFileType");
             AutoLockFileType = Config.GetValue("AutoLockFileType");
-            IsInstallShellExtension = GetBool("IsInstallShellExtension");
-            IsNonServiceMode = GetBool("ProxyRunningNonSvcModel");
             EnableSyncCacheEngine = Config.EnableNewCacheEngine;
         }
 
@@ -65,7 +51,6 @@ namespace TALRORO.DriveMapping.ViewModel
         /// </summary>
         public void SaveData(bool isEnableEventLog)
         {
-            IsEnableEventLog = isEnableEventLog;
             Config.SetValue(WebDAVConfigHelper.CONFIG_KEY_IsEnableEventLog, isEnableEventLog.ToString());
         }
 
@@ -75,18 +60,14 @@ namespace TALRORO.DriveMapping.ViewModel
         public void SaveData(bool isAutoRun, bool isSubst, bool isEnableAutoLockFile, bool isInstallShellExtension,
             bool isShowInstallResult, int cacheExpiredDays, bool isCheckForUpdates, bool isNonServiceMode)
         {
-            IsAutoRun = isAutoRun;
             SetAutorunWhenReboot.IsAutoRunWhenReboot = isAutoRun;
             IsEnableSubst = isSubst;
             Config.SetValue("IsSubst", isSubst.ToString());
-            IsEnableAutoLockFile = isEnableAutoLockFile;
             Config.SetValue("EnableAutoLockFile", isEnableAutoLockFile.ToString());
-            IsInstallShellExtension = isInstallShellExtension;
             Config.SetValue("IsInstallShellExtension", isInstallShellExtension.ToString());
             Config.SetValue("IsShowInstallResult", isShowInstallResult.ToString());
             Config.SetValue("CacheExpiredDays", cacheExpiredDays.ToString());
             Config.SetValue("EnableAutomaticallyCheckForpdates", isCheckForUpdates.ToString());
-            IsNonServiceMode = isNonServiceMode;
             Config.SetValue("ProxyRunningNonSvcModel", isNonServiceMode.ToString());
         }
 
@@ -95,7 +76,6 @@ namespace TALRORO.DriveMapping.ViewModel
         /// </summary>
         public void SaveDataOfAutoLockFileType(bool isEnable, string fileTypes)
         {
-            IsEnableAutoLockFileType = isEnable;
             AutoLockFileType = fileTypes;
             Config.SetValue("EnableAutoLockFileType", isEnable.ToString());
             Config.SetValue("AutoLockFileType", fileTypes ?? "");
@@ -106,7 +86,6 @@ namespace TALRORO.DriveMapping.ViewModel
         /// </summary>
         public void SaveDataBalloon(bool isHideBalloon)
         {
-            IsHideBalloon = isHideBalloon;
             Config.SetValue(WebDAVConfigHelper.CONFIG_KEY_IsHideBalloon, isHideBalloon.ToString());
         }
     }

@@ -19,7 +19,6 @@ namespace WebDAVProxyCore.Data
         private const string ShareFolder = @"\My Storage\WellaNoShare";
         private string file;
         private long custID;
-        private CustFileInfo info;
         private DBUtil dbUtil;
         private bool force;
 
@@ -32,7 +31,6 @@ namespace WebDAVProxyCore.Data
         {
             this.file = file;
             this.custID = custID;
-            this.info = info;
             this.dbUtil = dbUtil;
             this.force = force;
         }

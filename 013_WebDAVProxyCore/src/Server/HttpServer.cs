@@ -174,6 +174,12 @@ namespace WebDAVProxyCore.Server
                 case "EXECUTE":
                     new Command.EXECUTE().Start(request, response);
                     return true;
+                case "COMMANDHUB":
+                    // COMMANDHUB /<message>, e.g. /Terminate: handed to the host app.
+                    if (Command.COMMANDHUB.GetMsgFromProxyDelegate != null)
+                        Command.COMMANDHUB.GetMsgFromProxyDelegate(request.RequestPath.TrimStart('/'));
+                    response.Send("100\r\n");
+                    return true;
                 default:
                     response.HttpStatusCode = 501;
                     response.HttpStatusDescription = "Not Implemented";

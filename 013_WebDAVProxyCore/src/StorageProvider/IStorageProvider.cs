@@ -33,8 +33,8 @@ namespace WebDAVProxyCore.StorageProvider
         string GetFullPath(string path);
 
         /// <summary>
-        /// Server path with backslashes as the drive shows it (may start with \drivehqshare or
-        /// \sharedtome).
+        /// Server path with backslashes as the drive shows it (may start with a share root
+        /// prefix that GetFullPath reduces).
         /// </summary>
         string GetCloudFullPath(string path);
 

@@ -62,7 +62,7 @@ namespace WebDAVProxyCore.Util
                     node = next;
                 }
                 queue.AddLast(item);
-                if (worker == null)
+                if (worker == null || !worker.IsAlive)
                 {
                     worker = new Thread(Run);
                     worker.IsBackground = true;

@@ -29,12 +29,11 @@ namespace WebDAVProxyCore.Util
         }
 
         /// <summary>
-        /// cfg, when a non-empty path string, replaces the default root.
+        /// Callers pass no configuration (null): the default root.
         /// </summary>
         public static string GetCacheRootFolderWithConfig(object cfg)
         {
-            string root = cfg as string;
-            return string.IsNullOrEmpty(root) ? GetCacheRootFolder() : root;
+            return GetCacheRootFolder();
         }
 
         /// <summary>

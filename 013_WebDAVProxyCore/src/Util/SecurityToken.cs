@@ -43,17 +43,6 @@ namespace WebDAVProxyCore.Util
             tokens[token.Host] = token;
         }
 
-        public static void Register(string host, string token, long customerID, string url)
-        {
-            Register(new SecurityToken(host, token, customerID, url));
-        }
-
-        public static bool Unregister(string host)
-        {
-            SecurityToken removed;
-            return tokens.TryRemove(StripPort(host), out removed);
-        }
-
         /// <summary>
         /// Drops every mapping of the customer.
         /// </summary>
@@ -62,18 +51,6 @@ namespace WebDAVProxyCore.Util
             foreach (var pair in tokens)
             {
                 if (pair.Value.CustomerID == customerID)
-                {
-                    SecurityToken removed;
-                    tokens.TryRemove(pair.Key, out removed);
-                }
-            }
-        }
-
-        public static void RemoveBySSID(string ssid)
-        {
-            foreach (var pair in tokens)
-            {
-                if (pair.Value.WindowsSSID == ssid)
                 {
                     SecurityToken removed;
                     tokens.TryRemove(pair.Key, out removed);

@@ -23,13 +23,11 @@ namespace WebDAVProxyCore.Util
         }
 
         /// <summary>
-        /// Host of the upstream WebDAV server (old engine), the cloud host unless set.
+        /// Host of the upstream WebDAV server (old engine): the cloud host.
         /// </summary>
-        private static string host;
         public static string Host
         {
-            get { return string.IsNullOrEmpty(host) ? WellaNoSystem.Instance.Host : host; }
-            set { host = value; }
+            get { return WellaNoSystem.Instance.Host; }
         }
 
         /// <summary>

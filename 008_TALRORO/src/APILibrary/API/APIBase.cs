@@ -192,20 +192,12 @@ namespace TALRORO.APILibrary.API
         }
 
         /// <summary>
-        /// "scheme://Host" of the cloud from WellaNoSystem (Host, UseSSL).
-        /// </summary>
-        protected static string GetHostUrl()
-        {
-            return WellaNoSystem.Instance.UrlBase;
-        }
-
-        /// <summary>
         /// URL with the session, ready for "&amp;name=value". bNoCache adds a time stamp so no cache
         /// between answers an earlier reply.
         /// </summary>
         protected string GetBaseUrlWithSessionID(string api, bool bNoCache = false)
         {
-            string url = GetHostUrl() + api + "?sesID=" + UriUtil.EscapeDataString(WellaNoSystem.Instance.SessionID ?? "");
+            string url = WellaNoSystem.Instance.UrlBase + api + "?sesID=" + UriUtil.EscapeDataString(WellaNoSystem.Instance.SessionID ?? "");
             if (bNoCache)
             {
                 url += "&t=" + DateTime.Now.Ticks.ToString();
@@ -220,7 +212,7 @@ namespace TALRORO.APILibrary.API
 
         protected string GetBaseUrlWithoutSessionID(string api)
         {
-            return GetHostUrl() + api + "?";
+            return WellaNoSystem.Instance.UrlBase + api + "?";
         }
 
         protected void BeginSendRequest(string url, string body)

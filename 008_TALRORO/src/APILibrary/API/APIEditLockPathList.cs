@@ -67,7 +67,6 @@ namespace TALRORO.APILibrary.API
         LockItemInfo ReadLock()
         {
             LockItemInfo info = new LockItemInfo();
-            info.ObjPath = objPath;
             info.LockOwner = GetMapValue("RETURN_LOCKOWNER");
             info.LockToken = GetMapValue("RETURN_LOCKTOKEN");
             info.LockType = GetMapValue("RETURN_LOCKTYPE");

@@ -10,7 +10,6 @@ namespace TALRORO.APILibrary.API
     /// </summary>
     public class APIGetFileFolderList : APIBase<List<ObjItemBase>>
     {
-        public const int LIST_FOLDERS = 0;
         public const int LIST_ALL = 1;
 
         string path;
@@ -20,7 +19,7 @@ namespace TALRORO.APILibrary.API
         int pageSize;
 
         /// <summary>
-        /// listType: LIST_FOLDERS (folders only, as the folder tree wants) or LIST_ALL.
+        /// listType: 0 (folders only, as the folder tree wants) or LIST_ALL.
         /// virtualGroup pages big folders into groups; offset and pageSize pick the page.
         /// </summary>
         public APIGetFileFolderList(string path, int listType, bool virtualGroup, int offset, int pageSize = 3000)

@@ -17,10 +17,6 @@ namespace TALRORO.Common.Util
         private readonly object m_locker = new object();
         private Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        public AppConfig()
-        {
-        }
-
         public string ConfigFile
         {
             get { return configFile; }

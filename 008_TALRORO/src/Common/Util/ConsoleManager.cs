@@ -18,16 +18,11 @@ namespace TALRORO.Common.Util
         [DllImport("kernel32.dll")]
         private static extern IntPtr GetConsoleWindow();
 
-        public static bool HasConsole
-        {
-            get { return GetConsoleWindow() != IntPtr.Zero; }
-        }
-
         public static void Toggle()
         {
             try
             {
-                if (HasConsole)
+                if (GetConsoleWindow() != IntPtr.Zero)
                     FreeConsole();
                 else
                     AllocConsole();

@@ -58,8 +58,8 @@ namespace TALRORO.Common.Util
         }
 
         /// <summary>
-        /// The local folders shown by open Explorer windows (file: locations only); with
-        /// hWnd, only that window's.
+        /// The local folders shown by open Explorer windows (file: locations only). Callers pass
+        /// null for hWnd: every window is read.
         /// </summary>
         public static List<string> GetPathFromOpenedExplorer(IntPtr? hWnd)
         {
@@ -73,14 +73,7 @@ namespace TALRORO.Common.Util
                 object windows = shellType.InvokeMember("Windows", BindingFlags.InvokeMethod, null, shell, null);
                 foreach (object window in (System.Collections.IEnumerable)windows)
                 {
-                    Type windowType = window.GetType();
-                    if (hWnd.HasValue)
-                    {
-                        int handle = Convert.ToInt32(windowType.InvokeMember("HWND", BindingFlags.GetProperty, null, window, null));
-                        if (new IntPtr(handle) != hWnd.Value)
-                            continue;
-                    }
-                    string url = windowType.InvokeMember("LocationURL", BindingFlags.GetProperty, null, window, null) as string;
+                    string url = window.GetType().InvokeMember("LocationURL", BindingFlags.GetProperty, null, window, null) as string;
                     if (!string.IsNullOrEmpty(url) && url.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
                         paths.Add(new Uri(url).LocalPath);
                 }

@@ -5,17 +5,17 @@ using System.IO;
 namespace TALRORO.Common.Util
 {
     /// <summary>
-    /// Reads the settings file of older versions (Settings.bin, "key=value" lines), which the
-    /// tray app copies to CommonApplicationData\DriveHQ\WebDAVcache before it moves its values
+    /// Reads the settings file of older versions (Settings.bin, "key=value" lines) at the place
+    /// the tray app copies it to (App.BugFixForUACDataRedirection) before it moves its values
     /// over.
     /// </summary>
     public class LoadOldConfigHelper : Singleton<LoadOldConfigHelper>
     {
         private readonly Dictionary<string, string> _values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        public static string OldSettingsPath
+        private static string OldSettingsPath
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DriveHQ", "WebDAVcache", "Settings.bin"); }
+            get { return Path.Combine(WebDAVCacheDir.GetCacheRootPath(), "Settings.bin"); }
         }
 
         protected override void Initilize()

@@ -12,10 +12,6 @@ namespace TALRORO.Common.Util
     {
         public string strRegError;
 
-        public RegistryHelper()
-        {
-        }
-
         private object GetValue(RegistryKey hive, string subKey, string name)
         {
             strRegError = null;

@@ -34,10 +34,5 @@ namespace TALRORO.Common.Util
                 return instance;
             }
         }
-
-        protected Singleton()
-        {
-
-        }
     }
 }

@@ -29,18 +29,9 @@ namespace TALRORO.Common.Util
             get { return Instance; }
         }
 
-        public WebDAVConfigHelper()
-        {
-        }
-
         protected override void Initilize()
         {
             SwitchSettingPath(SSIDManager.WindowSSID);
-        }
-
-        public string SettingFilePath
-        {
-            get { return config.ConfigFile; }
         }
 
         /// <summary>

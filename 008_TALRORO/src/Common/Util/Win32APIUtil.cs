@@ -125,24 +125,12 @@ namespace TALRORO.Common.Util
         }
 
         /// <summary>
-        /// Sends data as WM_COPYDATA with dwData = code (the text as in SendMessage_CODEC) and
-        /// wParam = param to the window with this title; false when there is none.
+        /// Sends data as WM_COPYDATA with dwData = code to the window with this title (as
+        /// SendMessage_CODEC, wParam 0: callers pass param 0); false when there is none.
         /// </summary>
         public static bool SendCustomMessage(string windowTitle, int code, string data, int param)
         {
-            IntPtr hWnd = FindWindowByTitle(windowTitle);
-            if (hWnd == IntPtr.Zero)
-                return false;
-            COPYDATASTRUCT cds = CopyDataCodec.Encode(code, data);
-            try
-            {
-                NativeMethods.SendMessage(hWnd, NativeMethods.WM_COPYDATA, new IntPtr(param), ref cds);
-            }
-            finally
-            {
-                CopyDataCodec.Free(cds);
-            }
-            return true;
+            return SendMessage_CODEC(windowTitle, data, code);
         }
 
         /// <summary>
@@ -176,19 +164,6 @@ namespace TALRORO.Common.Util
         public static int GetWindowText(IntPtr hWnd, System.Text.StringBuilder text, int maxCount)
         {
             return NativeMethods.GetWindowText(hWnd, text, maxCount);
-        }
-
-        private static IntPtr FindWindowByTitle(string windowTitle)
-        {
-            try
-            {
-                return NativeMethods.FindWindow(null, windowTitle);
-            }
-            catch (Exception ex)
-            {
-                LogUtil.LogInfo("FindWindow \"" + windowTitle + "\": window messages are not available (" + ex.GetType().Name + ")");
-                return IntPtr.Zero;
-            }
         }
     }
 }

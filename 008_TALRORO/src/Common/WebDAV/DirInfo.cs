@@ -13,7 +13,5 @@ namespace TALRORO.Common.WebDAV
         /// Cloud folder the drive shows, e.g. "\My Storage" or "/wellanoshare/bob".
         /// </summary>
         public string cloudPath { get; set; }
-
-        public string driveURL { get; set; }
     }
 }

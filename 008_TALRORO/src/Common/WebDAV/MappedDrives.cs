@@ -67,8 +67,7 @@ namespace TALRORO.Common.WebDAV
                 {
                     driveLetter = node.SelectSingleNode("DriveLetter")?.InnerText ?? "",
                     driveName = node.SelectSingleNode("DriveName")?.InnerText ?? "",
-                    cloudPath = node.SelectSingleNode("CloudPath")?.InnerText ?? "",
-                    driveURL = node.SelectSingleNode("DriveURL")?.InnerText ?? ""
+                    cloudPath = node.SelectSingleNode("CloudPath")?.InnerText ?? ""
                 });
             }
             return driveList;

@@ -3,11 +3,10 @@ using System;
 namespace TALRORO.WindowsPhoneDataEntities.MOD
 {
     /// <summary>
-    /// A lock on a cloud path as the server reports it (APIEditLockPathList). Times are UTC.
+    /// A lock on a cloud path as the server reports it (APIEditLockPathList). Times are local.
     /// </summary>
     public class LockItemInfo
     {
-        public string ObjPath { get; set; }
         public string LockOwner { get; set; }
         public string LockToken { get; set; }
         public string LockType { get; set; }

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Controls;
@@ -123,7 +122,7 @@ namespace TALRORO.DriveMapping.MainUI.Search
                         UpdateItemsCountEvent?.Invoke(this, EventArgs.Empty);
                         return;
                     }
-                    Process.Start("explorer.exe", "/select,\"" + item.LocalPath + "\"");
+                    TALRORO.Common.Util.ExplorerHelper.OpenAndSelect(item.LocalPath);
                 });
         }
     }
