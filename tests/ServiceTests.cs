@@ -116,6 +116,7 @@ namespace Tests
         public void FileLocking_LocksForWhitelistedProcess_UnlocksWhenItExits()
         {
             File.WriteAllText(Path.Combine(cloud.UserFolder, "Docs", "report.docx"), "doc");
+            File.WriteAllText(Path.Combine(cloud.UserFolder, "Docs", "plan.docx"), "doc");
             File.WriteAllText(Path.Combine(CommonTests.EnsureCacheRoot(), "9" + WebDAVConfigHelper.SETTINGS_FILE_SUFFIX),
                 "Username=" + CloudServerFixture.User + "\r\nPassword=" + CloudServerFixture.Password + "\r\nEnableAutoLockFileType=true\r\nAutoLockFileType=.xlsx|.docx\r\n");
             string settings = Path.Combine(Path.GetTempPath(), "svc-settings-" + Guid.NewGuid().ToString("N") + ".ini");
@@ -133,6 +134,14 @@ namespace Tests
                 Assert.Equal("", LockOwner(@"\Docs\report.docx"));
 
                 manager.HandleFileIOEvent(new CFileIOCreateTraceData(file, editor.Id, "sleep", "FileIO/Create", "", "", "", OBRAZOFileIOEvent.Create, 2));
+                Assert.Equal(CloudServerFixture.User, LockOwner(@"\Docs\report.docx"));
+
+                // An Adobe-style list of the documents still open unlocks the others of that process.
+                manager.HandleFileIOEvent(new CFileIOCreateTraceData(file.Replace("report", "plan"), editor.Id, "sleep", "FileIO/Create", "", "", "", OBRAZOFileIOEvent.Create, 3));
+                manager.LockedFileIsClosed(editor.Id + @"|\Docs\report.docx|");
+                for (int i = 0; i < 40 && LockOwner(@"\Docs\plan.docx") != ""; i++)
+                    Thread.Sleep(250);
+                Assert.Equal("", LockOwner(@"\Docs\plan.docx"));
                 Assert.Equal(CloudServerFixture.User, LockOwner(@"\Docs\report.docx"));
 
                 editor.Kill();

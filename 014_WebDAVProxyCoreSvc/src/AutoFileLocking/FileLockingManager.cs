@@ -303,13 +303,16 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
             string[] parts = (body ?? "").Split('|');
             int processID = StringUtil.StrToInt(parts[0], 0);
             List<string> paths = parts.Skip(1).Where(p => !string.IsNullOrEmpty(p)).Select(p => p.Replace("/", "\\")).ToList();
+            // The Adobe watcher lists the documents still open ("pid|a|b|", ending in '|'); the
+            // Office watcher names the one just closed ("pid|a").
+            bool stillOpenList = body != null && body.EndsWith("|");
             lock (syncRoot)
             {
                 foreach (KeyValuePair<string, HeldLock> pair in lockedFiles)
                 {
                     LockInfo info = pair.Value.Info;
                     if (info.ProcessID == processID && !info.IsLockerFileClosed
-                        && (paths.Count == 0 || paths.Any(p => string.Compare(p, info.ServerPath, true) == 0)))
+                        && (paths.Count == 0 || paths.Any(p => string.Compare(p, info.ServerPath, true) == 0) != stillOpenList))
                     {
                         SetClosed(pair.Key, info);
                     }
