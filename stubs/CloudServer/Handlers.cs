@@ -49,6 +49,7 @@ namespace CloudServer
                 ["/api/getsharelistdetail.aspx"] = ShareListDetail,
                 ["/api/getsharemoreinfo.aspx"] = ShareMoreInfo,
                 ["/api/checkfulltextsearch.aspx"] = c => Existing(c, c.Q("path")),
+                ["/api/group/getmemberlist.aspx"] = GroupMembers,
             };
             routes = open.ToDictionary(kv => kv.Key, kv => new Route { Run = kv.Value });
             foreach (var kv in secure) routes[kv.Key] = new Route { Session = true, Run = kv.Value };
@@ -97,6 +98,20 @@ namespace CloudServer
             c.Add("PASSWORD", c.User.Password);
         }
 
+        /// <summary>The stand-in has one group: every other account is a member of the caller's.</summary>
+        void GroupMembers(Call c)
+        {
+            lock (gate)
+                foreach (Account a in accounts.Values.Where(a => a != c.User).OrderBy(a => a.Id))
+                {
+                    c.Add("CUSTOMERID", a.Id);
+                    c.Add("USERNAME", a.Name);
+                    c.Add("EMAIL", a.Email);
+                    c.Add("PARENTID", 0);
+                    c.Add("SUBGROUPID", 0);
+                }
+        }
+
         void VerifyDevice(Call c)
         {
             if (!Same(c.Session.DeviceID, c.Q("deviceID"))) c.Status(2, "This device is not the one the session was opened on.");
@@ -121,21 +136,19 @@ namespace CloudServer
                 else c.User.Password = c.Q("newPassword");
         }
 
-        /// <summary>The account's extra passwords, one per "passwordType"; status 3 while none is set.</summary>
+        /// <summary>The WebDAV password (passwordType 0) is the one the account logs on with; status 3 while none is set.</summary>
         void ComparePassword(Call c)
         {
             lock (gate)
-                if (!c.User.Secure.TryGetValue(c.Q("passwordType"), out string pwd)) c.Status(3, "No password has been set.");
-                else if (pwd != c.Q("password")) c.Status(2, "The password does not match.");
+                if (c.User.Password == "") c.Status(3, "No password has been set.");
+                else if (c.User.Password != c.Q("password")) c.Status(2, "The password does not match.");
         }
 
         void UpdateSecurityPassword(Call c)
         {
             lock (gate)
-            {
-                if (c.User.Secure.TryGetValue(c.Q("passwordType"), out string pwd) && pwd != c.Q("oldPassword")) { c.Status(2, "The old password does not match."); return; }
-                c.User.Secure[c.Q("passwordType")] = c.Q("newPassword");
-            }
+                if (c.User.Password != "" && c.User.Password != c.Q("oldPassword")) c.Status(2, "The old password does not match.");
+                else c.User.Password = c.Q("newPassword");
         }
 
         /// <summary>The account's WebDAV root; its path is "/" as the session, not the URL, names the account.</summary>

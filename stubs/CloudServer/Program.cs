@@ -17,7 +17,7 @@ using System.Threading;
 
 namespace CloudServer
 {
-    class Account { public long Id, Downloaded; public string Name, Password, Type, Email; public Dictionary<string, string> Secure = new Dictionary<string, string>(); }
+    class Account { public long Id, Downloaded; public string Name, Password, Type, Email; }
     class Session { public string Id, DeviceID; public Account User; }
     class Lock { public string Token, Owner, Type, Scope; public DateTime Time, Expiry; }
     class Share
