@@ -63,6 +63,9 @@ namespace Tests
             Assert.Equal(0, ret.StatusCode);
             Assert.False(string.IsNullOrEmpty(WebDAVSystem.Instance.SessionID));
             Assert.Equal(CloudServerFixture.User, WebDAVConfigHelper.Singleleton.GetValue("Username"));
+            // what the Explorer extensions read to know the user
+            Assert.Equal(CloudServerFixture.User, WebDAVConfigHelper.Singleleton.GetValue("LoginUserName"));
+            Assert.Equal(WebDAVSystem.Instance.CurrentCustomer.CustomerID.ToString(), WebDAVConfigHelper.Singleleton.GetValue("CustomerID"));
         }
 
         [Fact]

@@ -31,6 +31,10 @@ namespace TALRORO.DriveMapping.Code
             WebDAVConfigHelper.Singleleton.SetValue("Username", username);
             WebDAVConfigHelper.Singleleton.SetValue("Password", password);
             WebDAVConfigHelper.Singleleton.SetValue("SessionID", Singleton<WebDAVSystem>.Instance.SessionID);
+            // The Explorer extensions' databases and the proxy read the logged-on user under these names.
+            WebDAVConfigHelper.Singleleton.SetValue("LoginUserName", username);
+            if (Singleton<WebDAVSystem>.Instance.CurrentCustomer != null)
+                WebDAVConfigHelper.Singleleton.SetValue("CustomerID", Singleton<WebDAVSystem>.Instance.CurrentCustomer.CustomerID.ToString());
         }
 
         /// <summary>
