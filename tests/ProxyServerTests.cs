@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -8,7 +7,6 @@ using DataContract;
 using DataContract.Command;
 using WebDAVProxyCore.Http;
 using WebDAVProxyCore.Notify;
-using WebDAVProxyCore.Server;
 using WebDAVProxyCore.Util;
 using Xunit;
 
@@ -16,18 +14,7 @@ namespace Tests
 {
     public class ProxyServerTests
     {
-        private static readonly int port = StartServer();
-
-        private static int StartServer()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int freePort = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            HttpServer.Port = freePort;
-            new HttpServer().StartServer();
-            return freePort;
-        }
+        private static readonly int port = TestProxy.Port;
 
         private static HttpRequest Parse(string text)
         {

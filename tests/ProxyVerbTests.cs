@@ -17,7 +17,6 @@ using ProtoBuf;
 using TALRORO.Common.Util;
 using TALRORO.WindowsPhoneDataEntities.MOD;
 using WebDAVProxyCore.Notify;
-using WebDAVProxyCore.Server;
 using WebDAVProxyCore.StorageProvider;
 using WebDAVProxyCore.Util;
 using Xunit;
@@ -27,20 +26,9 @@ namespace Tests
     public class ProxyVerbTests : IClassFixture<CloudServerFixture>
     {
         private const string Drive = "127.41.0.1", App = "127.41.254.254";
-        private static readonly int port = StartServer();
+        private static readonly int port = TestProxy.Port;
         private readonly CloudServerFixture cloud;
         private readonly string root;
-
-        private static int StartServer()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int free = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            HttpServer.Port = free;
-            new HttpServer().StartServer();
-            return free;
-        }
 
         public ProxyVerbTests(CloudServerFixture cloud)
         {

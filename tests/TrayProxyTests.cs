@@ -4,19 +4,14 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
-using System.Text.RegularExpressions;
 using TALRORO.APILibrary.MOD;
 using TALRORO.Common.Util;
 using TALRORO.DriveMapping.Code;
 using TALRORO.DriveMapping.Code.WebDAV;
 using TALRORO.DriveMapping.MainUI.Search;
 using WebDAVProxyCore.Command.ClientCommandHelper;
-using WebDAVProxyCore.Server;
 using WebDAVProxyCore.Util;
 using Xunit;
 
@@ -24,30 +19,15 @@ namespace Tests
 {
     public class TrayProxyTests : IClassFixture<CloudServerFixture>, System.IDisposable
     {
-        private static readonly int port = StartProxy();
+        private static readonly int port = TestProxy.Port;
         private readonly CloudServerFixture cloud;
         private readonly Process proxyProcess;
-
-        private static int StartProxy()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int free = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            HttpServer.Port = free;
-            new HttpServer().StartServer();
-            return free;
-        }
 
         public TrayProxyTests(CloudServerFixture cloud)
         {
             this.cloud = cloud;
             CommonTests.EnsureCacheRoot();
-            // APIUtil keeps its URLs from its first use, which may have been in another test class
-            Config.SecureUrlBase = "http://" + cloud.Host;
-            APIUtil.api_host = Config.SecureUrlBase;
-            foreach (FieldInfo f in typeof(APIUtil).GetFields(BindingFlags.Static | BindingFlags.NonPublic).Where(f => f.Name.StartsWith("api_")))
-                f.SetValue(null, Regex.Replace((string)f.GetValue(null), "^https?://[^/]+", Config.SecureUrlBase));
+            TrayStartTests.PointTrayAppAt(cloud);
             Assert.True(TraySession.Logon(CloudServerFixture.User, CloudServerFixture.Password).Result);
             Directory.CreateDirectory(Path.Combine(cloud.UserFolder, "Docs"));
             File.WriteAllText(Path.Combine(cloud.UserFolder, "Docs", "digits.txt"), "0123456789");

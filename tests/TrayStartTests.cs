@@ -23,8 +23,15 @@ namespace Tests
         {
             this.cloud = cloud;
             CommonTests.EnsureCacheRoot();
+            PointTrayAppAt(cloud);
+        }
+
+        /// <summary>
+        /// APIUtil keeps its URLs from its first use, which may have been in another test class.
+        /// </summary>
+        internal static void PointTrayAppAt(CloudServerFixture cloud)
+        {
             Config.SecureUrlBase = "http://" + cloud.Host;
-            // APIUtil keeps its URLs from its first use, which may have been in another test class
             APIUtil.api_host = Config.SecureUrlBase;
             foreach (FieldInfo f in typeof(APIUtil).GetFields(BindingFlags.Static | BindingFlags.NonPublic).Where(f => f.Name.StartsWith("api_")))
                 f.SetValue(null, Regex.Replace((string)f.GetValue(null), "^https?://[^/]+", Config.SecureUrlBase));
