@@ -471,7 +471,8 @@ namespace CloudServer
         }
 
         /// <summary>Shares the folder "folderPath" of the caller as "shareName" with "users" (comma
-        /// separated names or e-mails) or with everyone (isShareToAllMembers=true).</summary>
+        /// separated names or e-mails) or with everyone (isShareToAllMembers=true; shareToGroup=true, as the
+        /// stand-in has one group).</summary>
         void CreateShare(Call c)
         {
             Entry e = Existing(c, c.Q("folderPath"));
@@ -483,7 +484,7 @@ namespace CloudServer
                 var sh = new Share
                 {
                     Id = shares.Count + 1, Owner = c.User, Name = c.Q("shareName"), Descr = c.Q("shareDescription"), Password = c.Q("sharePassword"),
-                    Users = c.Q("users"), Disk = e.Disk, ChgNotify = c.Q("sendChgNotification"), AllMembers = c.B("isShareToAllMembers"),
+                    Users = c.Q("users"), Disk = e.Disk, ChgNotify = c.Q("sendChgNotification"), AllMembers = c.B("isShareToAllMembers") || c.B("shareToGroup"),
                     Permission = double.TryParse(c.Q("permissionID"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double p) ? p : 1, Created = DateTime.UtcNow,
                 };
                 shares.Add(sh);
