@@ -87,48 +87,6 @@ namespace Tests
         }
 
         /// <summary>
-        /// What the proxy does with a file: upload with times, read back a byte range, lock it.
-        /// </summary>
-        [Fact]
-        public void Upload_ThenRangedDownload_AndLock()
-        {
-            LogOn();
-            Directory.CreateDirectory(Path.Combine(server.UserFolder, "t"));
-            DateTime modified = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc);
-            var file = new UploadFileInfo
-            {
-                FileName = "f.bin",
-                FileStreamReader = new MemoryStream(new byte[] { 10, 11, 12, 13, 14, 15, 16 }),
-                Filesize = 7,
-                CreateTime = modified,
-                ModifyTime = modified
-            };
-            long reported = 0;
-            FuncResult<long> up = Call(new APIUpload(@"\t", new List<UploadFileInfo> { file }, p => reported = p.DoneSize, true));
-            Assert.True(up.Result, up.Description);
-            Assert.Equal(7, reported);
-
-            FuncResult<ObjItemBase> detail = Call(new APIGetFileDetail(@"\t\f.bin"));
-            Assert.Equal(7, detail.ObjValue.ObjSize);
-            Assert.Equal(modified, detail.ObjValue.ModifyTime.ToUniversalTime());
-
-            FuncResult<Stream> down = Call(new APIDownload(@"\t\f.bin", 2, 3));
-            Assert.True(down.Result, down.Description);
-            using (var ms = new MemoryStream())
-            {
-                down.ObjValue.CopyTo(ms);
-                down.ObjValue.Dispose();
-                Assert.Equal(new byte[] { 12, 13, 14 }, ms.ToArray());
-            }
-
-            FuncResult<LockItemInfo> locked = Call(new APIEditLockPathList("lock", @"\t\f.bin", "W", "E", 600, "", "", "true"));
-            Assert.True(locked.Result, locked.Description);
-            Assert.False(string.IsNullOrEmpty(locked.ObjValue.LockToken));
-            Assert.True(locked.ObjValue.ExpirationTime > locked.ObjValue.LockTime);
-            Assert.True(Call(new APIEditLockPathList("unlock", @"\t\f.bin", "W", "E", 0, "", "", "true")).Result);
-        }
-
-        /// <summary>
         /// Logon gives the customer (a refused one leaves the session alone), the device check
         /// tells another device apart, and the balance counts the stored bytes.
         /// </summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using TALRORO.Common.Encryption;
 using TALRORO.Common.Util;
 using Xunit;
 
@@ -8,7 +9,7 @@ namespace Tests
 {
     /// <summary>
     /// TALRORO.Common: the conversions every part relies on, Settings.ini and the per-session
-    /// settings file shared between processes.
+    /// settings file shared between processes, and the encryption streams' errors.
     /// </summary>
     public class CommonTests
     {
@@ -131,6 +132,22 @@ namespace Tests
             reader.ReadConfigNoLockNoThrow();
             Assert.Equal("enc", reader.GetValue("password"));
             Assert.Equal("carol", reader.GetValue("Username"));
+        }
+
+        [Fact]
+        public void DecStream_WrongKey_Throws()
+        {
+            byte[] plain = new byte[40];
+            var encrypted = new MemoryStream();
+            new EncStream(new MemoryStream(plain), plain.Length, crc => "correct horse 42").CopyTo(encrypted, 1000);
+            var dec = new DecStream(new MemoryStream(), crc => "another key 123");
+            Assert.Throws<EncKeyIncorrectException>(() => dec.Write(encrypted.ToArray(), 0, (int)encrypted.Length));
+        }
+
+        [Fact]
+        public void EncStream_CancelledPrompt_Throws()
+        {
+            Assert.Throws<EnterEncKeyCancelException>(() => new EncStream(new MemoryStream(new byte[10]), 10, crc => null));
         }
     }
 }

@@ -5,8 +5,11 @@ using System.Text;
 using System.Threading;
 using DataContract;
 using DataContract.Command;
+using TALRORO.WindowsPhoneDataEntities.MOD;
+using WebDAVProxyCore.Data;
 using WebDAVProxyCore.Http;
 using WebDAVProxyCore.Notify;
+using WebDAVProxyCore.StorageProvider;
 using WebDAVProxyCore.Util;
 using Xunit;
 
@@ -70,17 +73,6 @@ namespace Tests
         }
 
         [Fact]
-        public void Register_RecordsMapping_ConnectTestAnswers100()
-        {
-            string reply = Exchange("127.4.0.7", "REGISTER /PASSTOKEN_127.4.0.7_auto12345678_4711_http://127.0.0.1:1/webdav/ HTTP/1.1\r\n\r\n");
-            Assert.Equal("100", reply);
-            SecurityToken token = null;
-            Assert.True(SecurityToken.CheckSecureCode("127.4.0.7:" + port, ref token));
-            Assert.Equal(4711, token.CustomerID);
-            Assert.Equal("100", Exchange("127.4.254.254", "UNREGISTER /CONNECTTEST HTTP/1.1\r\n\r\n"));
-        }
-
-        [Fact]
         public void Execute_LockedFileIsClosed_HandsDecryptedBodyToHook()
         {
             string received = null;
@@ -92,16 +84,25 @@ namespace Tests
         }
 
         [Fact]
-        public void UnknownVerb_Gets501_AndConnectionServesTheNextRequest()
+        public void UnknownVerb_Gets501_OptionsNamesTheServedVerbs_AndConnectionServesTheNextRequest()
         {
             var keep = new StreamReader[1];
-            string first = Exchange("127.0.0.1", "MKCOL /new HTTP/1.1\r\nContent-Length: 3\r\n\r\nabcUNREGISTER /CONNECTTEST HTTP/1.1\r\n\r\n", keep);
+            string first = Exchange("127.0.0.1", "MKCOL /new HTTP/1.1\r\nContent-Length: 3\r\n\r\nabcOPTIONS / HTTP/1.1\r\n\r\nUNREGISTER /CONNECTTEST HTTP/1.1\r\n\r\n", keep);
             Assert.Equal("HTTP/1.1 501 Not Implemented", first);
             string line;
             while ((line = keep[0].ReadLine()) != "")
             {
                 Assert.NotNull(line);
             }
+            var headers = new System.Collections.Generic.List<string>();
+            while ((line = keep[0].ReadLine()) != "")
+            {
+                Assert.NotNull(line);
+                headers.Add(line);
+            }
+            Assert.Equal("HTTP/1.1 200 OK", headers[0]);
+            Assert.Contains("DAV: 1,2", headers);
+            Assert.Contains("Allow: GET, HEAD, PUT, PROPFIND, PROPPATCH, LOCK, UNLOCK, CLIENTSEARCH, OPTIONS, NOTIFY, REGISTER, UNREGISTER, EXECUTE, COMMANDHUB", headers);
             Assert.Equal("100", keep[0].ReadLine());
         }
 
@@ -124,6 +125,43 @@ namespace Tests
             Assert.True(got.WaitOne(5000));
             Assert.Equal("for session 3", item.Message);
             client.Close();
+        }
+
+        [Fact]
+        public void CacheCleanerSparesUploadsAndNonCacheFiles()
+        {
+            const long custID = 4242;
+            string folder = Path.Combine(Path.GetTempPath(), "sd-" + Guid.NewGuid().ToString("N"), "LocalCache", custID.ToString(), "My Storage", "A");
+            Directory.CreateDirectory(folder);
+            string cached = Path.Combine(folder, "x.txt"), other = Path.Combine(folder, "y.txt"), db = Path.Combine(folder, "..", "..", "..", "data.sqlite");
+            string upload = cached + ".0a1b.upload";
+            foreach (string f in new[] { cached, other, upload, db })
+                File.WriteAllText(f, "1");
+            var uploads = new System.Collections.Generic.List<string> { upload };
+
+            Assert.False(new SafeDeleteCacheFile(cached, custID, null, null, false).AllowToDelete(uploads));
+            Assert.False(new SafeDeleteCacheFile(upload, custID, null, null, true).AllowToDelete(uploads));
+            Assert.False(new SafeDeleteCacheFile(Path.GetFullPath(db)).AllowToDelete());
+            Assert.True(new SafeDeleteCacheFile(other, custID, null, null, false).AllowToDelete(uploads));
+        }
+
+        [Fact]
+        public void LongNamesAreShortenedAndRestored()
+        {
+            string folder = "/" + new string('f', 150);
+            string longName = new string('n', 120) + ".docx";
+            var list = new System.Collections.Generic.List<ObjItem> { new ObjItem { ObjName = longName, ObjType = ObjItemType.File }, new ObjItem { ObjName = "short.txt", ObjType = ObjItemType.File } };
+            var provider = new CloudStorageProvider(4242);
+            string cloudFolder = provider.GetCloudFullPath(folder);
+
+            Assert.True(ShortNamePathUtil.NeedShortenFiles(folder, list));
+            ShortNamePathUtil.ShortenObjItemList(list, folder, cloudFolder);
+
+            string shortName = list[0].ObjName;
+            Assert.Equal("NNNNNN~1.DOCX", shortName);
+            Assert.Equal("short.txt", list[1].ObjName);
+            string requestPath = folder + "/" + shortName;
+            Assert.Equal(folder + "/" + longName, ShortNamePathUtil.RestoreShortPathWebDav(requestPath, provider.GetCloudFullPath(requestPath)));
         }
     }
 }

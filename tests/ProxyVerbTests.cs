@@ -168,6 +168,7 @@ namespace Tests
             Assert.Equal("10", head.Header("Content-Length"));
             Assert.Equal(whole.Header("ETag"), head.Header("ETag"));
             Assert.Empty(head.Body);
+            Assert.Equal(404, Send("GET", "/Verb/none.txt").Status);
         }
 
         [Fact]
@@ -195,7 +196,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Proppatch_SetsCloudTimes_UnlockReleasesTheLock()
+        public void Proppatch_SetsCloudTimes()
         {
             string cloudFile = Path.Combine(cloud.UserFolder, "Verb", "digits.txt");
             string body = "<?xml version=\"1.0\" encoding=\"utf-8\" ?><D:propertyupdate xmlns:D=\"DAV:\" xmlns:Z=\"urn:schemas-microsoft-com:\"><D:set><D:prop>" +
@@ -205,16 +206,44 @@ namespace Tests
             Assert.Equal(207, patch.Status);
             Assert.Contains("<b:Win32LastModifiedTime/>", patch.Text);
             Assert.Equal(new DateTime(2020, 1, 2, 9, 30, 0, DateTimeKind.Utc), File.GetLastWriteTimeUtc(cloudFile));
+        }
 
-            // a lock the proxy holds on the cloud (as its file locking takes it)
-            var provider = new CloudStorageProvider(CustomerID());
-            var lockInfo = new WebDAVProxyCore.CommandHandler.Entity.LockInfo { ExpirationInSecond = 300 };
-            Assert.True(provider.TrytoLockfileByPath("/Verb/digits.txt", lockInfo));
-            Reply unlock = Send("UNLOCK", "/Verb/digits.txt", "Lock-Token: <" + lockInfo.LockToken + ">\r\n");
-            Assert.Equal(204, unlock.Status);
-            Assert.Null(provider.GetLock("/Verb/digits.txt", false));
+        [Fact]
+        public void Lock_TokenServesPropfindPutAndUnlock_ALockOfAnotherUserIsRefused()
+        {
+            string cloudFile = Path.Combine(cloud.UserFolder, "Verb", "locked.txt");
+            File.WriteAllText(cloudFile, "before");
+            Reply locked = Send("LOCK", "/Verb/locked.txt", "Timeout: Second-300\r\n", Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\" ?><D:lockinfo xmlns:D=\"DAV:\">" +
+                "<D:lockscope><D:exclusive/></D:lockscope><D:locktype><D:write/></D:locktype><D:owner><D:href>" + CloudServerFixture.User + "</D:href></D:owner></D:lockinfo>"));
+            Assert.Equal(200, locked.Status);
+            string token = locked.Header("Lock-Token");
+            Assert.Matches("^<opaquelocktoken:[0-9a-f-]{36}>$", token);
+            Assert.Contains("<D:locktoken><D:href>" + token.Trim('<', '>') + "</D:href></D:locktoken>", locked.Text);
+            Reply propfind = Send("PROPFIND", "/Verb/", "Depth: 1\r\n", Encoding.UTF8.GetBytes("<?xml version=\"1.0\" ?><D:propfind xmlns:D=\"DAV:\"><D:prop><D:lockdiscovery/></D:prop></D:propfind>"));
+            Assert.Contains("<D:href>" + token.Trim('<', '>') + "</D:href>", propfind.Text);
+
+            Assert.Equal(204, Send("PUT", "/Verb/locked.txt", "If: (" + token + ")\r\n", Encoding.UTF8.GetBytes("edited under lock")).Status);
+            WaitFor(() => File.ReadAllText(cloudFile) == "edited under lock");
+            Assert.Equal(204, Send("UNLOCK", "/Verb/locked.txt", "Lock-Token: " + token + "\r\n").Status);
+            Assert.Null(new CloudStorageProvider(CustomerID()).GetLock("/Verb/locked.txt", false));
             using (var web = new WebClient())
-                Assert.Contains("RETURN_LOCKOWNER=<", web.DownloadString("http://" + cloud.Host + "/api/getfiledetail.aspx?sesID=" + cloud.LogOn() + "&path=" + Uri.EscapeDataString(@"\Verb\digits.txt")).Replace("\r\n", ""));
+            {
+                Assert.Contains("RETURN_LOCKOWNER=<", web.DownloadString("http://" + cloud.Host + "/api/getfiledetail.aspx?sesID=" + cloud.LogOn() + "&path=" + Uri.EscapeDataString(@"\Verb\locked.txt")).Replace("\r\n", ""));
+                // the other user, sharing the folder, holds the lock
+                web.DownloadString("http://" + cloud.Host + "/api/share.aspx?sesID=" + cloud.LogOn() + "&folderPath=%5CVerb&shareName=verb&users=" + CloudServerFixture.OtherUser + "&permissionID=7");
+                var otherLock = new TALRORO.APILibrary.API.APIEditLockPathList("lock", @"\\" + CloudServerFixture.User + @"\verb\locked.txt", "W", "E", 300, "", "", "true");
+                cloud.LogOn(CloudServerFixture.OtherUser, CloudServerFixture.OtherPassword);
+                otherLock.SendRequestToServer();
+            }
+            Assert.Equal(423, Send("LOCK", "/Verb/locked.txt").Status);
+        }
+
+        [Fact]
+        public void SessionWithARefusedLogon_GetsNoFile_WhileAnotherSessionIsLoggedOn()
+        {
+            File.WriteAllText(Path.Combine(root, "43" + WebDAVConfigHelper.SETTINGS_FILE_SUFFIX), "Username=" + CloudServerFixture.User + "\r\nPassword=wrong\r\n");
+            Assert.Equal(200, Send("GET", "/Verb/digits.txt").Status);
+            Assert.NotEqual(200, Send("GET", "/Verb/digits.txt", host: "127.43.0.1").Status);
         }
 
         [Fact]

@@ -453,6 +453,14 @@ namespace WebDAVProxyCore.CommandHandler
             return false;
         }
 
+        /// <summary>
+        /// The lockdiscovery element of a held lock; LOCK answers it too.
+        /// </summary>
+        public static string GetLockDiscovery(LockInfo lockInfo, string strFileURL)
+        {
+            return "<D:lockdiscovery><D:activelock><D:locktype><D:" + lockInfo.LockTypeFullName + "/></D:locktype><D:lockscope><D:" + lockInfo.LockScopeFullName + "/></D:lockscope><D:depth>0</D:depth><D:owner><D:href>" + lockInfo.LockOwner + "</D:href></D:owner><D:timeout>Second-" + lockInfo.ExpirationInSecond.ToString() + "</D:timeout><D:locktoken><D:href>opaquelocktoken:" + lockInfo.LockToken + "</D:href></D:locktoken><D:lockroot><D:href>" + strFileURL + "</D:href></D:lockroot></D:activelock></D:lockdiscovery>";
+        }
+
         public StringBuilder OutputWebdavFile(ObjItem file, string fileURL, bool returnLockInfo)
         {
             LockInfo lockInfo = null;
@@ -569,7 +577,7 @@ namespace WebDAVProxyCore.CommandHandler
                 sb.Append("<D:ishidden b:dt=\"boolean\">" + IsSystemFile(file.ObjPath) + "</D:ishidden><D:iscollection b:dt=\"boolean\">0</D:iscollection>");
                 if (lockInfo != null && !lockInfo.IsExpired)
                 {
-                    sb.Append("<D:lockdiscovery><D:activelock><D:locktype><D:" + lockInfo.LockTypeFullName + "/></D:locktype><D:lockscope><D:" + lockInfo.LockScopeFullName + "/></D:lockscope><D:depth>0</D:depth><D:owner><D:href>" + lockInfo.LockOwner + "</D:href></D:owner><D:timeout>Second-" + lockInfo.ExpirationInSecond.ToString() + "</D:timeout><D:locktoken><D:href>opaquelocktoken:" + lockInfo.LockToken + "</D:href></D:locktoken><D:lockroot><D:href>" + strFileURL + "</D:href></D:lockroot></D:activelock></D:lockdiscovery>");
+                    sb.Append(GetLockDiscovery(lockInfo, strFileURL));
                 }
             }
             if (!SystemUtil.isMacOS)

@@ -181,8 +181,7 @@ namespace WebDAVProxyCore.Notify
                     // The match ignores case, but the dictionary keys do not. Every entry is
                     // scanned, and each key that differs only in case from the ssid gets the
                     // command too.
-                    // A client that dialled 127.0.0.1 names no session ("0"): it gets every session's.
-                    if (String.Compare(item.Key, ssid, StringComparison.OrdinalIgnoreCase)==0 || item.Key == "0")
+                    if (String.Compare(item.Key, ssid, StringComparison.OrdinalIgnoreCase)==0)
                     {
                         item.Value.SendMessageAsync(command);
                     }

@@ -37,6 +37,7 @@ namespace WebDAVProxyCore.Server
             { "PUT", () => new CommandHandler.PUT() },
             { "PROPFIND", () => new PROPFIND() },
             { "PROPPATCH", () => new PROPPATCH() },
+            { "LOCK", () => new LOCK() },
             { "UNLOCK", () => new UNLOCK() },
             { "CLIENTSEARCH", () => new ClientSearch() },
         };
@@ -159,6 +160,14 @@ namespace WebDAVProxyCore.Server
             }
             switch (request.HttpCmd)
             {
+                case "OPTIONS":
+                    // WebDAV clients ask this first: the verbs dispatched here and below.
+                    response.AddHeader("DAV", "1,2");
+                    response.AddHeader("MS-Author-Via", "DAV");
+                    response.AddHeader("Allow", string.Join(", ", handlers.Keys) + ", OPTIONS, NOTIFY, REGISTER, UNREGISTER, EXECUTE, COMMANDHUB");
+                    response.AddHeader("Content-Length", "0");
+                    response.OutputHeader("");
+                    return true;
                 case "NOTIFY":
                     // No HTTP reply: from here on the connection carries protobuf frames.
                     NotifyClient notifyClient = new NotifyClient();

@@ -49,6 +49,11 @@ namespace WebDAVProxyCore.StorageProvider
 
         LockInfo GetLock(string path, bool lockdiscovery);
 
+        /// <summary>
+        /// False when the cloud refuses the lock (e.g. locked by someone else).
+        /// </summary>
+        bool TrytoLockfileByPath(string path, LockInfo lockInfo);
+
         int GetFileFolderCount(string path);
 
         /// <summary>

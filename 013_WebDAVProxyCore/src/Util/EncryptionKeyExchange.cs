@@ -42,7 +42,15 @@ namespace WebDAVProxyCore.Util
             bool triedWrongKey = false;
             while (true)
             {
-                EncryptionKeyMessage answer = NotifyManager.Instance.SendwithAnswer(request, ssid, AnswerTimeout) as EncryptionKeyMessage;
+                EncryptionKeyMessage answer = null;
+                try
+                {
+                    answer = NotifyManager.Instance.SendwithAnswer(request, ssid, AnswerTimeout) as EncryptionKeyMessage;
+                }
+                catch (System.TimeoutException)
+                {
+                    // nobody answered in time: as if no key was entered
+                }
                 if (answer == null && triedWrongKey)
                     throw new EncKeyIncorrectException("The encryption key is incorrect. " + path);
                 if (answer == null || answer.Result == RESULT_CANCELLED || string.IsNullOrEmpty(answer.NewKey))

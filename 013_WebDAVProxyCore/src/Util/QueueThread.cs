@@ -147,6 +147,9 @@ namespace WebDAVProxyCore.Util
             if (item.Tries < maxTries)
             {
                 Thread.Sleep(retryDelayMs);
+                // a logoff during the sleep cleared the queue: the upload stays cleared
+                if (LogoffGate.IsCleaning)
+                    return;
                 lock (locker)
                 {
                     queue.AddLast(item);

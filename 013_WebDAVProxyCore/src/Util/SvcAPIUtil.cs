@@ -26,14 +26,15 @@ namespace WebDAVProxyCore.Util
         private void UseSession(bool renew)
         {
             ConstructDataSet dataSet = ConstructDataSet.GetDataSetByCustomerID(custID);
-            if (dataSet == null)
-                return;
-            if (renew)
-                dataSet.sessionID = "";
-            if (string.IsNullOrEmpty(dataSet.sessionID))
-                dataSet.login();
-            if (!string.IsNullOrEmpty(dataSet.sessionID))
-                WellaNoSystem.Instance.SessionID = dataSet.sessionID;
+            if (dataSet != null)
+            {
+                if (renew)
+                    dataSet.sessionID = "";
+                if (string.IsNullOrEmpty(dataSet.sessionID))
+                    dataSet.login();
+            }
+            // a customer with no session (no logon, or a refused one) calls with none
+            WellaNoSystem.Instance.SessionID = dataSet?.sessionID ?? "";
         }
 
         /// <summary>
