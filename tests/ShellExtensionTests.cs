@@ -1,22 +1,24 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Windows.Forms;
 using ExplorerHost;
 using Microsoft.Win32;
 using SharpShell.Interop;
 using TALRORO.Common.Util;
+using TALRORO.DriveMapping.Code;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// The Explorer extensions (002, 006, 009), asked as Explorer asks them about files of a mapped
-    /// drive that the desktop app keeps rows for, and 012 registering one. The menu is WinForms, so
-    /// these run under an X display (xvfb-run). Mono has no drive letters: "Q:/..." is folder "Q:"
-    /// in the cwd.
+    /// The Explorer extensions (001, 002, 006, 009), asked as Explorer asks them about items of a
+    /// mapped drive that the desktop app keeps rows for, and 012 registering one. The menus are
+    /// WinForms, so these run under an X display (xvfb-run). Mono has no drive letters: "Q:/..." is
+    /// folder "Q:" in the cwd.
     /// </summary>
     [Collection("SessionSettings")]
-    public class ShellExtensionTests : IClassFixture<ShellExtensionTests.Drive>
+    public class ShellExtensionTests : IClassFixture<ShellExtensionTests.Drive>, IClassFixture<CloudServerFixture>
     {
         const string Mine = "Q:/ShellTests/mine.txt", Others = "Q:/ShellTests/others.txt", Free = "Q:/ShellTests/free.txt";
 
@@ -51,8 +53,11 @@ namespace Tests
             Desktop.MapDrive(7315, "Q", "\\");
         }
 
-        public ShellExtensionTests()
+        readonly CloudServerFixture cloud;
+
+        public ShellExtensionTests(CloudServerFixture cloud)
         {
+            this.cloud = cloud;
             SignIn();
             Desktop.EnableShellExtensions(Install);
         }
@@ -116,6 +121,27 @@ namespace Tests
             Assert.Null(Registry.ClassesRoot.OpenSubKey(@"CLSID\" + clsid));
             Assert.False(File.Exists(dir + "CloudDriveLockByOwner.dll"));   // moved aside, then purged:
             new ShellServerRegistrationManager.Application().Run(new[] { "deleteAllFiesType" });
+        }
+
+        /// <summary>
+        /// The tray app's Create File Drop Box Link (19) against the cloud stand-in records the link
+        /// where 001 reads it: 001's menu then shows for that folder (not for a file) and copies it.
+        /// </summary>
+        [Fact]
+        public void DropBoxLinkAction_BringsTheDropBoxMenu()
+        {
+            const string folder = "Q:/ShellTests";
+            Assert.Null(Program.QueryMenu(folder, new CloudDriveDropBoxContentMenu.DropBoxContentMenu()));
+            cloud.LogOn();
+            Directory.CreateDirectory(Path.Combine(cloud.UserFolder, "ShellTests"));
+
+            var link = TraySession.CreateDropBoxLink(folder, "\\ShellTests");
+
+            Assert.True(link.Result, link.Description);
+            Assert.Null(Program.QueryMenu(Free, new CloudDriveDropBoxContentMenu.DropBoxContentMenu()));
+            ContextMenuStrip menu = Program.QueryMenu(folder, new CloudDriveDropBoxContentMenu.DropBoxContentMenu());
+            Program.Find(menu.Items, "Copy WellaNo True Drop Box URL").PerformClick();
+            Assert.Equal(link.ObjValue.ShareURL, Clipboard.GetText());
         }
     }
 }

@@ -1,6 +1,8 @@
 // Tests of the tray app's start (011, issue 7) that run without WPF windows: the Explorer menu
-// command dispatch, logon through APIUtil against the stand-in cloud server, and log-off reaching
+// command dispatch and what a second instance forwards, logon through APIUtil against the stand-in
+// cloud server, the share call and the contact groups of the share dialog, and log-off reaching
 // the proxy's control port and the cloud.
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -9,8 +11,11 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using TALRORO.APILibrary.API;
+using TALRORO.APILibrary.MOD;
 using TALRORO.Common.Util;
 using TALRORO.DriveMapping.Code;
+using TALRORO.WindowsPhoneDataEntities.MOD;
 using Xunit;
 
 namespace Tests
@@ -63,6 +68,15 @@ namespace Tests
         }
 
         [Fact]
+        public void SecondInstanceSendsOnlyAnExplorerMenuCommand()
+        {
+            string[] menu = { "MapDrive.exe", "ShellExtensionMenu", "3", "Z:\\a.docx|alice" };
+            // the running app splits the message back into the command line
+            Assert.Equal("alice", ShellMenuCommand.FromArgs(ShellMenuCommand.SecondInstanceMessage(menu).Split('\n')).LockBy);
+            Assert.Equal("", ShellMenuCommand.SecondInstanceMessage(new[] { "MapDrive.exe", "/startDHQservice", "a", "b" }));
+        }
+
+        [Fact]
         public void LogonAcceptedKeepsSessionAndUser()
         {
             AsyncResult<bool> ret = TraySession.Logon(CloudServerFixture.User, CloudServerFixture.Password);
@@ -95,6 +109,52 @@ namespace Tests
             Assert.Equal("", TraySession.CreateShare(detail, "\\Team"));
             Assert.True(detail.ShareID > 0);
             Assert.NotEqual("", TraySession.CreateShare(detail, "\\Team"));   // the name is taken now
+        }
+
+        [Fact]
+        public void ShareSendsTheDialogsOptionsEncodedOnce()
+        {
+            // plays the cloud, to see the request as sent
+            var web = new TcpListener(IPAddress.Loopback, 0);
+            web.Start();
+            Task<string> request = Task.Run(() =>
+            {
+                using (TcpClient c = web.AcceptTcpClient())
+                {
+                    string line = new StreamReader(c.GetStream()).ReadLine();
+                    byte[] ok = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 22\r\nConnection: close\r\n\r\n<p>RETURN_STATUS=0</p>");
+                    c.GetStream().Write(ok, 0, ok.Length);
+                    return line;
+                }
+            });
+            // as ShareFolderWindow sets them
+            string expires = WebDAVProxyCore.Util.Utility.EncodingURLPath(TALRORO.Common.Util.StringUtil.DateToUTCStringFull(new System.DateTime(2030, 1, 2, 3, 4, 5)));
+            var detail = new ShareListDetail { ShareName = "Team", toUsers = CloudServerFixture.OtherUser, permissionID = 3, ObjPath = "\\Team", ExpirationDate = expires, SaveAccessLog = "true", DisableComment = "1", ReShare = 1 };
+            APIUtil.api_host = "http://" + web.LocalEndpoint;
+            try
+            {
+                Assert.Equal("", TraySession.CreateShare(detail, "\\Team"));
+            }
+            finally
+            {
+                APIUtil.api_host = Config.SecureUrlBase;
+                web.Stop();
+            }
+
+            Assert.Contains("&saveAccessLog=true&disableComment=1&reShare=1&expirationDate=" + expires + " ", request.Result);
+        }
+
+        [Fact]
+        public void ContactGroupsHoldTheOtherAccounts()
+        {
+            cloud.LogOn();
+            FuncResult<List<ContactGroupInfo>> ret = null;
+            new APIGetContactGroups { ActionCallback = r => ret = r }.SendRequestToServer();
+
+            Assert.True(ret.Result, ret.Description);
+            ContactInfo contact = Assert.Single(Assert.Single(ret.ObjValue).contactList);
+            Assert.Equal(CloudServerFixture.OtherUser, contact.Firstname);
+            Assert.Contains("@", contact.Email);
         }
 
         [Fact]

@@ -1,15 +1,18 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Microsoft.Win32;
+using TALRORO.Common.Util;
 using TALRORO.DriveMapping.Code;
 using TALRORO.DriveMapping.Code.WebDAV;
+using TALRORO.DriveMapping.ViewModel;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// The tray app's (011) non-UI jobs: the cloud's drive settings text and the per-customer
-    /// drive record.
+    /// The tray app's (011) non-UI jobs: the cloud's drive settings text, the per-customer
+    /// drive record and the saved options.
     /// </summary>
     public class TrayTests
     {
@@ -87,6 +90,46 @@ namespace Tests
             Assert.Equal(DirInfo.DirType.Subst, read[1].driveType);
             Assert.Equal("http://127.0.0.3:40961/Work", read[0].driveURL);
             Assert.Equal("503", read[0].customerID);
+        }
+
+        [Fact]
+        public void DisconnectedDriveIsDroppedFromTheRecord()
+        {
+            SignIn(504, "");
+            XMLHelper.WriteXML(new List<DirInfo>
+            {
+                new DirInfo { driveLetter = "W", driveName = "Work", cloudPath = "\\Work", driveURL = "http://127.0.0.3:40961/Work", driveType = DirInfo.DirType.WebDAV },
+                new DirInfo { driveLetter = "S", driveName = "Subst", cloudPath = "\\S", driveURL = "http://127.0.0.3:40961/S", driveType = DirInfo.DirType.Subst }
+            });
+
+            TraySession.ForgetDrive("w");
+            Assert.Equal(new[] { "S" }, XMLHelper.ReadXML().Select(d => d.driveLetter));
+            TraySession.ForgetDrive("S");
+            Assert.Empty(XMLHelper.ReadXML());   // the record's backup does not bring it back
+        }
+
+        [Fact]
+        public void SavingSystemOptionsKeepsOtherPagesAndTheRunValue()
+        {
+            CommonTests.EnsureCacheRoot();
+            WebDAVConfigHelper config = WebDAVConfigHelper.Singleleton;
+            config.SetValue("CacheExpiredDays", "3");                       // saved by the page from its text box
+            config.SetValue("EnableAutomaticallyCheckForpdates", "false");  // the Update page's choice
+            const string runKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+            using (RegistryKey run = Registry.CurrentUser.CreateSubKey(runKey))
+                run.SetValue("DriveMappingTool", "\"MapDrive.exe\" autorun");   // written by the page
+
+            SetAutorunWhenReboot.IsAutoRunWhenReboot = false;   // App, at each start
+            new VMSettings().SaveData(true, false, false, false, true, 10, true, false);   // the page's Save
+
+            Assert.Equal("3", config.GetValue("CacheExpiredDays"));
+            Assert.Equal("false", config.GetValue("EnableAutomaticallyCheckForpdates"));
+            Assert.False(SetAutorunWhenReboot.IsAutoRunWhenReboot);   // so the logon page does not log on by itself
+            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(runKey, true))
+            {
+                Assert.NotNull(run.GetValue("DriveMappingTool"));
+                run.DeleteValue("DriveMappingTool");
+            }
         }
     }
 }

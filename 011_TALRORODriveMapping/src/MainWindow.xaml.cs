@@ -354,7 +354,7 @@ namespace TALRORO.DriveMapping
                 new ExtensionMenusMessageBox(cmd.Url, COPYDATASTRUCT_TYPE_OF_DATA.CTOD_COPY_FILE_DROP_BOX_URL, cmd.Path) { Owner = this }.Show();
                 return;
             }
-            AsyncUI.AsyncRun(() => new TALRORO.APILibrary.APIUtil().CreateALink(cloudPath), ret =>
+            AsyncUI.AsyncRun(() => TraySession.CreateDropBoxLink(cmd.Path, cloudPath), ret =>
             {
                 if (ret == null || !ret.Result || ret.ObjValue == null)
                 {
@@ -412,6 +412,7 @@ namespace TALRORO.DriveMapping
 
         private void FinishDisconnect(DriveInfoItem item, string msg)
         {
+            TraySession.ForgetDrive(_itemLetters[item]);
             InitDriveList();
             CustomMsgBox.Show(msg, this);
         }
@@ -719,7 +720,11 @@ namespace TALRORO.DriveMapping
         public void SearchCommand()
         {
             if (_searchWindow == null)
+            {
+                // its title bar's close button closes it for good: the next search opens a new one
                 _searchWindow = new SearchWindow();
+                _searchWindow.Closed += (s, e) => _searchWindow = null;
+            }
             _searchWindow.Show();
             _searchWindow.ShowWindow();
         }
@@ -796,26 +801,6 @@ namespace TALRORO.DriveMapping
         #endregion
 
         #region Buttons
-        private void btnRepairAll_Click(object sender, RoutedEventArgs e)
-        {
-            RepairtWithoutConfirmation(null);
-        }
-
-        private void btnSearch_Click(object sender, RoutedEventArgs e)
-        {
-            SearchCommand();
-        }
-
-        private void btnTransfer_Click(object sender, RoutedEventArgs e)
-        {
-            ShowTransferListCommand();
-        }
-
-        private void btnOptions_Click(object sender, RoutedEventArgs e)
-        {
-            OptionWindow.Show(0, this);
-        }
-
         public override void closeButtonEvent()
         {
             Hide();

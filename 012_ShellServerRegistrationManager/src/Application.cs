@@ -249,7 +249,7 @@ namespace ShellServerRegistrationManager
 
                 // ServiceInstaller writes its own log to this file, which was deleted just above
                 // so it holds only this run.
-                System.Configuration.Install.InstallContext contex = new System.Configuration.Install.InstallContext(@"C:\ProgramData\WellaNo\WebDAVcache\ShellServerRegistrationManagerLog\UninstallService.txt", null);
+                System.Configuration.Install.InstallContext contex = new System.Configuration.Install.InstallContext(@"C:\ProgramData\WellaNo\WebDAVcache\ShellServerRegistrationManagerLog\UninstallService.txt", new string[0]);
 
                 Installer.Context = contex;
 

@@ -100,6 +100,38 @@ namespace WebDAV.SQLiteClient
             return Tuple.Create(url, true, UtilitySQLiteCommands.IsSharePath(serverPath));
         }
 
+        /// <summary>
+        /// Keeps the folder's drop box URL (made by the tray app's Create File Drop Box Link) for
+        /// the readers above; replaces an older one.
+        /// </summary>
+        public void SetDropBoxURL(string localPath, string url)
+        {
+            userInfo.InitUserNameAndCusID();
+            string serverPath = UtilitySQLiteCommands.ConvertLocalPathtToServerPath(localPath, userInfo.custID);
+            if (string.IsNullOrEmpty(serverPath))
+            {
+                return;
+            }
+
+            OpenDB();
+            try
+            {
+                lock (safeMultipleThreadLock)
+                {
+                    IDictionary<string, object> data = new Dictionary<string, object>();
+                    data.Add("@currentUserID", userInfo.custID);
+                    data.Add("@ServerPath", serverPath);
+                    data.Add("@DropBoxURL", url);
+                    BaseSQLiteCommand.Execute(this.sqliteConnection.Handle,
+                        "INSERT OR REPLACE INTO " + this.tableName + " (ServerPath, DropBoxURL, currentUserID) VALUES (@ServerPath, @DropBoxURL, @currentUserID);", data);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogShellWrHelper.shellLogWriter.SaveLog("DropBoxContentMenuDB SetDropBoxURL:" + ex.Message, false);
+            }
+        }
+
         public bool IsPathInMappedDrive(string localPath)
         {
             userInfo.InitUserNameAndCusID();

@@ -50,6 +50,7 @@ namespace CloudServer
                 ["/api/getsharemoreinfo.aspx"] = ShareMoreInfo,
                 ["/api/checkfulltextsearch.aspx"] = c => Existing(c, c.Q("path")),
                 ["/api/group/getmemberlist.aspx"] = GroupMembers,
+                ["/api/getcontactgrouplist.aspx"] = ContactGroups,
             };
             routes = open.ToDictionary(kv => kv.Key, kv => new Route { Run = kv.Value });
             foreach (var kv in secure) routes[kv.Key] = new Route { Session = true, Run = kv.Value };
@@ -109,6 +110,21 @@ namespace CloudServer
                     c.Add("EMAIL", a.Email);
                     c.Add("PARENTID", 0);
                     c.Add("SUBGROUPID", 0);
+                }
+        }
+
+        /// <summary>The stand-in's address book has one contact group, "Contacts": every other account.</summary>
+        void ContactGroups(Call c)
+        {
+            lock (gate)
+                foreach (Account a in accounts.Values.Where(a => a != c.User).OrderBy(a => a.Id))
+                {
+                    c.Add("GROUPID", 1);
+                    c.Add("GROUPNAME", "Contacts");
+                    c.Add("CONTACTID", a.Id);
+                    c.Add("EMAIL", a.Email);
+                    c.Add("FIRSTNAME", a.Name);
+                    c.Add("LASTNAME", "");
                 }
         }
 
@@ -384,7 +400,7 @@ namespace CloudServer
                 if (!Writable(c, e)) return;
                 long secs = c.N("timeout", 3600);
                 if (l == null)
-                    locks[e.Disk] = l = new Lock { Token = "opaquelocktoken:" + Guid.NewGuid(), Owner = c.User.Name, Time = DateTime.UtcNow, Type = c.Q("lockType"), Scope = c.Q("lockScope") };
+                    locks[e.Disk] = l = new Lock { Token = Guid.NewGuid().ToString(), Owner = c.User.Name, Time = DateTime.UtcNow, Type = c.Q("lockType"), Scope = c.Q("lockScope") };
                 l.Expiry = DateTime.UtcNow.AddSeconds(secs <= 0 ? 3600 : secs);
                 LockKeys(c, l, true);
             }

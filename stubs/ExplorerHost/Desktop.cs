@@ -1,7 +1,7 @@
 // Part of the Explorer stand-in: writes what the desktop app (MapDrive) and the proxy leave for the
 // shell extensions on a signed-in machine, through the first commit's own classes where it has
 // them: the per-session switch and install path, the settings file, a mapped-drive record, and the
-// object, lock and share rows of the shell-extension database.
+// object, lock, share and drop-box rows of the shell-extension database.
 using System;
 using System.IO;
 using Microsoft.Win32;
@@ -123,6 +123,13 @@ namespace ExplorerHost
                 CurrentUserID = customerID
             });
             shares.CloseDB();
+        }
+
+        public static void AddDropBox(string localPath, string url)
+        {
+            var dropBoxes = new DropBoxContentMenuDB();
+            dropBoxes.SetDropBoxURL(localPath, url);
+            dropBoxes.CloseDB();
         }
 
         private static string ServerPath(string localPath)

@@ -1,7 +1,8 @@
 // Stand-in for Explorer, the host program of the shell extensions, which cannot run here. It asks
-// the two lock overlays (002, 006) and the context menu (009) about files it creates on a mapped
-// drive, as Explorer does, builds the menu and clicks two of its items. Started by a menu click
-// as MapDrive.exe (its own copy in the install folder), it only records the command it was given.
+// the two lock overlays (002, 006), the context menu (009) and the drop-box menu (001) about items
+// it creates on a mapped drive, as Explorer does, builds the menus and clicks three items. Started
+// by a menu click as MapDrive.exe (its own copy in the install folder), it only records the command
+// it was given.
 using System;
 using System.IO;
 using System.Linq;
@@ -51,9 +52,13 @@ namespace ExplorerHost
             string mine = Desktop.AddItem("X:/Projects/plan.txt", 101, false);
             string others = Desktop.AddItem("X:/Projects/budget.xlsx", 102, false);
             string free = Desktop.AddItem("X:/Projects/notes.txt", 103, false);
+            string archive = Desktop.AddItem("X:/Archive", 104, true);
             Desktop.AddLock(mine, "alice", "alice");
             Desktop.AddLock(others, "alice", "bob");
             Desktop.AddShare(folder, 1, "bob");
+            // The tray app's Create File Drop Box Link (19) publishes the folder on the cloud, then
+            // records its link with this writer; here a made-up link stands in for the cloud's.
+            Desktop.AddDropBox(folder, "https://example.com/dropbox/Projects");
             Console.WriteLine("Explorer stand-in in " + workDir + ": user alice, customer " + customer + ", drive X: mapped to /");
 
             var byOwner = (IShellIconOverlayIdentifier)new CloudDriveLockByOwner.LockByOwner();
@@ -70,21 +75,28 @@ namespace ExplorerHost
             ShowMenu(folder);
             foreach (string text in new[] { "Lock", "Copy Share Link" })
                 Click(fileMenu, text);
+
+            Console.WriteLine("drop-box menu (001):");
+            ContextMenuStrip dropBoxMenu = ShowMenu(folder, new CloudDriveDropBoxContentMenu.DropBoxContentMenu());
+            ShowMenu(archive, new CloudDriveDropBoxContentMenu.DropBoxContentMenu());
+            ShowMenu(free, new CloudDriveDropBoxContentMenu.DropBoxContentMenu());
+            Find(dropBoxMenu.Items, "Copy WellaNo True Drop Box URL").PerformClick();
+            Console.WriteLine("click \"Copy WellaNo True Drop Box URL\": the clipboard holds " + Clipboard.GetText());
         }
 
         /// <summary>
         /// Right-click on one item: the menu Explorer would show, or null.
         /// </summary>
-        public static ContextMenuStrip QueryMenu(string path)
+        public static ContextMenuStrip QueryMenu(string path, object menu = null)
         {
-            var menu = new TelnoVo.ShellExtensionMenu();
+            menu = menu ?? new TelnoVo.ShellExtensionMenu();
             ((IShellExtInit)menu).Initialize(new[] { path });
             return ((IContextMenu)menu).QueryContextMenu();
         }
 
-        static ContextMenuStrip ShowMenu(string path)
+        static ContextMenuStrip ShowMenu(string path, object menu = null)
         {
-            ContextMenuStrip strip = QueryMenu(path);
+            ContextMenuStrip strip = QueryMenu(path, menu);
             Console.WriteLine("menu for " + path + ": CanShowMenu = " + (strip != null));
             if (strip != null)
                 Print(strip.Items, "  ");

@@ -43,6 +43,7 @@ namespace TALRORO.APILibrary.API
         public static string API_Group_AllocateStorage = "/api/group/allocatestorage.aspx";
         public static string API_Group_AllocateDownloadbytes = "/api/group/allocatedownloadbytes.aspx";
         public static string API_GetGroupMemberListURL = "/api/group/getmemberlist.aspx";
+        public static string API_GetContactGroupList = "/api/getcontactgrouplist.aspx";
         public static string API_AddLicense = "/api/camera/addlicense.aspx";
         public static string API_AllocateLicense = "/api/camera/allocatelicense.aspx";
     }

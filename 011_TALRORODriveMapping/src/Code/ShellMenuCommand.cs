@@ -144,6 +144,15 @@ namespace TALRORO.DriveMapping.Code
         }
 
         /// <summary>
+        /// What a second instance sends the running one: its command line (one argument per line)
+        /// only for an Explorer menu command; any other launch only brings the window up ("").
+        /// </summary>
+        public static string SecondInstanceMessage(string[] args)
+        {
+            return FromArgs(args) != null ? string.Join("\n", args) : "";
+        }
+
+        /// <summary>
         /// The menu writes the permission with the user's culture ("6,5" in some locales).
         /// </summary>
         static double ParseDouble(string s)

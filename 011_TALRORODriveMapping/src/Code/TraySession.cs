@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using TALRORO.Common;
 using TALRORO.Common.Util;
 using TALRORO.DriveMapping.Code.WebDAV;
@@ -8,7 +9,8 @@ namespace TALRORO.DriveMapping.Code
 {
     /// <summary>
     /// The non-window steps of the tray app's session: logon from the start pages, logoff from the
-    /// tray menu, and the share call that completes the share and publish dialogs.
+    /// tray menu, forgetting a disconnected drive, and the share call that completes the share and
+    /// publish dialogs.
     /// </summary>
     public static class TraySession
     {
@@ -58,6 +60,17 @@ namespace TALRORO.DriveMapping.Code
         }
 
         /// <summary>
+        /// Drops a drive the user disconnected from the drive record, so the next start does not
+        /// map it again (MainWindow.MapDisappearedDrives maps every saved drive that is missing).
+        /// </summary>
+        public static void ForgetDrive(string driveLetter)
+        {
+            List<DirInfo> saved = XMLHelper.ReadXML();
+            saved.RemoveAll(d => string.Compare(d.driveLetter, driveLetter, true) == 0);
+            XMLHelper.WriteXML(saved);
+        }
+
+        /// <summary>
         /// Creates the share (or, with toUsers "ALL_MEMBERS", the publish) that ShareFolderWindow or
         /// PublishFolderWindow filled in, for its ObjPath (a published file gets its own folder) or
         /// else cloudPath. Returns "" on success, else the reason.
@@ -77,7 +90,11 @@ namespace TALRORO.DriveMapping.Code
                 + "&isShareToAllMembers=" + (allMembers ? "true" : "false")
                 + "&sendChgNotification=" + d.ShareChgNotification
                 + "&filters=" + Uri.EscapeDataString(d.Filters ?? "")
-                + "&expirationDate=" + Uri.EscapeDataString(d.ExpirationDate ?? "");
+                + "&saveAccessLog=" + d.SaveAccessLog
+                + "&disableComment=" + d.DisableComment
+                + "&reShare=" + d.ReShare
+                // ShareFolderWindow has escaped the date already
+                + "&expirationDate=" + d.ExpirationDate;
             string content = APIUtil.SimpleRequest(url);
             if (string.IsNullOrEmpty(content))
                 return ResManager.GetResString("SysAPISvcNoResponse");
@@ -88,6 +105,22 @@ namespace TALRORO.DriveMapping.Code
             }
             d.ShareID = StringUtil.StrToLong(Singleton<APIUtil>.Instance.GetAPIValue(content, "SHAREID"));
             return string.Empty;
+        }
+
+        /// <summary>
+        /// Explorer's Create File Drop Box Link (19): publishes the folder and keeps its link where
+        /// the Explorer menus read it, so the folder's next menu offers copy and open.
+        /// </summary>
+        public static FuncResult<TALRORO.APILibrary.MOD.ALinkInfo> CreateDropBoxLink(string localPath, string cloudPath)
+        {
+            FuncResult<TALRORO.APILibrary.MOD.ALinkInfo> ret = new TALRORO.APILibrary.APIUtil().CreateALink(cloudPath);
+            if (ret.Result && ret.ObjValue != null)
+            {
+                global::WebDAV.SQLiteClient.DropBoxContentMenuDB db = new global::WebDAV.SQLiteClient.DropBoxContentMenuDB();
+                db.SetDropBoxURL(localPath, ret.ObjValue.ShareURL);
+                db.CloseDB();
+            }
+            return ret;
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using TALRORO.DriveMapping.Code;
 
 namespace TALRORO.DriveMapping.Control
 {
@@ -41,6 +42,15 @@ namespace TALRORO.DriveMapping.Control
                 }
                 SelectedEvent?.Invoke(this, EventArgs.Empty);
             }
+        }
+
+        /// <summary>
+        /// Shows the name of its page: the string "OptionTab&lt;Tag&gt;".
+        /// </summary>
+        protected override void OnInitialized(EventArgs e)
+        {
+            base.OnInitialized(e);
+            Content = ResManager.GetResString("OptionTab" + Tag);
         }
 
         protected override void OnClick()

@@ -90,7 +90,7 @@ namespace DriveMapping
                 {
                     LogUtil.LogInfo("IsProgramRuning(" + AssemName + ")");
                     //Bring current instance's main window to foreground
-                    Win32APIUtil.SendCustomMessage(sysTitle, 39170, string.Join("\n", Environment.GetCommandLineArgs()), 0);
+                    Win32APIUtil.SendCustomMessage(sysTitle, 39170, TALRORO.DriveMapping.Code.ShellMenuCommand.SecondInstanceMessage(Environment.GetCommandLineArgs()), 0);
 
                     String[] arrMsg = Environment.GetCommandLineArgs();
                     var args = arrMsg.Length > 2 ? arrMsg[1] : "";

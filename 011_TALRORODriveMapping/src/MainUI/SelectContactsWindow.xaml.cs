@@ -1,8 +1,11 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
+using TALRORO.APILibrary.API;
 using TALRORO.APILibrary.MOD;
+using TALRORO.Common.Util;
 using TALRORO.DriveMapping.Code;
+using TALRORO.WindowsPhoneDataEntities.MOD;
 
 namespace TALRORO.DriveMapping.MainUI
 {
@@ -31,8 +34,8 @@ namespace TALRORO.DriveMapping.MainUI
     }
 
     /// <summary>
-    /// Lets the user tick contact groups or single contacts of the groups in Contacts (set by
-    /// the opener before it shows the window); OK leaves them in SelectedContacts.
+    /// Lets the user tick contact groups or single contacts of the groups in Contacts (the
+    /// account's contact groups, loaded from the cloud); OK leaves them in SelectedContacts.
     /// </summary>
     public partial class SelectContactsWindow : WindowBase
     {
@@ -44,7 +47,26 @@ namespace TALRORO.DriveMapping.MainUI
         {
             InitializeComponent();
             _enableMin = false;
-            Loaded += (s, e) => FillTree();
+            Loaded += SelectContactsWindow_Loaded;
+        }
+
+        private void SelectContactsWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            ShowLoading(GetResString("loopWaitingMsg") + "...");
+            AsyncUI.AsyncRun<FuncResult<List<ContactGroupInfo>>>(() =>
+            {
+                FuncResult<List<ContactGroupInfo>> result = null;
+                var api = new APIGetContactGroups();
+                api.ActionCallback = (res) => result = res;
+                api.SendRequestToServer();
+                return result;
+            }, (result) =>
+            {
+                HideLoading();
+                if (result != null && result.Result && result.ObjValue != null)
+                    Contacts = result.ObjValue;
+                FillTree();
+            });
         }
 
         private void FillTree()

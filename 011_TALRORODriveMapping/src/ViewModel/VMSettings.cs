@@ -55,19 +55,18 @@ namespace TALRORO.DriveMapping.ViewModel
         }
 
         /// <summary>
-        /// Saves the System Options page.
+        /// Saves the System Options page. The page writes the Run value and CacheExpiredDays itself,
+        /// and the update check is the Update page's, so isAutoRun, cacheExpiredDays and
+        /// isCheckForUpdates are not stored.
         /// </summary>
         public void SaveData(bool isAutoRun, bool isSubst, bool isEnableAutoLockFile, bool isInstallShellExtension,
             bool isShowInstallResult, int cacheExpiredDays, bool isCheckForUpdates, bool isNonServiceMode)
         {
-            SetAutorunWhenReboot.IsAutoRunWhenReboot = isAutoRun;
             IsEnableSubst = isSubst;
             Config.SetValue("IsSubst", isSubst.ToString());
             Config.SetValue("EnableAutoLockFile", isEnableAutoLockFile.ToString());
             Config.SetValue("IsInstallShellExtension", isInstallShellExtension.ToString());
             Config.SetValue("IsShowInstallResult", isShowInstallResult.ToString());
-            Config.SetValue("CacheExpiredDays", cacheExpiredDays.ToString());
-            Config.SetValue("EnableAutomaticallyCheckForpdates", isCheckForUpdates.ToString());
             Config.SetValue("ProxyRunningNonSvcModel", isNonServiceMode.ToString());
         }
 

@@ -22,6 +22,7 @@ namespace TALRORO.DriveMapping.Code.EncryptionDialog
         {
             this._enableMin = false;
             filePath = "\\My Documents\\My Encrypted Data\\";
+            this.Loaded += w_Loaded;
         }
         protected void w_Loaded(object sender, RoutedEventArgs e)
         {
