@@ -31,7 +31,7 @@ namespace Tests
         /// <summary>
         /// Sends raw text the way the desktop app does and returns the first reply line.
         /// </summary>
-        private static string Exchange(string host, string text, StreamReader[] keep = null)
+        internal static string Exchange(string host, string text, StreamReader[] keep = null)
         {
             var client = new TcpClient(host, port);
             var stream = client.GetStream();

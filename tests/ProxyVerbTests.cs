@@ -76,18 +76,6 @@ namespace Tests
             }
         }
 
-        /// <summary>A desktop-app command (REGISTER, EXECUTE...): the first line of the answer.</summary>
-        private static string Command(string text, string host = App)
-        {
-            using (var client = new TcpClient(host, port))
-            {
-                byte[] bytes = Encoding.UTF8.GetBytes(text);
-                client.GetStream().Write(bytes, 0, bytes.Length);
-                client.GetStream().ReadTimeout = 30000;
-                return new StreamReader(client.GetStream()).ReadLine();
-            }
-        }
-
         private static string[] Names(Reply propfind) =>
             Regex.Matches(propfind.Text, @"<D:displayname><!\[CDATA\[(.*?)\]\]>").Cast<Match>().Skip(1).Select(m => Uri.UnescapeDataString(m.Groups[1].Value)).ToArray();
 
@@ -258,15 +246,15 @@ namespace Tests
 
             // the options page's "clear cache": "<cache folder>|<customer>", encrypted
             string clear = TALRORO.Common.Util.StringUtil.EncryptCustomString(root + "|" + session.customerID);
-            string size = Command("EXECUTE /CLEARCACHE HTTP/1.1\r\nContent-Length:" + clear.Length + "\r\n\r\n" + clear, "127.42.254.254");
+            string size = ProxyServerTests.Exchange("127.42.254.254", "EXECUTE /CLEARCACHE HTTP/1.1\r\nContent-Length:" + clear.Length + "\r\n\r\n" + clear);
             Assert.True(long.Parse(size) >= 10);
             Assert.False(provider.GetCacheFileInfo(obj).Exists);
 
-            Assert.Equal("100", Command("UNREGISTER /DELETESESSIONID HTTP/1.1\r\n\r\n", "127.42.254.254"));
+            Assert.Equal("100", ProxyServerTests.Exchange("127.42.254.254", "UNREGISTER /DELETESESSIONID HTTP/1.1\r\n\r\n"));
             WaitFor(() => session.sessionID == "");
             Assert.True(LogoffGate.IsCleaning);
             // the next logon's REGISTER reopens the gate; the drive logs on again by itself
-            Assert.Equal("100", Command("REGISTER /PASSTOKEN_127.42.0.1_tok42_" + session.customerID + "_http://" + cloud.Host + "/webdav/ HTTP/1.1\r\n\r\n", "127.42.254.254"));
+            Assert.Equal("100", ProxyServerTests.Exchange("127.42.254.254", "REGISTER /PASSTOKEN_127.42.0.1_tok42_" + session.customerID + "_http://" + cloud.Host + "/webdav/ HTTP/1.1\r\n\r\n"));
             Assert.False(LogoffGate.IsCleaning);
             Assert.Equal(207, Send("PROPFIND", "/Verb/", "Depth: 1\r\n", host: "127.42.0.1").Status);
             Assert.False(string.IsNullOrEmpty(session.sessionID));

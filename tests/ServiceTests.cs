@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using TALRORO.Common.Util;
@@ -24,15 +23,6 @@ namespace Tests
         {
             this.cloud = cloud;
             Directory.CreateDirectory(Path.Combine(cloud.UserFolder, "Docs"));
-        }
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         private static void CopyTree(string from, string to)
@@ -58,7 +48,7 @@ namespace Tests
             Directory.CreateDirectory(cache);
             File.WriteAllText(Path.Combine(cache, "0" + WebDAVConfigHelper.SETTINGS_FILE_SUFFIX), "Username=" + CloudServerFixture.User + "\r\nPassword=" + CloudServerFixture.Password + "\r\n");
 
-            int port = FreePort();
+            int port = TestProxy.FreePort();
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "bin", "WebDAVProxyCoreSvc.exe") + "\" -c " + port)
             {
                 UseShellExecute = false,

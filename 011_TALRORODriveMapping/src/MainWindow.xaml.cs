@@ -39,7 +39,6 @@ namespace TALRORO.DriveMapping
     /// </summary>
     public partial class MainWindow : WindowBase
     {
-        private const int WM_COPYDATA = 0x004A;
         private const int MSG_SECOND_INSTANCE = 39170;
 
         public static MainWindow _mainW;
@@ -68,7 +67,6 @@ namespace TALRORO.DriveMapping
         private EditedTransferWindow _transferWindow;
         private SearchWindow _searchWindow;
         private PathLengthExceedsLimitWindow _longPathWindow;
-        private Dictionary<DriveInfoItem, string> _itemLetters = new Dictionary<DriveInfoItem, string>();
 
         public MainWindow()
         {
@@ -169,7 +167,7 @@ namespace TALRORO.DriveMapping
         #region Window messages
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            if (msg == WM_COPYDATA)
+            if (msg == Win32.NativeMethods.WM_COPYDATA)
             {
                 Win32.COPYDATASTRUCT cds = (Win32.COPYDATASTRUCT)Marshal.PtrToStructure(lParam, typeof(Win32.COPYDATASTRUCT));
                 string data = cds.cbData > 0 ? Marshal.PtrToStringUni(cds.lpData, cds.cbData / 2).TrimEnd('\0') : "";
@@ -393,14 +391,12 @@ namespace TALRORO.DriveMapping
             }
             MainWindowViewModel.GetInstance.MappedDriveList.Clear();
             spDrives.Children.Clear();
-            _itemLetters.Clear();
             foreach (DirInfo d in drives)
             {
                 MainWindowViewModel.GetInstance.MappedDriveList.Add(d);
                 DriveInfoItem item = new DriveInfoItem(d.driveLetter, d.cloudPath);
-                item.finish = FinishDisconnect;
-                item.repairFinish = FinishRepair;
-                _itemLetters[item] = d.driveLetter;
+                item.finish = (i, msg) => FinishDisconnect(d.driveLetter, msg);
+                item.repairFinish = (i, dir) => FinishRepair(d.driveLetter, dir);
                 spDrives.Children.Add(item);
             }
             cbDriveLetter.Items.Clear();
@@ -410,18 +406,18 @@ namespace TALRORO.DriveMapping
                 cbDriveLetter.SelectedIndex = cbDriveLetter.Items.Count - 1;
         }
 
-        private void FinishDisconnect(DriveInfoItem item, string msg)
+        private void FinishDisconnect(string letter, string msg)
         {
-            TraySession.ForgetDrive(_itemLetters[item]);
+            TraySession.ForgetDrive(letter);
             InitDriveList();
             CustomMsgBox.Show(msg, this);
         }
 
-        private void FinishRepair(DriveInfoItem item, DirInfo dir)
+        private void FinishRepair(string letter, DirInfo dir)
         {
             if (dir == null)
             {
-                CustomMsgBox.Show(string.Format(ResManager.GetResString("DriveDisconnectByYourself"), _itemLetters[item]), this);
+                CustomMsgBox.Show(string.Format(ResManager.GetResString("DriveDisconnectByYourself"), letter), this);
                 InitDriveList();
                 return;
             }
@@ -801,11 +797,6 @@ namespace TALRORO.DriveMapping
         #endregion
 
         #region Buttons
-        public override void closeButtonEvent()
-        {
-            Hide();
-        }
-
         protected override void OnClosing(CancelEventArgs e)
         {
             if (!_closeWindow)

@@ -77,9 +77,7 @@ namespace TALRORO.APILibrary.Db
         {
             lock (this.sqliteConnection)
             {
-                int before = raw.sqlite3_total_changes(this.sqliteConnection.Handle);
-                BaseSQLiteCommand.Execute(this.sqliteConnection.Handle, sql, null);
-                return raw.sqlite3_total_changes(this.sqliteConnection.Handle) - before;
+                return new BaseSQLiteCommand(this.sqliteConnection) { CommandText = sql }.ExecuteNonQuery();
             }
         }
 

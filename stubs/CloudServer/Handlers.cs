@@ -81,7 +81,7 @@ namespace CloudServer
         {
             c.Add("CUSTOMERID", a.Id);
             c.Add("USERNAME", a.Name);
-            c.Add("USERTYPE", a.Type);
+            c.Add("USERTYPE", "P");
             c.Add("EMAIL", a.Email);
             c.Add("PARENTID", 0);
             c.Add("GROUPID", 0);
@@ -380,7 +380,7 @@ namespace CloudServer
         }
 
         /// <summary>action=lock: a new lock (or the holder's refresh) for "timeout" seconds;
-        /// action=unlock: the holder's lock goes (a token, when sent, must match).</summary>
+        /// action=unlock: the holder's lock goes.</summary>
         void EditLock(Call c)
         {
             Entry e = Existing(c, c.Q("path"));
@@ -392,7 +392,6 @@ namespace CloudServer
                 if (Same(c.Q("action"), "unlock"))
                 {
                     if (l == null) { c.Status(3, "Not locked."); return; }
-                    if (c.Q("token") != "" && c.Q("token") != l.Token) { c.Status(2, "The lock token does not match."); return; }
                     locks.Remove(e.Disk);
                     LockKeys(c, l, true);
                     return;
@@ -421,7 +420,7 @@ namespace CloudServer
         /// fullTextKeywords when sent; "page" (from 0, as SearchConditionInfo starts) of "pageSize".</summary>
         void Search(Call c)
         {
-            Entry e = Existing(c, c.Q("parentPath") == "" ? "\\" : c.Q("parentPath"));
+            Entry e = Existing(c, c.Q("parentPath"));
             if (e == null) return;
             if (!e.IsDir) { c.Status(2, "Not a folder."); return; }
             string name = c.Q("objName"), words = c.Q("fullTextKeywords");
@@ -501,25 +500,13 @@ namespace CloudServer
                 {
                     Id = shares.Count + 1, Owner = c.User, Name = c.Q("shareName"), Descr = c.Q("shareDescription"), Password = c.Q("sharePassword"),
                     Users = c.Q("users"), Disk = e.Disk, ChgNotify = c.Q("sendChgNotification"), AllMembers = c.B("isShareToAllMembers") || c.B("shareToGroup"),
+                    Filters = c.Q("filters"), ReShare = c.Q("reShare"), DisableComment = c.Q("disableComment"), Expiration = c.Q("expirationDate"),
                     Permission = double.TryParse(c.Q("permissionID"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double p) ? p : 1, Created = DateTime.UtcNow,
                 };
                 shares.Add(sh);
                 c.Add("SHAREID", sh.Id);
             }
         }
-
-        /// <summary>A share the caller owns or may see, by "shareID"; else status 3.</summary>
-        Share FindShare(Call c, string id)
-        {
-            lock (gate)
-            {
-                Share s = shares.FirstOrDefault(x => x.Id.ToString() == id && (x.Owner == c.User || SharesFor(c.User).Contains(x)));
-                if (s == null) c.Status(3, "No such share.");
-                return s;
-            }
-        }
-
-        long ShareObjID(Share s) => ObjID(new Entry { Cloud = SharePath(s), Disk = s.Disk });
 
         void ShareRecord(Call c, Share s)
         {
@@ -536,19 +523,19 @@ namespace CloudServer
             c.Add("SUBCATID", 0);
             c.Add("PRICEPERFILE", 0);
             c.Add("SEARCHABLE", 0);
-            c.Add("OBJID", ShareObjID(s));
+            c.Add("OBJID", ObjID(new Entry { Cloud = SharePath(s), Disk = s.Disk }));
             c.Add("OBJTYPE", 0);
             c.Add("PERMISSIONID", s.Permission);
             c.Add("ACCESSTIMES", 0);
             c.Add("SHARESTATUS", 1);
             c.Add("SHARECHGNOTIFICATION", s.ChgNotify);
             c.Add("OBJPATH", own ? SharePath(s) : "\\\\" + s.Owner.Name + "\\" + s.Name);
-            c.Add("FILTERS", "");
-            c.Add("RESHARE", 0);
+            c.Add("FILTERS", s.Filters);
+            c.Add("RESHARE", s.ReShare);
             c.Add("CREATORID", s.Owner.Id);
             c.Add("CUSTOMERID", s.Owner.Id);
-            c.Add("DISABLECOMMENT", 0);
-            c.Add("EXPIRATIONDATE", "");
+            c.Add("DISABLECOMMENT", s.DisableComment);
+            c.Add("EXPIRATIONDATE", s.Expiration);
         }
 
         /// <summary>The shares the caller made, then those shared with the caller.</summary>
@@ -559,11 +546,12 @@ namespace CloudServer
             foreach (Share s in list) ShareRecord(c, s);
         }
 
-        /// <summary>One share by "ShareID".</summary>
+        /// <summary>One share the caller owns or may see, by "ShareID"; else status 3.</summary>
         void ShareMoreInfo(Call c)
         {
-            Share s = FindShare(c, c.Q("ShareID"));
-            if (s != null) ShareRecord(c, s);
+            Share s;
+            lock (gate) s = shares.FirstOrDefault(x => x.Id.ToString() == c.Q("ShareID") && (x.Owner == c.User || SharesFor(c.User).Contains(x)));
+            if (s == null) c.Status(3, "No such share."); else ShareRecord(c, s);
         }
     }
 }

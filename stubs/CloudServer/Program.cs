@@ -3,7 +3,7 @@
 // folders and files, downloads with ranges, uploads, times, locks, search, shares and publish links,
 // account data. Replies are in the format the client parses: text/html with one
 // <p>RETURN_KEY=value</p> line per value, RETURN_STATUS first; a list repeats the same keys once per
-// record. Start: mono CloudServer.exe --port <p> --root <dir> --user name:password[:type[:email]] ...
+// record. Start: mono CloudServer.exe --port <p> --root <dir> --user name:password ...
 // Layout: <root>/<user>/ is the user's storage ("\" in cloud paths); <root>/.server/ holds
 // settings-<user>.txt (returned by settings.aspx) and mail.log.
 using System;
@@ -17,12 +17,12 @@ using System.Threading;
 
 namespace CloudServer
 {
-    class Account { public long Id, Downloaded; public string Name, Password, Type, Email; }
+    class Account { public long Id, Downloaded; public string Name, Password, Email; }
     class Session { public string Id, DeviceID; public Account User; }
     class Lock { public string Token, Owner, Type, Scope; public DateTime Time, Expiry; }
     class Share
     {
-        public long Id; public Account Owner; public string Name, Descr, Password, Users, Disk, ChgNotify;
+        public long Id; public Account Owner; public string Name, Descr, Password, Users, Disk, ChgNotify, Filters, ReShare, DisableComment, Expiration;
         public double Permission; public bool AllMembers; public DateTime Created;
     }
 
@@ -129,7 +129,7 @@ namespace CloudServer
             }
             if (port <= 0 || dir == null)
             {
-                Console.Error.WriteLine("usage: CloudServer.exe --port <p> --root <dir> [--user name:password[:type[:email]]]...");
+                Console.Error.WriteLine("usage: CloudServer.exe --port <p> --root <dir> [--user name:password]...");
                 return 2;
             }
             new Server(dir, users).Run(port);
@@ -144,8 +144,7 @@ namespace CloudServer
             foreach (string u in users)
             {
                 string[] p = u.Split(':');
-                var a = new Account { Id = 1000 + accounts.Count, Name = p[0], Password = p.Length > 1 ? p[1] : "", Type = p.Length > 2 ? p[2] : "P" };
-                a.Email = p.Length > 3 ? p[3] : a.Name + "@localhost";
+                var a = new Account { Id = 1000 + accounts.Count, Name = p[0], Password = p.Length > 1 ? p[1] : "", Email = p[0] + "@localhost" };
                 accounts[a.Name] = a;
                 Directory.CreateDirectory(Path.Combine(root, a.Name));
             }

@@ -24,7 +24,7 @@ namespace AppKit
     public enum NSWindowLevel { Floating = 3 }
     public enum NSPopoverBehavior { Semitransient = 2 }
     public enum NSRectEdge { MinXEdge }
-    public enum NSButtonType { Switch = 3, Radio = 4, MomentaryPushIn = 7 }
+    public enum NSButtonType { Radio = 4, MomentaryPushIn = 7 }
     public enum NSBezelStyle { TexturedSquare = 8 }
     public enum NSCellStateValue { Off = 0, On = 1 }
     public enum NSLineBreakMode { TruncatingTail = 4 }
@@ -448,13 +448,11 @@ namespace AppKit
         public bool Bordered { get; set; } = true;
         public NSImage Image { get; set; }
 
-        /// <summary>A user's click: radio buttons turn on, switches toggle, then the action runs.</summary>
+        /// <summary>A user's click: radio buttons turn on, then the action runs.</summary>
         internal void Click()
         {
             if (type == NSButtonType.Radio)
                 State = NSCellStateValue.On;
-            else if (type == NSButtonType.Switch)
-                State = State == NSCellStateValue.On ? NSCellStateValue.Off : NSCellStateValue.On;
             RaiseActivated();
         }
     }

@@ -58,7 +58,6 @@ namespace CoreGraphics
         public nfloat GetMaxX() => X + Width;
         public nfloat GetMaxY() => Y + Height;
         public void Offset(nfloat dx, nfloat dy) { X += dx; Y += dy; }
-        public override string ToString() => string.Format("{{{0}, {1}, {2}, {3}}}", X, Y, Width, Height);
     }
 
     public class CGColor

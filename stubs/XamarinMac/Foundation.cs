@@ -1,6 +1,6 @@
 // Plain stand-in for Xamarin.Mac (not served; no macOS here): Foundation with only the members the Mac
 // app calls. It draws nothing. NSObject's main-thread calls go through one queue that
-// NSApplication.Main runs; NSDictionary reads and writes XML plist files; NSBundle.MainBundle is the
+// NSApplication.Main runs; NSDictionary reads and writes plist files (plist-cil); NSBundle.MainBundle is the
 // program's folder (Info.plist beside the executable).
 using System;
 using System.Collections.Concurrent;
@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Xml.Linq;
 
 namespace Foundation
 {
@@ -180,13 +179,8 @@ namespace Foundation
         {
             try
             {
-                XElement root = XDocument.Load(path).Root.Element("dict");
-                if (root == null)
-                    return null;
-                foreach (XElement key in root.Elements("key"))
-                {
-                    dict.entries.Add(new KeyValuePair<NSObject, NSObject>(new NSString(key.Value), new NSString(((XElement)key.NextNode).Value)));
-                }
+                foreach (var e in (Claunia.PropertyList.NSDictionary)Claunia.PropertyList.PropertyListParser.Parse(path))
+                    dict.entries.Add(new KeyValuePair<NSObject, NSObject>(new NSString(e.Key), new NSString(e.Value.ToString())));
                 return dict;
             }
             catch (Exception)
@@ -197,18 +191,13 @@ namespace Foundation
 
         public bool WriteToFile(string path, bool useAuxiliaryFile)
         {
-            var dict = new XElement("dict");
+            var dict = new Claunia.PropertyList.NSDictionary();
             foreach (var e in entries)
-            {
-                dict.Add(new XElement("key", e.Key.Description), new XElement("string", e.Value.Description));
-            }
-            var doc = new XDocument(new XDocumentType("plist", "-//Apple//DTD PLIST 1.0//EN", "http://www.apple.com/DTDs/PropertyList-1.0.dtd", null),
-                new XElement("plist", new XAttribute("version", "1.0"), dict));
+                dict.Add(e.Key.Description, e.Value.Description);
             try
             {
                 string temp = useAuxiliaryFile ? path + ".tmp" : path;
-                using (var writer = System.Xml.XmlWriter.Create(temp, new System.Xml.XmlWriterSettings { Indent = true, Encoding = new System.Text.UTF8Encoding(false) }))
-                    doc.Save(writer);
+                Claunia.PropertyList.PropertyListParser.SaveAsXml(dict, new FileInfo(temp));
                 if (useAuxiliaryFile)
                 {
                     File.Copy(temp, path, true);

@@ -5,7 +5,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using TALRORO.Common;
@@ -39,10 +38,7 @@ namespace Tests
         {
             Root = Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Root);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = TestProxy.FreePort();
 
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CloudServer.exe");
             string args = "--port " + Port + " --root \"" + Root + "\" --user " + User + ":" + Password + " --user " + OtherUser + ":" + OtherPassword;

@@ -10,15 +10,20 @@ namespace Tests
     {
         public static readonly int Port = Start();
 
-        private static int Start()
+        internal static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int free = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            HttpServer.Port = free;
-            new HttpServer().StartServer();
             return free;
+        }
+
+        private static int Start()
+        {
+            HttpServer.Port = FreePort();
+            new HttpServer().StartServer();
+            return HttpServer.Port;
         }
     }
 }

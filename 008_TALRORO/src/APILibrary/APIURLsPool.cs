@@ -28,7 +28,8 @@ namespace TALRORO.APILibrary.API
         public static string API_UpdateFileAttributes = "/api/updatefileattributes.aspx";
         public static string API_EditLockPathList = "/api/editlockpathlist.aspx";
         public static string API_SearchFileURL = "/api/searchfile.aspx";
-        public static string API_Uploadtodropbox = "/api/uploadtodropbox.aspx";
+        // A full URL: SendEmailPage hands it with its query to APIUpload.SetUploadAPIURL.
+        public static string API_Uploadtodropbox { get { return TALRORO.Common.WellaNoSystem.Instance.UrlBase + "/api/uploadtodropbox.aspx"; } }
 
         // Shares and links
         public static string API_Publish = "/api/publish.aspx";

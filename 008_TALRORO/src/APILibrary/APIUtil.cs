@@ -12,23 +12,7 @@ namespace TALRORO.APILibrary
     /// </summary>
     public class APIUtil
     {
-        private static readonly object lockObj = new object();
-        private static APIUtil instance;
-
-        public static APIUtil Instance
-        {
-            get
-            {
-                lock (lockObj)
-                {
-                    if (instance == null)
-                    {
-                        instance = new APIUtil();
-                    }
-                    return instance;
-                }
-            }
-        }
+        public static readonly APIUtil Instance = new APIUtil();
 
         /// <summary>
         /// Device ID sent when a call has to log on again; set once on Instance.
@@ -44,8 +28,7 @@ namespace TALRORO.APILibrary
             FuncResult<ShareListDetail> result = Run(new APIGetShareMoreInfo(shareID, sessionID));
             if (result.status == 1 && !string.IsNullOrEmpty(user) && !string.IsNullOrEmpty(password))
             {
-                string deviceID = string.IsNullOrEmpty(_deviceID) ? Instance._deviceID : _deviceID;
-                FuncResult<Customers> logon = Run(new APILogon_WebDAV(user, password, deviceID, true, false));
+                FuncResult<Customers> logon = Run(new APILogon_WebDAV(user, password, Instance._deviceID, true, false));
                 if (logon.Result)
                 {
                     result = Run(new APIGetShareMoreInfo(shareID, logon.ObjValue.SesID));

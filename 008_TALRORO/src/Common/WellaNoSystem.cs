@@ -5,7 +5,7 @@ namespace TALRORO.Common
 {
     /// <summary>
     /// Process-wide state of the client: cloud host and scheme, the signed-in customer and
-    /// session, and the hooks the API layer raises on session and password events.
+    /// session, and hooks for session and password events.
     /// </summary>
     public class WellaNoSystem
     {
@@ -59,13 +59,14 @@ namespace TALRORO.Common
         public string WebDAVGoupContainerPath { get; set; }
 
         /// <summary>
-        /// Raised by the API layer when the server rejects the stored password: (user name,
-        /// password, API status).
+        /// For the server rejecting the stored password: (user name, password, API status). The
+        /// proxy sets it; no API call raises it.
         /// </summary>
         public Action<string, string, int> changePasswordHandler;
 
         /// <summary>
-        /// Raised by the API layer when a logon renews a customer's session: (customer, new session id).
+        /// For a logon renewing a customer's session: (customer, new session id). The proxy sets
+        /// it; no API call raises it.
         /// </summary>
         public Action<ICustomers, string> UpdateCustomSessionHandler;
 
@@ -75,17 +76,9 @@ namespace TALRORO.Common
         /// </summary>
         public void StartApp(string srcID, string host, string appID, string appKey, bool useSSL, bool startNow)
         {
-            if (!string.IsNullOrEmpty(srcID))
-                SrcID = srcID;
-            Host = host;
-            UseSSL = useSSL;
-
             string cfgHost = DictUtil.GetValue(SETTING_KEY_CLOUDHOST);
-            if (!string.IsNullOrEmpty(cfgHost))
-                Host = cfgHost;
-            string cfgSSL = DictUtil.GetValue(SETTING_KEY_CLOUDUSESSL);
-            if (!string.IsNullOrEmpty(cfgSSL))
-                UseSSL = StringUtil.StrToBool(cfgSSL, UseSSL);
+            Host = string.IsNullOrEmpty(cfgHost) ? host : cfgHost;
+            UseSSL = StringUtil.StrToBool(DictUtil.GetValue(SETTING_KEY_CLOUDUSESSL), useSSL);
             LogUtil.LogInfo(string.Format("StartApp host={0}, ssl={1}", Host, UseSSL));
         }
     }

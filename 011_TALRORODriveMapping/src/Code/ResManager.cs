@@ -15,7 +15,7 @@ namespace TALRORO.DriveMapping.Code
 
         public static void Init()
         {
-            _resources = new ResourceManager("TALRORO.DriveMapping.Resources.TextResx", typeof(ResManager).Assembly);
+            _resources = Resources.TextResx.ResourceManager;
         }
 
         /// <summary>

@@ -79,7 +79,7 @@ namespace TALRORO.DriveMapping.Control
                         || listitem.Action == DataContract.Command.TransferAction.DELETE_FOLDER
                         || listitem.Action == DataContract.Command.TransferAction.MOVE_FOLDER)
                     {
-                        dataitem = new DataItemsInfoOnly(listitem, _EditWindow);
+                        dataitem = new DataItems(listitem, _EditWindow);
                     }
                     else
                     {

@@ -42,7 +42,8 @@ namespace WebDAVProxyCore.Data
 
         public bool AllowToDelete(List<string> uploadFiles)
         {
-            if (GetCloudPath(file) == null && file.Replace("/", "\\").IndexOf("\\ReqCache\\", StringComparison.OrdinalIgnoreCase) < 0)
+            string cloudPath = GetCloudPath(file);
+            if (cloudPath == null && file.Replace("/", "\\").IndexOf("\\ReqCache\\", StringComparison.OrdinalIgnoreCase) < 0)
                 return false;
             if (file.EndsWith(".upload", StringComparison.OrdinalIgnoreCase))
                 return false;
@@ -50,15 +51,11 @@ namespace WebDAVProxyCore.Data
                 return false;
             if (IsOpened())
                 return false;
-            if (!force && custID > 0)
+            if (!force && custID > 0 && cloudPath != null)
             {
-                string cloudPath = GetCloudPath(file);
-                if (cloudPath != null)
-                {
-                    ObjItemBase item = (dbUtil ?? DBUtil.GetInstance(custID)).GetObjItemByPathSync(cloudPath)?.ObjValue;
-                    if (item != null && item.SyncStatus != SyncStatus.Synced)
-                        return false;
-                }
+                ObjItemBase item = (dbUtil ?? DBUtil.GetInstance(custID)).GetObjItemByPathSync(cloudPath)?.ObjValue;
+                if (item != null && item.SyncStatus != SyncStatus.Synced)
+                    return false;
             }
             return true;
         }

@@ -186,7 +186,7 @@ namespace WebDAVProxyCore.Util
                 };
                 fres = api.Upload(Utility.GetParentPathNormalized(item.CloudPath), file, (ProgressInfo info) =>
                 {
-                    progress.Done = info.DoneSize;
+                    progress.Increase(info.DoneSize - progress.Done);
                     progress.GetMessage("");
                     progress.LastSendTime = DateTime.Now;
                     NotifyManager.Instance.UpdateProgress(progress, ssid, item.CloudPath, uploadID);

@@ -18,43 +18,26 @@ namespace WebDAVProxyCore.Util
         private const int LeadingChars = 2;
         private static ShortName83ByPathConverter converter = new ShortName83ByPathConverter();
 
-        private static string ChildPath(string path, string name)
-        {
-            return path.EndsWith("/") ? path + name : path + "/" + name;
-        }
-
-        private static bool IsTooLong(string path, string name)
-        {
-            return ChildPath(path, name).Length + LeadingChars > PathLengthLimit;
-        }
-
         /// <summary>
-        /// path is the request path of the folder (or of the file itself when the list holds that
-        /// file alone).
+        /// The entries whose path would pass the limit; path is the request path of the folder (or
+        /// of the file itself when the list holds that file alone).
         /// </summary>
+        private static List<ObjItem> TooLong(string path, List<ObjItem> list)
+        {
+            string parent = list.Count == 1 && list[0].ObjType == ObjItemType.File ? Utility.GetParentPath(path) : path;
+            string prefix = parent.EndsWith("/") ? parent : parent + "/";
+            return list.FindAll(item => !string.IsNullOrEmpty(item.ObjName) && prefix.Length + item.ObjName.Length + LeadingChars > PathLengthLimit);
+        }
+
         public static bool NeedShortenFiles(string path, List<ObjItem> list)
         {
-            if (string.IsNullOrEmpty(path) || list == null)
-                return false;
-            string parent = list.Count == 1 && list[0].ObjType == ObjItemType.File ? Utility.GetParentPath(path) : path;
-            foreach (ObjItem item in list)
-            {
-                if (!string.IsNullOrEmpty(item.ObjName) && IsTooLong(parent, item.ObjName))
-                    return true;
-            }
-            return false;
+            return !string.IsNullOrEmpty(path) && list != null && TooLong(path, list).Count > 0;
         }
 
         public static void ShortenObjItemList(List<ObjItem> list, string path, string cloudParentDir)
         {
-            string parent = list.Count == 1 && list[0].ObjType == ObjItemType.File ? Utility.GetParentPath(path) : path;
-            foreach (ObjItem item in list)
-            {
-                if (!string.IsNullOrEmpty(item.ObjName) && IsTooLong(parent, item.ObjName))
-                {
-                    item.ObjName = converter.ConvertToShortName(cloudParentDir, item.ObjName);
-                }
-            }
+            foreach (ObjItem item in TooLong(path, list))
+                item.ObjName = converter.ConvertToShortName(cloudParentDir, item.ObjName);
         }
 
         /// <summary>

@@ -230,12 +230,10 @@ namespace TALRORO.APILibrary.API
             mapResults.Clear();
             FuncResult<bool> fRet = new FuncResult<bool>();
             string responseText = null;
-            AsyhObject asyh = new AsyhObject();
             try
             {
                 HttpWebRequest req = CreateRequest(url);
-                asyh.webRequest = req;
-                asyh.wait = new ManualResetEvent(false);
+                req.Timeout = requestTimeout;
                 if (content != null || !string.IsNullOrEmpty(body))
                 {
                     req.Method = "POST";
@@ -269,33 +267,12 @@ namespace TALRORO.APILibrary.API
                         }
                     }
                 }
-                req.BeginGetResponse(ar =>
+                using (WebResponse resp = req.GetResponse())
+                using (StreamReader reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                 {
-                    AsyhObject state = (AsyhObject)ar.AsyncState;
-                    try
-                    {
-                        using (WebResponse resp = state.webRequest.EndGetResponse(ar))
-                        using (StreamReader reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
-                        {
-                            responseText = reader.ReadToEnd();
-                        }
-                        state.Result = true;
-                    }
-                    catch (Exception ex)
-                    {
-                        state.Result = false;
-                        state.Description = ex.Message;
-                    }
-                    state.wait.Set();
-                }, asyh);
-                if (!asyh.wait.WaitOne(requestTimeout))
-                {
-                    req.Abort();
-                    asyh.Result = false;
-                    asyh.Description = "Timeout";
+                    responseText = reader.ReadToEnd();
                 }
-                fRet.Result = asyh.Result;
-                fRet.Description = asyh.Description;
+                fRet.Result = true;
             }
             catch (Exception ex)
             {

@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
 
 namespace TALRORO.Common.Util
@@ -11,30 +9,12 @@ namespace TALRORO.Common.Util
     /// </summary>
     public class LoadOldConfigHelper : Singleton<LoadOldConfigHelper>
     {
-        private readonly Dictionary<string, string> _values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-
-        private static string OldSettingsPath
-        {
-            get { return Path.Combine(WebDAVCacheDir.GetCacheRootPath(), "Settings.bin"); }
-        }
+        private readonly AppConfig config = new AppConfig();
 
         protected override void Initilize()
         {
-            try
-            {
-                if (!File.Exists(OldSettingsPath))
-                    return;
-                foreach (string line in File.ReadAllLines(OldSettingsPath))
-                {
-                    int idx = line.IndexOf('=');
-                    if (idx > 0)
-                        _values[line.Substring(0, idx).Trim()] = line.Substring(idx + 1).Trim();
-                }
-            }
-            catch (Exception ex)
-            {
-                LogUtil.LogError(ex);
-            }
+            config.SetAppConfigFile(Path.Combine(WebDAVCacheDir.GetCacheRootPath(), "Settings.bin"), false);
+            config.ReadConfigNoLockNoThrow();
         }
 
         /// <summary>
@@ -42,8 +22,7 @@ namespace TALRORO.Common.Util
         /// </summary>
         public string GetValue(string key)
         {
-            string value;
-            return _values.TryGetValue(key, out value) ? value : "";
+            return config.GetValue(key);
         }
     }
 }

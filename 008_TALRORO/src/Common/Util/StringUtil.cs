@@ -224,31 +224,17 @@ namespace TALRORO.Common.Util
             return NoDate;
         }
 
-        /// <summary>
-        /// Parses str with the exact format (invariant culture); fallback when it does not match.
-        /// </summary>
-        public static DateTime StrToDate(string str, DateTime fallback, string format)
-        {
-            DateTime ret;
-            if (!string.IsNullOrEmpty(str) && DateTime.TryParseExact(str.Trim(), format, CultureInfo.InvariantCulture, DateTimeStyles.None, out ret))
-                return ret;
-            return fallback;
-        }
-
         public static string DateToStringUSFormat(DateTime dt)
         {
             return dt.ToString(US_DATE_FORMAT, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
-        /// Reverse of DateToStringUSFormat. Other date text is parsed loosely; unparsable text
-        /// gives the 1971 sentinel.
+        /// Reverse of DateToStringUSFormat (StrToDate reads the invariant culture's month/day/year
+        /// first). Other date text is parsed loosely; unparsable text gives the 1971 sentinel.
         /// </summary>
         public static DateTime USDateStringToDate(string str)
         {
-            DateTime ret = StrToDate(str, DateTime.MinValue, US_DATE_FORMAT);
-            if (ret != DateTime.MinValue)
-                return ret;
             return StrToDate((object)str);
         }
 
