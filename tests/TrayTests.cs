@@ -131,5 +131,43 @@ namespace Tests
                 run.DeleteValue("DriveMappingTool");
             }
         }
+
+        [Fact]
+        public void OptionsPagesLoadTheStoredSettingsAndTheEventLogDefault()
+        {
+            CommonTests.EnsureCacheRoot();
+            WebDAVConfigHelper config = WebDAVConfigHelper.Singleleton;
+            config.SetValue("EnableAutoLockFile", "true");
+            config.SetValue("EnableAutoLockFileType", "false");
+            config.SetValue("IsInstallShellExtension", "true");
+            config.SetValue("ProxyRunningNonSvcModel", "true");
+            config.SetValue(WebDAVConfigHelper.CONFIG_KEY_IsEnableEventLog, "");   // nothing stored
+            const string runKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+            using (RegistryKey run = Registry.CurrentUser.CreateSubKey(runKey))
+                run.SetValue("DriveMappingTool", "\"MapDrive.exe\" autorun");   // written by System Options
+
+            var settings = new LoadedSettings();
+            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(runKey, true))
+                run.DeleteValue("DriveMappingTool");
+
+            Assert.True(settings.IsAutoRun);
+            Assert.True(settings.IsEnableAutoLockFile);
+            Assert.False(settings.IsEnableAutoLockFileType);
+            Assert.True(settings.IsInstallShellExtension);
+            Assert.True(settings.IsNonServiceMode);
+            Assert.True(settings.IsEnableEventLog);
+        }
+
+        /// <summary>
+        /// Loads as LoadData does off the UI thread; LoadData's hand-over to WPF's UI thread can't
+        /// run under Mono.
+        /// </summary>
+        private class LoadedSettings : VMSettings
+        {
+            public LoadedSettings()
+            {
+                DoLoadData();
+            }
+        }
     }
 }

@@ -11,7 +11,7 @@ namespace TALRORO.DriveMapping.Resources {
     // with the /str option, or rebuild your VS project.
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-    internal class TextResx {
+    public class TextResx {
         
         private static global::System.Resources.ResourceManager resourceMan;
         
@@ -550,61 +550,61 @@ namespace TALRORO.DriveMapping.Resources {
             }
         }
         
-        internal static string LabelEmailAddress {
+        public static string LabelEmailAddress {
             get {
                 return ResourceManager.GetString("LabelEmailAddress", resourceCulture);
             }
         }
         
-        internal static string LabelFirstName {
+        public static string LabelFirstName {
             get {
                 return ResourceManager.GetString("LabelFirstName", resourceCulture);
             }
         }
         
-        internal static string LabelHomeNumber {
+        public static string LabelHomeNumber {
             get {
                 return ResourceManager.GetString("LabelHomeNumber", resourceCulture);
             }
         }
         
-        internal static string LabelLastName {
+        public static string LabelLastName {
             get {
                 return ResourceManager.GetString("LabelLastName", resourceCulture);
             }
         }
         
-        internal static string LabelMaximumDownloadBytes {
+        public static string LabelMaximumDownloadBytes {
             get {
                 return ResourceManager.GetString("LabelMaximumDownloadBytes", resourceCulture);
             }
         }
         
-        internal static string LabelMaximumSpace {
+        public static string LabelMaximumSpace {
             get {
                 return ResourceManager.GetString("LabelMaximumSpace", resourceCulture);
             }
         }
         
-        internal static string LabelUsedDownloadBytes {
+        public static string LabelUsedDownloadBytes {
             get {
                 return ResourceManager.GetString("LabelUsedDownloadBytes", resourceCulture);
             }
         }
         
-        internal static string LabelUsedSpace {
+        public static string LabelUsedSpace {
             get {
                 return ResourceManager.GetString("LabelUsedSpace", resourceCulture);
             }
         }
         
-        internal static string LabelUserName {
+        public static string LabelUserName {
             get {
                 return ResourceManager.GetString("LabelUserName", resourceCulture);
             }
         }
         
-        internal static string LabelUserType {
+        public static string LabelUserType {
             get {
                 return ResourceManager.GetString("LabelUserType", resourceCulture);
             }

@@ -1,4 +1,5 @@
 using System;
+using Microsoft.Win32;
 using TALRORO.Common.Util;
 
 namespace TALRORO.DriveMapping.ViewModel
@@ -14,9 +15,28 @@ namespace TALRORO.DriveMapping.ViewModel
         {
         }
 
-        public bool IsEnableSubst { get; set; }
+        private bool isEnableSubst;
+
+        /// <summary>
+        /// Raises PropertyChanged, as Advanced Mapping sets it after a convert or repair.
+        /// </summary>
+        public bool IsEnableSubst
+        {
+            get { return isEnableSubst; }
+            set
+            {
+                isEnableSubst = value;
+                OnPropertyChanged("IsEnableSubst");
+            }
+        }
         public bool IsEnableVirtualGroup { get; set; }
+        public bool IsEnableEventLog { get; set; }
+        public bool IsAutoRun { get; set; }
+        public bool IsEnableAutoLockFile { get; set; }
+        public bool IsEnableAutoLockFileType { get; set; }
         public string AutoLockFileType { get; set; }
+        public bool IsInstallShellExtension { get; set; }
+        public bool IsNonServiceMode { get; set; }
         public bool EnableSyncCacheEngine { get; set; }
 
         private static WebDAVConfigHelper Config
@@ -24,16 +44,25 @@ namespace TALRORO.DriveMapping.ViewModel
             get { return WebDAVConfigHelper.Singleleton; }
         }
 
-        private static bool GetBool(string key)
+        private static bool GetBool(string key, bool defaultValue = false)
         {
-            return StringUtil.StrToBool(Config.GetValue(key), false);
+            return StringUtil.StrToBool(Config.GetValue(key), defaultValue);
         }
 
         protected override void DoLoadData()
         {
             IsEnableSubst = GetBool("IsSubst");
             IsEnableVirtualGroup = GetBool("EnableVirtualGroupPage");
+            // App stores true when nothing is stored yet, so that is the default here too.
+            IsEnableEventLog = GetBool(WebDAVConfigHelper.CONFIG_KEY_IsEnableEventLog, true);
+            // System Options writes this Run value when its autorun box is ticked.
+            IsAutoRun = new RegistryHelper().GetStringValue(Registry.CurrentUser,
+                "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", "DriveMappingTool") != null;
+            IsEnableAutoLockFile = GetBool("EnableAutoLockFile");
+            IsEnableAutoLockFileType = GetBool("EnableAutoLockFileType");
             AutoLockFileType = Config.GetValue("AutoLockFileType");
+            IsInstallShellExtension = GetBool("IsInstallShellExtension");
+            IsNonServiceMode = GetBool("ProxyRunningNonSvcModel");
             EnableSyncCacheEngine = Config.EnableNewCacheEngine;
         }
 
