@@ -19,6 +19,12 @@ namespace Tests
     {
         private static readonly int port = TestProxy.Port;
 
+        public ProxyServerTests()
+        {
+            // the proxy's metadata database stays where the cache root was at its first use
+            CommonTests.EnsureCacheRoot();
+        }
+
         private static HttpRequest Parse(string text)
         {
             var reader = new BinaryReader(new MemoryStream(Encoding.UTF8.GetBytes(text)));

@@ -23,7 +23,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class ProxyVerbTests : IClassFixture<CloudServerFixture>
+    public class ProxyVerbTests : IClassFixture<CloudServerFixture>, IDisposable
     {
         private const string Drive = "127.41.0.1", App = "127.41.254.254";
         private static readonly int port = TestProxy.Port;
@@ -42,6 +42,16 @@ namespace Tests
                 Directory.CreateDirectory(Path.Combine(cloud.UserFolder, folder));
             File.WriteAllText(Path.Combine(cloud.UserFolder, "List", "a.txt"), "a");
             File.WriteAllText(Path.Combine(cloud.UserFolder, "Verb", "digits.txt"), "0123456789");
+        }
+
+        /// <summary>
+        /// The proxy keeps a session per Windows session id; left behind, one logged on to this
+        /// test's cloud would serve calls of the same customer id made in other test classes.
+        /// </summary>
+        public void Dispose()
+        {
+            foreach (string ssid in new[] { "41", "42", "43" })
+                ConstructDataSet.TryRemove(ssid);
         }
 
         private sealed class Reply

@@ -143,6 +143,7 @@ namespace Tests
             finally
             {
                 manager.StopMonitoring();
+                WebDAVProxyCore.Util.ConstructDataSet.TryRemove("9");   // the session the manager logged on
                 if (!editor.HasExited)
                     editor.Kill();
                 DictUtil.SettingsFilePath = null;

@@ -51,6 +51,8 @@ namespace Tests
             if (!proxyProcess.HasExited)
                 proxyProcess.Kill();
             proxyProcess.WaitForExit(5000);
+            // the proxy's session of the tray app, logged on to this test's cloud
+            ConstructDataSet.TryRemove(TALRORO.Common.WebDAV.SSIDManager.WindowSSID);
         }
 
         [Fact]
