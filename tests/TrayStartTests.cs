@@ -42,6 +42,23 @@ namespace Tests
                 f.SetValue(null, Regex.Replace((string)f.GetValue(null), "^https?://[^/]+", Config.SecureUrlBase));
         }
 
+        /// <summary>
+        /// Plays a server for one connection: returns the first line of the request, answered with reply.
+        /// </summary>
+        private static Task<string> AnswerOnce(TcpListener listener, string reply)
+        {
+            return Task.Run(() =>
+            {
+                using (TcpClient c = listener.AcceptTcpClient())
+                {
+                    string line = new StreamReader(c.GetStream()).ReadLine();
+                    byte[] bytes = Encoding.ASCII.GetBytes(reply);
+                    c.GetStream().Write(bytes, 0, bytes.Length);
+                    return line;
+                }
+            });
+        }
+
         [Fact]
         public void ShellMenuIdAndDataPickTheAction()
         {
@@ -117,16 +134,7 @@ namespace Tests
             // plays the cloud, to see the request as sent
             var web = new TcpListener(IPAddress.Loopback, 0);
             web.Start();
-            Task<string> request = Task.Run(() =>
-            {
-                using (TcpClient c = web.AcceptTcpClient())
-                {
-                    string line = new StreamReader(c.GetStream()).ReadLine();
-                    byte[] ok = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 22\r\nConnection: close\r\n\r\n<p>RETURN_STATUS=0</p>");
-                    c.GetStream().Write(ok, 0, ok.Length);
-                    return line;
-                }
-            });
+            Task<string> request = AnswerOnce(web, "HTTP/1.1 200 OK\r\nContent-Length: 22\r\nConnection: close\r\n\r\n<p>RETURN_STATUS=0</p>");
             // as ShareFolderWindow sets them
             string expires = WebDAVProxyCore.Util.Utility.EncodingURLPath(TALRORO.Common.Util.StringUtil.DateToUTCStringFull(new System.DateTime(2030, 1, 2, 3, 4, 5)));
             var detail = new ShareListDetail { ShareName = "Team", toUsers = CloudServerFixture.OtherUser, permissionID = 3, ObjPath = "\\Team", ExpirationDate = expires, SaveAccessLog = "true", DisableComment = "1", ReShare = 1 };
@@ -168,16 +176,7 @@ namespace Tests
             proxy.Start();
             WebDAVConfigHelper.Singleleton.SetValue("ProxyRunningNonSvcModel", "true");
             WebDAVConfigHelper.Singleleton.SetValue("ServiceProxyPort", ((IPEndPoint)proxy.LocalEndpoint).Port.ToString());
-            Task<string> request = Task.Run(() =>
-            {
-                using (TcpClient c = proxy.AcceptTcpClient())
-                {
-                    string line = new StreamReader(c.GetStream()).ReadLine();
-                    byte[] ok = Encoding.ASCII.GetBytes("100\r\n");
-                    c.GetStream().Write(ok, 0, ok.Length);
-                    return line;
-                }
-            });
+            Task<string> request = AnswerOnce(proxy, "100\r\n");
             try
             {
                 TraySession.LogOff();
