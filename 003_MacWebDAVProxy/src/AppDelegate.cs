@@ -57,12 +57,12 @@ namespace MacWebDAVProxy
         }
 
         /// <summary>
-        /// Builds the login-item path from the current directory by dropping its last two path
-        /// segments, so the result depends on the directory the process was started in.
+        /// Builds the login-item path from the executable's directory by dropping its last two
+        /// path segments.
         /// </summary>
         public static void SetAutoRun(bool bAutoRun)
         {
-            string program = System.Environment.CurrentDirectory;
+            string program = System.IO.Path.GetDirectoryName(NSBundle.MainBundle.ExecutablePath);
 
             program = program.Remove(program.LastIndexOf('/'));
             program = program.Remove(program.LastIndexOf('/'));
@@ -210,8 +210,7 @@ namespace MacWebDAVProxy
 
 
             LogUtil.LogInfo("Start Running Proxy Service, go to check if has an instance already run.");
-            // Terminate here may not stop the constructor at once, so the steps below can still
-            // run in a second instance.
+            // A second instance exits here, so the steps below run only in the first instance.
             this.checkIfRunning();
             toFixSvcCrashbug = this.isCrashOSVersion();
 
@@ -736,6 +735,7 @@ namespace MacWebDAVProxy
             if (apps.Length > 1)
             {
                 NSApplication.SharedApplication.Terminate(this);
+                System.Environment.Exit(0);
             }
         }
 
