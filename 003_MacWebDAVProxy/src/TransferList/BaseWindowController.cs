@@ -10,7 +10,7 @@ namespace MacWebDAVProxy.TransferList
     /// </summary>
     public class BaseWindowController : NSWindowController
     {
-        public BaseWindowController(IntPtr handle)
+        public BaseWindowController(IntPtr handle) : base(handle)
         {
 
         }
