@@ -23,7 +23,7 @@ namespace MacWebDAVProxy.TransferList
 			}
 			else
 			{
-				dictInfo = (NSMutableDictionary)NSDictionary.FromFile(path);
+				dictInfo = new NSMutableDictionary(NSDictionary.FromFile(path));
 			}
 		}
 
