@@ -196,14 +196,18 @@ namespace MacWebDAVProxy.TransferList
 
         /// <summary>
         /// Clamps the typed limit to 10..1000, e.g. 5 becomes 10 and 2000 becomes 1000, then
-        /// applies it to both the stored data and the table source. int.Parse throws on an empty
-        /// string.
+        /// applies it to both the stored data and the table source. Text that is empty or not a
+        /// number is ignored.
         /// </summary>
         private void TextField_Changed(object sender, EventArgs e)
         {
             NSNotification notification = sender as NSNotification;
             NSTextField textField = notification.Object as NSTextField;
             Console.WriteLine("Text Changed : " + textField.StringValue);
+            if (!int.TryParse(textField.StringValue, out int parsedCount))
+            {
+                return;
+            }
             if (int.Parse(textField.StringValue) > 1000)
             {
                 displayNumberTextField.StringValue = "1000";
@@ -254,14 +258,14 @@ namespace MacWebDAVProxy.TransferList
         }
 
         /// <summary>
-        /// Called from the data side; the list is changed right away, but the row changes are
-        /// applied to the table on the main thread.
+        /// Called from the data side; the list change and the row changes are both applied on
+        /// the main thread.
         /// </summary>
         private void OnUpdateDataHandle(TransferItem item, bool bOnlyUpdate)
         {
-            this.dataSource.AddItem(item);
             InvokeOnMainThread(()=>
             {
+                this.dataSource.AddItem(item);
                 UpdateCell();
             });
         }
@@ -290,13 +294,12 @@ namespace MacWebDAVProxy.TransferList
 
         /// <summary>
         /// Replays the last delete, insert and update recorded by AddItem, in that order, so that
-        /// the row indexes match the list as it was changed. A delete at row 0 is never replayed
-        /// because the check is &gt; 0.
+        /// the row indexes match the list as it was changed.
         /// </summary>
         public void UpdateCell()
         {
             int deleteRow = dataSource.GetDeleteRow();
-            if (deleteRow > 0)
+            if (deleteRow >= 0)
             {
                 tableView.BeginUpdates();
                 tableView.RemoveRows(NSIndexSet.FromIndex(deleteRow), NSTableViewAnimation.None);
