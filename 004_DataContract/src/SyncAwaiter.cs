@@ -66,17 +66,14 @@ namespace DataContract
             if (dictWaiters.TryAdd(sesID, this))
             {
                 //now wait
-                if (timtout > 0)
+                bool noIssue = timtout <= 0 || mre.WaitOne(timtout);
+                SyncAwaiter dummy;
+                // Removed whether or not the reply came, so a late reply finds no waiter and
+                // Reply returns false.
+                dictWaiters.TryRemove(sesID, out dummy);
+                if (!noIssue)
                 {
-                    bool noIssue = mre.WaitOne(timtout);
-                    SyncAwaiter dummy;
-                    // Removed whether or not the reply came, so a late reply finds no waiter and
-                    // Reply returns false.
-                    dictWaiters.TryRemove(sesID, out dummy);
-                    if (!noIssue)
-                    {
-                        throw new System.TimeoutException("Waitting for an answer timedout.");
-                    }
+                    throw new System.TimeoutException("Waitting for an answer timedout.");
                 }
                 return result;
             }
