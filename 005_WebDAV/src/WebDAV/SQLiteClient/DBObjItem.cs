@@ -189,7 +189,7 @@ namespace WebDAV.SQLiteClient
         /// Adds the share root at "\\" with ObjID 2.
         /// </summary>
         public void CreatShareRootFile() {
-            ObjItemBase folder = SearchFolderByNamePath("My Storage", "\\\\");
+            ObjItemBase folder = SearchFolderByNamePath("WellaNoShare", "\\\\");
             if (folder != null) {
                 return;
             }
@@ -351,16 +351,16 @@ namespace WebDAV.SQLiteClient
         }
 
         /// <summary>
-        /// Prefix delete. It removes the path itself and every path that starts with it, for
-        /// example "\A" also removes "\A\b" and "\AB". Single quotes are doubled so the value stays
-        /// inside the SQL literal. Result is true even when nothing matched.
+        /// Removes the path itself and every path below it, for example "\A" also removes "\A\b"
+        /// but not "\AB". Single quotes are doubled so the value stays inside the SQL literal.
+        /// Result is true even when nothing matched.
         /// </summary>
         public void DeleteByHasKeyWordsPath(string keyWords, Action<FuncResult<bool>> callback)
         {
             FuncResult<bool> result = new FuncResult<bool>();
             try
             {
-                string queryStr = "Delete from " + DATABASE_NAME + " where ObjPath like '" + keyWords.Replace("'", "''") + "%' and currentUserID=" + WellaNoSystem.Instance.Customer.CustomerID;
+                string queryStr = "Delete from " + DATABASE_NAME + " where (ObjPath = '" + keyWords.Replace("'", "''") + "' or ObjPath like '" + keyWords.Replace("'", "''") + (keyWords.EndsWith(@"\") ? "" : @"\") + "%') and currentUserID=" + WellaNoSystem.Instance.Customer.CustomerID;
                 dbHelper.ExecuteSQL(queryStr);
                 result.Result = true;
             }
@@ -416,6 +416,7 @@ namespace WebDAV.SQLiteClient
             try
             {
                 string queryStr = "select " + QUERY_FIELD + " from " + DATABASE_NAME + " where ObjPath like " + string.Format("{0}", DBHelper.ToSqlStrValue(parentPath + suffix))
+                                  + string.Format(" and ObjPath != {0}", DBHelper.ToSqlStrValue(parentPath))
                                   + string.Format(" and ObjPath not like {0}", DBHelper.ToSqlStrValue(parentPath + suffix + "\\%")) + " and currentUserID=" + WellaNoSystem.Instance.Customer.CustomerID;
                 List<ObjItemBase> list = GetListByCommand(queryStr);
                 result.ObjValue = list;
@@ -874,13 +875,14 @@ namespace WebDAV.SQLiteClient
 
             string sqlCommand = string.Format("Select {0} from {1} where ObjPath like {2} and currentUserID = {3}"
                                         , QUERY_FIELD, DATABASE_NAME, DBHelper.ToSqlStrValue(oriPath + "%"), WellaNoSystem.Instance.Customer.CustomerID);
-            // Prefix match, so the loaded rows include obj itself and any row whose path merely
-            // starts with the same text.
+            // Prefix match, then narrowed to obj itself and the rows below it.
             List<ObjItemBase> list = GetListByCommand(sqlCommand);
+            list.RemoveAll(i => !string.Equals(i.ObjPath, oriPath, StringComparison.OrdinalIgnoreCase)
+                                && !i.ObjPath.StartsWith(oriPath + "\\", StringComparison.OrdinalIgnoreCase));
             foreach (ObjItemBase item in list) {
                 // A row already at the target path is left as it is.
                 if (item.ObjPath == destPath) continue;
-                item.ObjPath = item.ObjPath.Replace(oriPath, destPath);
+                item.ObjPath = destPath + item.ObjPath.Substring(oriPath.Length);
                 // The parent id is re-derived from the new parent path's hash, matching how ids
                 // are assigned elsewhere in this table.
                 item.ParentID = FileSystemUtil.GetParnetFolderPath(item.ObjPath).GetHashCode();
