@@ -130,8 +130,8 @@ namespace DataContract
         }
 
         /// <summary>
-        /// Holds a ConcurrentQueue of whatever T the first SendMessageAsync call used; a later call
-        /// with another T fails the cast.
+        /// Holds a ConcurrentQueue of CommandBase shared by SendMessageAsync calls of any command
+        /// type.
         /// </summary>
         object connMessageQueue = null;
         bool startSendingThread = false;
@@ -211,10 +211,10 @@ namespace DataContract
             // enqueued item can be lost.
             if (connMessageQueue == null)
             {
-                connMessageQueue = new System.Collections.Concurrent.ConcurrentQueue<T>();
+                connMessageQueue = new System.Collections.Concurrent.ConcurrentQueue<CommandBase>();
             }
 
-            var msgQueue = (System.Collections.Concurrent.ConcurrentQueue<T>)connMessageQueue;
+            var msgQueue = (System.Collections.Concurrent.ConcurrentQueue<CommandBase>)connMessageQueue;
             msgQueue.Enqueue(t);
 
             if (!startSendingThread)
@@ -228,13 +228,13 @@ namespace DataContract
                         // item enqueued just before the flag clears waits for the next call.
                         ThreadPool.QueueUserWorkItem(new WaitCallback((obj) =>
                         {
-                            var queue = (System.Collections.Concurrent.ConcurrentQueue<T>)connMessageQueue;
+                            var queue = (System.Collections.Concurrent.ConcurrentQueue<CommandBase>)connMessageQueue;
                             while (!queue.IsEmpty)
                             {
-                                T t1;
+                                CommandBase t1;
                                 if (queue.TryDequeue(out t1))
                                 {
-                                    SendMessage<T>(t1);
+                                    SendMessage<CommandBase>(t1);
                                 }
                             }
 
