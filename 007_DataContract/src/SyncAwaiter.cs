@@ -62,6 +62,11 @@ namespace DataContract
                         throw new TimeoutException("Waitting for an answer timedout.");
                     }
                 }
+                else
+                {
+                    SyncAwaiter a;
+                    dictWaiters.TryRemove(sesID, out a);
+                }
 
                 return result;
             }
