@@ -25,6 +25,11 @@ namespace TALRORO.APILibrary.API
             mMaxdownload = maxdownload;
         }
 
+        private static string EscapeValue(object value)
+        {
+            return value == null ? "" : UriUtil.EscapeDataString(value.ToString());
+        }
+
         public override void SendRequestToServer()
         {
             string url = "";
@@ -33,9 +38,9 @@ namespace TALRORO.APILibrary.API
             StringBuilder builder = new StringBuilder();
 
             builder.Append("custID=" + mGroupMember.CustomerID.ToString());
-            builder.Append("&username=" + mGroupMember.Username);
+            builder.Append("&username=" + EscapeValue(mGroupMember.Username));
             builder.Append("&password=" + UriUtil.EscapeDataString(mGroupMember.Password));
-            builder.Append("&email=" + mGroupMember.EmailAddress);
+            builder.Append("&email=" + EscapeValue(mGroupMember.EmailAddress));
             builder.Append("&userType=" + mGroupMember.UserType);
             builder.Append("&subGroupID=" + mGroupMember.SubGroupID);
             builder.Append("&maxspace=" + mMaxspace.ToString());
@@ -43,22 +48,22 @@ namespace TALRORO.APILibrary.API
        
 
 
-            builder.Append("&firstname=" + mGroupMember.FirstName);
-            builder.Append("&lastname=" + mGroupMember.LastName);
-            builder.Append("&address1=" + mGroupMember.AddressLine1);
-            builder.Append("&address2=" + mGroupMember.AddressLine2);
-            builder.Append("&phone=" + mGroupMember.HomePhoneNumber);
-            builder.Append("&mobile=" + mGroupMember.CellPhoneNumber);
-            builder.Append("&city=" + mGroupMember.City);
-            builder.Append("&state=" + mGroupMember.Site.ToString());
+            builder.Append("&firstname=" + EscapeValue(mGroupMember.FirstName));
+            builder.Append("&lastname=" + EscapeValue(mGroupMember.LastName));
+            builder.Append("&address1=" + EscapeValue(mGroupMember.AddressLine1));
+            builder.Append("&address2=" + EscapeValue(mGroupMember.AddressLine2));
+            builder.Append("&phone=" + EscapeValue(mGroupMember.HomePhoneNumber));
+            builder.Append("&mobile=" + EscapeValue(mGroupMember.CellPhoneNumber));
+            builder.Append("&city=" + EscapeValue(mGroupMember.City));
+            builder.Append("&state=" + EscapeValue(mGroupMember.Site));
             builder.Append("&country=" + mGroupMember.CountryID);
-            builder.Append("&zip=" + mGroupMember.Zip);
+            builder.Append("&zip=" + EscapeValue(mGroupMember.Zip));
             builder.Append("&source=ADAgent");
 
             string parameters = builder.ToString();
 
-            // Profile parameters other than password are appended unescaped; a value containing &
-            // or = changes the query.
+            // Free-text profile parameters are escaped so a value containing & or = does not
+            // change the query.
             BeginSendRequest(url + "&" + parameters, null);
 
             // The follow-up calls run only if status was already "0" when control returns here, so
