@@ -435,8 +435,8 @@ namespace TALRORO.WindowsPhoneDataEntities.MOD
         public bool IsGroupAdmin
         {
             get {
-                // True only for codes G, H and I. Every other code, including null, gives false.
-                return this.userType == "G" || this.userType == "H" || this.userType == "I";
+                // True only for codes J, K and L. Every other code, including null, gives false.
+                return this.userType == "J" || this.userType == "K" || this.userType == "L";
             }
         }
 
