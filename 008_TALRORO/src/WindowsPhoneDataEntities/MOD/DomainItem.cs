@@ -17,7 +17,7 @@ namespace TALRORO.WindowsPhoneDataEntities.MOD
         private const string strParentID = "ParentID";
         private const string strParent = "Parent";
 
-        private const string strDeepIndex = "DeepIndex";
+        private const string strDeepIndex = "TypeId";
         private const string strImageIcon = "ImageIcon";
 
         private string id;
