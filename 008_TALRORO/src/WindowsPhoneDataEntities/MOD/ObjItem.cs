@@ -373,9 +373,8 @@ namespace TALRORO.WindowsPhoneDataEntities.MOD
         public void CopyTo(out ObjItem outItem)
         {
             // An out parameter must be assigned before the method returns, hence the null first.
-            // CopyTo does not copy ItemGuid, the two paths, EndOfFileLength, the three nullable
-            // times, IsHidden, IsExclusive, LocalFileExist, AllowToLock or HasDataBeenWritten. The
-            // copy keeps their defaults.
+            // CopyTo does not copy IsHidden, IsExclusive, LocalFileExist, AllowToLock or
+            // HasDataBeenWritten. The copy keeps their defaults.
             outItem = null;
             if (this != null) {
                 // Each member is copied one by one, so any member added to this class or to
@@ -424,6 +423,13 @@ namespace TALRORO.WindowsPhoneDataEntities.MOD
                 outItem.OperationType = this.OperationType;
                 outItem.ProcessId = this.ProcessId;
                 outItem.RowId = this.RowId;
+                outItem.ItemGuid = this.ItemGuid;
+                outItem.CloudPath = this.CloudPath;
+                outItem.LocalPath = this.LocalPath;
+                outItem.EndOfFileLength = this.EndOfFileLength;
+                outItem.LastAccessTime = this.LastAccessTime;
+                outItem.UpdateCreateTime = this.UpdateCreateTime;
+                outItem.UpdateModifyTime = this.UpdateModifyTime;
             }
         }
     }
