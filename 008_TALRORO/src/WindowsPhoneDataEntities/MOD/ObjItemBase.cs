@@ -960,7 +960,7 @@ namespace TALRORO.WindowsPhoneDataEntities.MOD
 
         public int GetHashCode(ObjItemBase obj)
         {
-            return obj.GetHashCode();
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode(obj.ObjName);
         }
     }
 
@@ -974,7 +974,7 @@ namespace TALRORO.WindowsPhoneDataEntities.MOD
 
         public int GetHashCode(ObjItemBase obj)
         {
-            return obj.GetHashCode();
+            return obj.ObjID.GetHashCode();
         }
     }
 }
