@@ -125,10 +125,10 @@ namespace WebDAVProxyCore.Util
         /// </summary>
         public long GetRemainingTime()
         {
-            long remainingTime;
+            long remainingTime = 0;
             if (conSpeed.Count > 0)
                 remainingTime = (long)((TotalSize - lastDone) / conSpeed.Average());
-            else
+            else if (lastSpeed > 0)
                 remainingTime = (long)((TotalSize - lastDone) / lastSpeed);
             return remainingTime;
         }

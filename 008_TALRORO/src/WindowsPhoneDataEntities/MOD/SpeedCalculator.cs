@@ -143,7 +143,8 @@ namespace TALRORO.WindowsPhoneDataEntities.MOD
 
         /// <summary>
         /// Uses lastDone, not Done, so bytes since the last sample are counted as remaining. With a
-        /// zero speed, the double division gives infinity or NaN before the cast to long.
+        /// zero average speed, the double division gives infinity or NaN before the cast to long;
+        /// with no samples and no speed yet, zero is returned.
         /// </summary>
         public long GetRemainingTime()
         {
@@ -152,7 +153,7 @@ namespace TALRORO.WindowsPhoneDataEntities.MOD
             {
                 remaing = (long)((TotalSize - lastDone) / GetAverageSpeedValue());
             }
-            else
+            else if (lastSpeed > 0)
             {
                 remaing = (long)((TotalSize - lastDone) / lastSpeed);
             }
