@@ -34,7 +34,9 @@ namespace TelnoVo
             if (string.IsNullOrWhiteSpace(path))
                 return path;
 
-            string root = Path.GetPathRoot(path) ?? string.Empty; // e.g. "C:\" or "\\server\share\"
+            char[] invalidChars = Path.GetInvalidPathChars();
+            string probe = new string(Array.ConvertAll(path.ToCharArray(), c => Array.IndexOf(invalidChars, c) >= 0 ? '_' : c));
+            string root = path.Substring(0, (Path.GetPathRoot(probe) ?? string.Empty).Length); // e.g. "C:\" or "\\server\share\"
             string rest = path.Substring(root.Length);             // directories + filename
 
             // Splitting drops empty segments, so "C:\a\\b\" comes back as "C:\a\b" and the
