@@ -124,5 +124,39 @@ namespace Tests
                 }
             }
         }
+
+        /// <summary>
+        /// Started from the root folder, as Finder may start it, the app still finishes launching:
+        /// the login item's path comes from the bundle, not from the working folder.
+        /// </summary>
+        [Fact]
+        public void Launch_FromTheRootFolder_FinishesLaunching()
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MacWebDAVProxy.exe");
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                WorkingDirectory = "/",
+            };
+            psi.EnvironmentVariables["WELLANO_WEBDAVCACHE"] = Path.Combine(Path.GetTempPath(), "macapp-" + Guid.NewGuid().ToString("N"));
+            using (Process app = Process.Start(psi))
+            {
+                try
+                {
+                    string line;
+                    while ((line = app.StandardOutput.ReadLine()) != null && line != "[AppKit] finished launching")
+                    {
+                    }
+                    Assert.NotNull(line);
+                }
+                finally
+                {
+                    app.Kill();
+                    app.WaitForExit();
+                }
+            }
+        }
     }
 }

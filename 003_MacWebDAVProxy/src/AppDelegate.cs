@@ -272,9 +272,7 @@ namespace MacWebDAVProxy
 
             TALRORO.Common.Util.LogUtil.LogInfo(string.Format("Start Running Proxy Service, Major={0}, minor={1}", nsVersion.Major, nsVersion.Minor));
             
-            // For integers, Minor > 13 && Minor < 14 is never true, so this branch never sets
-            // bFix.
-            if (nsVersion.Major == 10 && nsVersion.Minor > 13 && nsVersion.Minor < 14)
+            if (nsVersion.Major == 10 && nsVersion.Minor == 13)
             {
                 // [Postponed to 10.14: in bug for asking the driver to do. ][Fix finder issue for (10.13-10.?)] For Ditial OS (10.12,10.11 not)
                 bFix = true;

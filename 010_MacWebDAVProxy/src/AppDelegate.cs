@@ -188,9 +188,8 @@ namespace MacWebDAVProxy
             NSProcessInfo osInfo = new NSProcessInfo();
             NSOperatingSystemVersion system = osInfo.OperatingSystemVersion;
             LogUtil.LogInfo(String.Format("Start Running Proxy Service, Major={0}, minor={1}", system.Major, system.Minor));
-            // Minor > 13 together with Minor < 14 can never both hold, so this branch never
-            // matches; only 11.2 turns the workaround on.
-            if ((system.Major == 10) && (system.Minor > 13) && (system.Minor < 14))
+            // 10.13.x and 11.2 turn the workaround on.
+            if ((system.Major == 10) && (system.Minor == 13))
             {
                 toFix = true;
             }
@@ -580,6 +579,7 @@ namespace MacWebDAVProxy
             if (apps.Length > 1)
             {
                 NSApplication.SharedApplication.Terminate(this);
+                System.Environment.Exit(0);
             }
         }
 
@@ -801,11 +801,8 @@ namespace MacWebDAVProxy
       
 	    public static void SetAutoRun(System.Boolean bAutoRun)
 	    {
-            // Removes the last two path components of the working directory to get the path
-            // registered as the login item.
-            String dir = System.Environment.CurrentDirectory;
-            dir = dir.Remove(dir.LastIndexOf('/'));
-            dir = dir.Remove(dir.LastIndexOf('/'));
+            // The app bundle's folder is the path registered as the login item.
+            String dir = NSBundle.MainBundle.BundlePath;
             // Escapes backslashes and quotes for the AppleScript string literal; the whole script
             // is then single-quote escaped for the -e argument.
             String scriptPath = dir.Replace("\\", "\\\\").Replace("\"", "\\\"");
