@@ -240,6 +240,10 @@ namespace MacWebDAVProxy.TransferList
                         Console.WriteLine("ThreadStart - break");
                         break;
                     }
+                    if (bShowAlertView)
+                    {
+                        startRefreshDate = NSDate.Now;
+                    }
                     NSDate now = NSDate.Now;
                     double timeInterval = now.GetSecondsSince(startRefreshDate);
 

@@ -139,6 +139,11 @@ namespace MacWebDAVProxy.TransferList
                         break;
                     }
 
+                    if (bShowAlertView == true)
+                    {
+                        startRefreshDate = NSDate.Now;
+                    }
+
                     NSDate now = NSDate.Now;
                     double seconds = now.GetSecondsSince(startRefreshDate);
                     if (seconds > 5)
