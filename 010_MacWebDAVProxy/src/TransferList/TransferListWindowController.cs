@@ -120,7 +120,12 @@ namespace MacWebDAVProxy.TransferList
             Console.WriteLine ("Text Changed : " + textField.StringValue);
 
             // Clamps the typed value to 10..1000, e.g. 5 becomes 10. Parsing assumes the
-            // integer-only formatter keeps the text numeric, and an empty field would throw.
+            // integer-only formatter keeps the text numeric; an empty field is left until a number is typed.
+            int typedValue;
+            if (!int.TryParse(textField.StringValue, out typedValue))
+            {
+                return;
+            }
             if (int.Parse(textField.StringValue) > 1000)
             {
                 this.displayNumberTextField.StringValue = "1000";
@@ -173,11 +178,10 @@ namespace MacWebDAVProxy.TransferList
 
         private void OnUpdateDataHandle(TransferItem item, bool bOnlyUpdate)
         {
-            // This can run off the main thread. The data source records which rows changed, and
-            // the table is then told about them on the main thread.
-            dataSource.AddItem (item);
-
+            // This can run off the main thread. The data source is updated and records which rows
+            // changed on the main thread, and the table is then told about them there.
             InvokeOnMainThread (() => {
+                dataSource.AddItem (item);
                 UpdateCell();
             });
         }
