@@ -31,8 +31,8 @@ namespace TALRORO.DriveMapping.Code
         /// </summary>
         public static string api_host = Config.SecureUrlBase;
         /// <summary>
-        /// Each of these format strings captures api_host once, when the class is first used; later
-        /// changes to api_host do not update them.
+        /// Each of these format strings captures api_host when the class is first used, and
+        /// GetResellerInfo rebuilds them when it changes api_host.
         /// </summary>
         static string api_Logon = api_host + @"/api/secure/apilogon.aspx?username={0}&password={1}";
         static string api_CustomerInfo = api_host + @"/api/secure/customerinfo.aspx?sesID={0}";
@@ -132,9 +132,14 @@ namespace TALRORO.DriveMapping.Code
                 sInfo.CopyRight = GetAPIValue(retContent, "COPYRIGHT");
                 sInfo.SiteID = GetAPIValue(retContent, "SITEID");
                 // The host reported by the reseller replaces api_host for every later call and is
-                // persisted as "APIHost". The format strings held in the static fields were built
-                // from the old host, so they still point there.
+                // persisted as "APIHost". The format strings held in the static fields are rebuilt
+                // from the new host.
                 api_host = (Config.IsTestHost ? "http://" : "https://") + sInfo.WebSiteHost;
+                api_Logon = api_host + @"/api/secure/apilogon.aspx?username={0}&password={1}";
+                api_CustomerInfo = api_host + @"/api/secure/customerinfo.aspx?sesID={0}";
+                api_WebDAVURL = api_host + @"/api/MapDrive/getwebdav.aspx?sesID={0}&action={1}";
+                api_LogOff = api_host + @"/api/secure/apilogon.aspx?sesID={0}&logoff=true";
+                api_mobiletfactorauthentication = api_host + @"/secure/mobiletfactorauthentication.aspx?sesID={0}&DeviceID={1}&DeviceName={2}&ClientType={3}&UserAgent={4}";
                 WellaNoSystem.Instance.Host = sInfo.WebSiteHost;
                 WebDAVConfigHelper.Singleleton.SetValue("APIHost", api_host);
                 //关键文件
@@ -842,9 +847,9 @@ namespace TALRORO.DriveMapping.Code
                 };
                 getQuery.SendRequestToServer();
                 mre.WaitOne(10000);
-                // Unlike APIGetFolderDetail, a null result is not checked here, so a callback that
-                // does not arrive within 10 seconds leaves result null and this line throws.
-                if (result.status != 1 || times >= maxAccessCount)
+                // A callback that does not arrive within 10 seconds leaves result null, which ends
+                // the loop and is returned.
+                if (result == null || result.status != 1 || times >= maxAccessCount)
                 {
                     break;
                 }
@@ -917,10 +922,9 @@ namespace TALRORO.DriveMapping.Code
                 };
                 getQuery.SendRequestToServer();
                 mre.WaitOne(10000);
-                // A null result after the 10 second wait does not break the loop. The upload is
-                // sent again after a re-logon until times reaches maxAccessCount, and null can be
-                // returned.
-                if ((result != null && result.status != 1) || times >= maxAccessCount)
+                // A null result after the 10 second wait ends the loop and is returned, so the
+                // upload is not sent again.
+                if (result == null || result.status != 1 || times >= maxAccessCount)
                 {
                     break;
                 }
