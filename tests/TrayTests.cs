@@ -72,6 +72,16 @@ namespace Tests
         }
 
         [Fact]
+        public void SettingsText_PathsWithoutALetter_EachGetAFreeLetter()
+        {
+            SignIn(504, "");
+            var settings = new WebDAVSettings();
+            settings.Parse("DefaultPathsToMap=\\A::A|\\B|\\C:H:C\r\n");
+
+            Assert.Equal(new[] { "\\A:Z", "\\B:Y", "\\C:H" }, settings.DefaultPathsToMap.Select(s => s.RemotePath + ":" + s.Drive_Letter));
+        }
+
+        [Fact]
         public void DriveRecord_RoundTripsWebDAVAndSubstDrives()
         {
             SignIn(503, "");

@@ -270,7 +270,7 @@ namespace TALRORO.DriveMapping.Code
                     continue;
 
                 drive = ' ';
-                if (items.Length >= 2)
+                if (items.Length >= 2 && items[1].Length > 0)
                     drive = items[1][0];
                 driveName = "";
                 if (items.Length >= 3)
@@ -301,11 +301,13 @@ namespace TALRORO.DriveMapping.Code
                         {
                             if(!tempdHashset.Contains(drive))
                                 drive = tempdHashset.First();
+                            tempdHashset.Remove(drive);
                         }
                     }
                     else
                     {
                         drive = dHashset.First();
+                        dHashset.Remove(drive);
                     }
                 }
                 // Each piece becomes its own entry and carries its block's user fields.
