@@ -23,12 +23,13 @@ namespace TALRORO.DriveMapping.Code
                             Type type = typeof(T);
                             // Activator.CreateInstance(Type) needs T to have a public
                             // parameterless constructor.
-                            instance = Activator.CreateInstance(type) as T;
+                            T created = Activator.CreateInstance(type) as T;
                             MethodInfo mi = type.GetMethod("Initilize", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                             // Initilize is looked up by name through reflection, so renaming the
                             // abstract method breaks this lookup even though the code still
                             // compiles.
-                            mi.Invoke(instance, null);
+                            mi.Invoke(created, null);
+                            System.Threading.Volatile.Write(ref instance, created);
                         }
                     }
                 }
