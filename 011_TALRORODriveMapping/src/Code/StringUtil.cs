@@ -787,13 +787,11 @@ namespace TALRORO.DriveMapping.Code
 		/// <param name="separator">分隔符</param>
         public static int[] StrToIntArray(string str, char separator)
         {
-            // Because of else-if, only one end is trimmed. If the string starts with a separator,
-            // a trailing separator stays and gives an empty last field.
             if (str != null && str.Length > 0 && str[0] == separator)
             {
                 str = str.Substring(1);
             }
-            else if (str != null && str.Length > 0 && str[str.Length - 1] == separator)
+            if (str != null && str.Length > 0 && str[str.Length - 1] == separator)
             {
                 str = str.Substring(0, str.Length - 1);
             }
@@ -844,7 +842,7 @@ namespace TALRORO.DriveMapping.Code
             {
                 str = str.Substring(1);
             }
-            else if (str != null && str.Length > 0 && str[str.Length - 1] == separator)
+            if (str != null && str.Length > 0 && str[str.Length - 1] == separator)
             {
                 str = str.Substring(0, str.Length - 1);
             }
@@ -878,7 +876,7 @@ namespace TALRORO.DriveMapping.Code
             {
                 str = str.Substring(1);
             }
-            else if (str != null && str.Length > 0 && str[str.Length - 1] == separator)
+            if (str != null && str.Length > 0 && str[str.Length - 1] == separator)
             {
                 str = str.Substring(0, str.Length - 1);
             }
