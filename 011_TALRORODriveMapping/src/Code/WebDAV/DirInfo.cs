@@ -81,7 +81,7 @@ namespace TALRORO.DriveMapping.Code.WebDAV
         public bool isChecked
         {
             get { return _isChecked; }
-            set { _isChecked = value; NotifyPropertyChange("_isChecked"); }
+            set { _isChecked = value; NotifyPropertyChange("isChecked"); }
         }
 
         private bool _isEnabled;
