@@ -290,7 +290,7 @@ namespace TALRORO.DriveMapping.Code.WebDAV
         }
 
         /// <summary>
-        /// Starts the controller only when it is Stopped, then waits for Running with no timeout.
+        /// Starts the controller only when it is Stopped, then waits up to 10 seconds for Running.
         /// Any exception, including one from reading Status, yields false.
         /// </summary>
         public static bool CheckService(bool delayStart = false)
@@ -308,7 +308,7 @@ namespace TALRORO.DriveMapping.Code.WebDAV
                             SetDelayStartForWellaNoSvc();
                         }
                         controller.Start();
-                        controller.WaitForStatus(ServiceControllerStatus.Running);
+                        controller.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 10));
                     }
                     return true;
                 }
@@ -374,7 +374,7 @@ namespace TALRORO.DriveMapping.Code.WebDAV
                     {
                         //start service
                         controller.Start();
-                        controller.WaitForStatus(ServiceControllerStatus.Running);
+                        controller.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 10));
 
                         if (TrytoSendSecurityKey(securityCode, action, timeout))
                         {
@@ -652,7 +652,7 @@ namespace TALRORO.DriveMapping.Code.WebDAV
 
         /// <summary>
         /// A successful connection test, with an 8-second reply wait, settles it first. Otherwise a
-        /// Stopped controller is started and waited for with no timeout.
+        /// Stopped controller is started and waited for up to 10 seconds.
         /// </summary>
         public static bool CheckProxyServiceByOtherClass()
         {
@@ -669,7 +669,7 @@ namespace TALRORO.DriveMapping.Code.WebDAV
                     try
                     {
                         controller.Start();
-                        controller.WaitForStatus(ServiceControllerStatus.Running);
+                        controller.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 10));
                         if (controller.Status == ServiceControllerStatus.Stopped)
                         {
                             return false;
