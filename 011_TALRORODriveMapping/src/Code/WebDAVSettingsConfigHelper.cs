@@ -140,6 +140,20 @@ namespace TALRORO.DriveMapping.Code
         {
         }
 
+        private static string ReadRawValue(string data, string key, string fallback)
+        {
+            foreach (var line in data.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var idx = line.IndexOf('=');
+                if (idx > 0 && line.Substring(0, idx).Trim() == key)
+                {
+                    var value = line.Substring(idx + 1).Trim();
+                    return value != "" ? value : fallback;
+                }
+            }
+            return fallback;
+        }
+
 
         /// <summary>
         /// Rebuilds all six settings from the parsed file. On a missing file, an empty file or an
@@ -216,12 +230,12 @@ namespace TALRORO.DriveMapping.Code
                                             userPathsToMap += "|";
                                         }
                                         userPathsToMap += $"{item.RemotePath}:{item.Drive_Letter}:{item.DriveName}";
-                                        // History entries always reset the user auto-map flag to
-                                        // "False" and ContinueMapDefaultDrives to "True", whatever
-                                        // the file held.
-                                        mapUserDrivesAutomatically = "False";
+                                        // History entries take the user auto-map flag and
+                                        // ContinueMapDefaultDrives from the file, falling back to
+                                        // "False" and "True" when a value is missing.
+                                        mapUserDrivesAutomatically = ReadRawValue(data, MAPUSERDRIVESAUTOMATICALLY, "False");
 
-                                        continueMapDefaultDrives = "True";
+                                        continueMapDefaultDrives = ReadRawValue(data, CONTINUEMAPDEFAULTDRIVES, "True");
                                         break;
                                     default:
                                         break;
