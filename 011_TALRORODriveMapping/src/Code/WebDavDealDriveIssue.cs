@@ -51,8 +51,8 @@ namespace TALRORO.DriveMapping.Code{
                         }
 
                         string webdavUrl = Singleton<APIUtil>.Instance.GetWebDAVURL(true);
-                        // isNetWorkUp is set to false in both catch blocks and never set back to
-                        // true here. After the first exception each pass just waits 60 seconds.
+                        // isNetWorkUp is set to false in both catch blocks. The pass after an
+                        // exception just waits 60 seconds and then sets it back to true.
                         if (isNetWorkUp)
                         {
                             LogUtil.LogInfo("Monitor thread ===> Network check passed.\r");
@@ -216,6 +216,7 @@ namespace TALRORO.DriveMapping.Code{
                                 Thread.Sleep(1000);
                                 if (isShoutingdown) break;
                             }
+                            isNetWorkUp = true;
                         }
                     }
                     catch (NetworkInformationException ex)
