@@ -85,12 +85,13 @@ namespace TALRORO.DriveMapping.Control
             };
             IsModeless = false;
 
-            // Every factory here passes no second argument, so each dialog built by this class
-            // subscribes to the static NetworkAddressChanged event. A nonzero value is the only
-            // way to skip the subscription.
+            // A dialog built with the default second argument subscribes to the static
+            // NetworkAddressChanged event until it closes. A nonzero value is the only way to
+            // skip the subscription.
             if (ifNeedAutoCloseDialogue == 0)
             {               
                 NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(AddressChangedCallback);
+                this.Closed += (s, a) => NetworkChange.NetworkAddressChanged -= AddressChangedCallback;
             }
         }
         /// <summary>
@@ -603,13 +604,13 @@ namespace TALRORO.DriveMapping.Control
         }
 
         /// <summary>
-        /// ifNeedAutoCloseDialogue is not passed to the constructor, so this dialog also subscribes
-        /// to the network-change close.
+        /// ifNeedAutoCloseDialogue is passed to the constructor, so a nonzero value keeps this
+        /// dialog out of the network-change close.
         /// </summary>
         public static bool? ShowYesOrNoWithCloseOption(string msg, Window owner, string yesBtnStr = "", string noBtnStr = "", int okBtnWidth = 0, int ifNeedAutoCloseDialogue = 0)
         {
             owner.Activate();
-            CustomMsgBox messageBox = new CustomMsgBox(true);
+            CustomMsgBox messageBox = new CustomMsgBox(true, ifNeedAutoCloseDialogue);
             messageBox.Owner = owner;
             messageBox.Message = msg;
             if (!String.IsNullOrEmpty(yesBtnStr))
@@ -667,7 +668,7 @@ namespace TALRORO.DriveMapping.Control
             CustomMsgBox pop = new CustomMsgBox(false);
             pop.Width = 545;
 
-            pop.SetLockUnlockByOtherPopMessage(lables, labelDetails, isCheckBoxChecked, path, unlockTime);
+            pop.SetLockUnlockByOtherPopMessage(lables, labelDetails, bLock, path, unlockTime);
 
             pop.Path = path;
             if (!bLock)
@@ -732,8 +733,9 @@ namespace TALRORO.DriveMapping.Control
                 messageBox.Title = title;
             }
 
-            // With the default customBtnWidth of 0, the custom button has zero width.
-            messageBox.btnCustom.Width = customBtnWidth;
+            // With the default customBtnWidth of 0, the custom button keeps its own width.
+            if (customBtnWidth != 0)
+                messageBox.btnCustom.Width = customBtnWidth;
             messageBox.btnCustom.Visibility = Visibility.Visible;
             messageBox.rtEvent = CustomBtnClick;
             messageBox.btnCustom.Content = customBtnStr;
