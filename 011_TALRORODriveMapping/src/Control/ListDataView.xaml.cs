@@ -21,7 +21,8 @@ namespace TALRORO.DriveMapping.Control
     public partial class ListDataView : System.Windows.Controls.ListBox
     {
         /// <summary>
-        /// Once Items.Count exceeds this value, CountAdd drops the oldest entry before adding. Only
+        /// Once Items.Count exceeds this value, CountAdd drops the oldest entry that is not an
+        /// unfinished download before adding. Only
         /// one entry is dropped per call, so lowering it later trims the list gradually.
         /// </summary>
         int _limitQuntity = 100;
@@ -153,7 +154,9 @@ namespace TALRORO.DriveMapping.Control
             if (this.Items.Count > _limitQuntity)
             {
                 int lastIndex = this.Items.Count - 1;
-                var dataitem = (DataItems)this.Items[lastIndex];
+                while (lastIndex >= 0 && IsUnfinishedDownload(this.Items[lastIndex] as DataItems))
+                    lastIndex--;
+                var dataitem = lastIndex >= 0 ? (DataItems)this.Items[lastIndex] : null;
                 if (dataitem != null)
                 {
                     try
@@ -189,6 +192,13 @@ namespace TALRORO.DriveMapping.Control
         public void SetLimitQutity(int qutity)
         {
             _limitQuntity = qutity;
+        }
+
+        private static bool IsUnfinishedDownload(DataItems item)
+        {
+            return item != null && item._listItem != null
+                && item._listItem.Action == DataContract.Command.TransferAction.Download
+                && item._listItem.Precentage != 100d;
         }
     }
 }
