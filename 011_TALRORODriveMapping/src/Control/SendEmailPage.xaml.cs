@@ -775,7 +775,7 @@ namespace TALRORO.DriveMapping.Control
                 int charPixelWidth = folderLength / folder.Length;
                 int result = (textBoxWidth - fileNameLength) / charPixelWidth - 1;
 
-                if (result > 0 && result - 1 <= folder.Length)
+                if (result > 0 && result <= folder.Length)
                 {
                     folder = folder.Substring(0, result);
                     folderTrimmed = true;
