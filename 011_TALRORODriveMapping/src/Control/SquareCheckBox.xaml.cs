@@ -101,7 +101,7 @@ namespace TALRORO.DriveMapping.Control {
         /// </summary>
         public SquareCheckBox() {
             Loaded += (sender, e) => {
-                if (!double.IsNaN(IconSize)) {
+                if (!double.IsNaN(IconSize) && IconSize > 0) {
                     ExternalBorder.Width = IconSize;
                     ExternalBorder.Height = IconSize;
                     tbMain.Margin = new Thickness(IconSize * 1.25, 0, 0, 0);
