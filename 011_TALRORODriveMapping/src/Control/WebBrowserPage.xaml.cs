@@ -21,6 +21,10 @@ namespace TALRORO.DriveMapping.Control {
         /// 執行結果回傳
         /// </summary>
         public FuncResult<bool> _result = new FuncResult<bool>();
+        /// <summary>
+        /// 允許回傳結果的頁面來源
+        /// </summary>
+        internal Uri _origin = null;
 
         /// <summary>
         /// 建構
@@ -41,6 +45,7 @@ namespace TALRORO.DriveMapping.Control {
             wbr.Height = this.Height - 38;
             wbr.Width = this.Width - 2;
             SetEventHandler();
+            Uri.TryCreate(Convert.ToString(_url), UriKind.Absolute, out _origin);
             RedirectTo(_url);
         }
 
@@ -75,6 +80,11 @@ namespace TALRORO.DriveMapping.Control {
         /// </summary>
         /// <param name="jsscript">網頁JS送出來的內容</param>
         public void notify(string jsscript) {
+            Uri src = win.wbr != null ? win.wbr.Source : null;
+            if (src == null || win._origin == null || !src.IsAbsoluteUri ||
+                Uri.Compare(src, win._origin, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0) {
+                return;
+            }
             string[] strAry = TALRORO.Common.Util.StringUtil.StrToStrArray(jsscript, '|');
             if (strAry.Length == 2 && string.Compare(strAry[0], "PassedTFactAuthentication", true) == 0) {
                 win._result.Result = true;
