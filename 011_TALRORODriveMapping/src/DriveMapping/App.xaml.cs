@@ -299,7 +299,7 @@ namespace DriveMapping
         protected override void OnExit(ExitEventArgs e)
         {
             // The shared singletons are released before the base exit runs.
-            TALRORO.Common.WellaNoSystem.Instance.IsShuttingDown = false;
+            TALRORO.Common.WellaNoSystem.Instance.IsShuttingDown = true;
             SingletonController.CleanUp();
             base.OnExit(e);
         }
@@ -1118,10 +1118,16 @@ namespace DriveMapping
                                 webDAV.SetupWebDAVURL(wellaNoWebDAV);
                                 // Drives mapped from the command line always get the fixed label
                                 // "My Cloud Storage".
-                                webDAV.Install("My Cloud Storage", driveLetter);
-                                webDAV.OpenDrive();
+                                if (webDAV.Install("My Cloud Storage", driveLetter))
+                                {
+                                    webDAV.OpenDrive();
 
-                                Console.WriteLine("Map cloud drive successfully...");
+                                    Console.WriteLine("Map cloud drive successfully...");
+                                }
+                                else
+                                {
+                                    Console.WriteLine("Failed to map drive");
+                                }
                             }
                             catch (Exception ex)
                             {
