@@ -362,7 +362,7 @@ namespace TALRORO.DriveMapping.MainUI.PathLengthExceedsLimit
                                 // non-share drive root or the reverse.
                                 if ((IsMySharePath && IsDirSharePath) || ((!IsMySharePath) && (!IsDirSharePath)))
                                 {
-                                    if (cloudPath.IndexOf(cloudAndLocalPathFromDirInfo.Item1, StringComparison.OrdinalIgnoreCase) >= 0)
+                                    if (cloudPath.StartsWith(cloudAndLocalPathFromDirInfo.Item1, StringComparison.OrdinalIgnoreCase))
                                     {
                                         // A match against a bare root would make every path a
                                         // candidate, so the root length must exceed 2 characters
@@ -371,7 +371,7 @@ namespace TALRORO.DriveMapping.MainUI.PathLengthExceedsLimit
                                         if ((IsMySharePath && cloudAndLocalPathFromDirInfo.Item1.Length > 2) || (!IsMySharePath && cloudAndLocalPathFromDirInfo.Item1.Length > 1))
                                         {
                                             // Because the cloud share path is very long, it may have been reduced. This does not mean that the local path must not be too long
-                                            if (cloudPath.Length > cloudAndLocalPathFromDirInfo.Item1.Length)
+                                            if (cloudPath.Length > cloudAndLocalPathFromDirInfo.Item1.Length && cloudPath[cloudAndLocalPathFromDirInfo.Item1.Length] == '\\')
                                             {
                                                 // The part of the cloud path below the drive's cloud
                                                 // root becomes the path under the drive letter. For
