@@ -521,14 +521,14 @@ namespace TALRORO.DriveMapping.MainUI.PathLengthExceedsLimit
                 }
                 else if (System.IO.Directory.Exists(sourceFile))
                 {
-                    // For a folder, the extension label is not used in the target name.
-                    destinationFile = "\\\\?\\" + _localParentPath + "\\" + renameTextBox.Text;
+                    // For a folder, the extension label is part of the target name as well.
+                    destinationFile = "\\\\?\\" + _localParentPath + "\\" + renameTextBox.Text + extensionTextBlock.Text;
                     System.IO.Directory.Move(sourceFile, destinationFile);
                     int selectIndex = PathsListView.SelectedIndex;
                     if (selectIndex != -1)
                     {
                         var pItem = LongPathItems[selectIndex];
-                        pItem.Name = renameTextBox.Text;
+                        pItem.Name = renameTextBox.Text + extensionTextBlock.Text;
                         pItem.Path = _localParentPath + "\\" + pItem.Name;
                         pItem.PathLength = pItem.Path.Length;
                         string msg = TALRORO.DriveMapping.Code.ResManager.GetResString("SelectedLongPathLength");
