@@ -100,7 +100,7 @@ namespace TALRORO.DriveMapping.MainUI.Search
                         return value.ToString();
                     }
                     //如果没有获取到FriendlyTypeName，使用默认值
-                    return key.GetValue("").ToString();
+                    return key.GetValue("")?.ToString();
                 }
             }
             return null;
@@ -112,9 +112,8 @@ namespace TALRORO.DriveMapping.MainUI.Search
         /// </summary>
         public static string GetFileTypeDescriptionEx(string path, bool bFolder)
         {
-            // SHGFI_ICON asks the shell for an icon handle, but this method only uses the type
-            // name and never frees that handle.
-            uint flags = SHGFI_TYPENAME | SHGFI_ICON;
+            // Only the type name is requested; this method uses no icon handle.
+            uint flags = SHGFI_TYPENAME;
             if (!bFolder)
             {
                 flags |= SHGFI_USEFILEATTRIBUTES;
