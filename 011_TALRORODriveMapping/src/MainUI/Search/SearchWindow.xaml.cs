@@ -1192,12 +1192,12 @@ namespace TALRORO.DriveMapping.MainUI.Search
 
         /// <summary>
         /// An end earlier than the start is replaced by the start plus one day. Otherwise only the
-        /// date part of the chosen end is kept, combined with the current time of day. This reads
-        /// startDatePicker.SelectedDate.Value, so the start picker must hold a date.
+        /// date part of the chosen end is kept, combined with the current time of day. The start
+        /// comparison only applies when the start picker holds a date.
         /// </summary>
         private void SetEndDatePickerBySetting(DateTime selectedDate)
         {
-            if (selectedDate < startDatePicker.SelectedDate.Value)//startDate要加一天后有效
+            if (startDatePicker.SelectedDate.HasValue && selectedDate < startDatePicker.SelectedDate.Value)//startDate要加一天后有效
             {
 
                 DateTime now = DateTime.Now;
