@@ -479,6 +479,18 @@ namespace TALRORO.DriveMapping.MainUI.Search
                             );
                         }
                     }
+                    else
+                    {
+                        Application.Current.Dispatcher.Invoke(() =>
+                        {
+                            UpdateTextBoxPath(inputTreeItem.MappedLocalPath, inputTreeItem.ServerPath);
+                            inputTreeItem.IsSelected = true;
+                            inputTreeItem.BringIntoView();
+
+                            treeView.Focus();
+                        }
+                        );
+                    }
                 }
             }
         }
