@@ -322,7 +322,7 @@ namespace TALRORO.DriveMapping.MainUI
                 // "Never expires" is stored as the latest date DateTime can hold to the minute,
                 // formatted as text, not as an empty value.
                 DateTime aDate = new DateTime(9999, 12, 31, 23, 59, 00);
-                shareListDetail.ExpirationDate = aDate.ToString("MM/dd/yyyy HH:mm:ss.fff");
+                shareListDetail.ExpirationDate = aDate.ToString("MM/dd/yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
             }
             else
             {
