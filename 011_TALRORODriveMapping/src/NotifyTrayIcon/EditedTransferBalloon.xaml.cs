@@ -142,7 +142,7 @@ namespace TALRORO.DriveMapping.NotifyTrayIcon
         /// </summary>
         private void grid_MouseLeave(object sender, MouseEventArgs e)
         {
-            if (_item.Precentage >= 100)
+            if (_item != null && _item.Precentage >= 100)
             {
                 Animation_Click();
             }
