@@ -559,7 +559,15 @@ namespace TALRORO.DriveMapping.Options
                 {
                     // If a plain delete throws, this falls back to an elevated cmd "RD /S /Q" on
                     // both whole log folders, which removes every file in them, perf.log included.
-                    string re = CMDDelete("\"" + serPath + "\" \"" + uiPath + "\"");
+                    string re;
+                    try
+                    {
+                        re = CMDDelete("\"" + serPath + "\" \"" + uiPath + "\"");
+                    }
+                    catch (Exception ex)
+                    {
+                        re = ex.Message;
+                    }
                     if (!string.IsNullOrEmpty(re))
                     {
                         LogUtil.LogError("\"" + serPath + "\" \"" + uiPath + "\" --- " + re);
