@@ -106,9 +106,9 @@ namespace TALRORO.DriveMapping.Options
             {
                 HideLoading();
                 // A false result means the stored password did not match or no password exists.
-                // Either way the current-password row is hidden, and Save then branches on
-                // bSetSSOPassword alone.
-                if (!result)
+                // The current-password row is hidden only when no password exists, and Save then
+                // branches on bSetSSOPassword alone.
+                if (!result && !bSetSSOPassword)
                 {
                     this.CurrentPasswordTextBlock.Visibility = System.Windows.Visibility.Collapsed;
                     this.DescriptionChangePasswordTextBlock.Text = OptionControlBase.GetResString("NeedToSetPassword");
@@ -131,12 +131,24 @@ namespace TALRORO.DriveMapping.Options
         }
 
         /// <summary>
-        /// Sets a first password for an account that has none. No current password is sent, and the
-        /// empty and match checks in CheckPasswordState are not applied here.
+        /// Sets a first password for an account that has none. No current password is sent, and only
+        /// the new-password empty and match checks are applied here.
         /// </summary>
         private void changeSSOPasswordFun()
         {
             string updatePassword = this.txtNewPassword.Password;
+
+            if (string.IsNullOrEmpty(updatePassword))
+            {
+                CustomMsgBox.Show(OptionControlBase.GetResString("ChangePWDEnterNewPWD"), this._windowBase, "");
+                return;
+            }
+
+            if (updatePassword != this.txtConfirmNewPassword.Password)
+            {
+                CustomMsgBox.Show(OptionControlBase.GetResString("ChangePWDNotMatch"), this._windowBase, "");
+                return;
+            }
 
             this.btnSaveChange.IsEnabled = false;          
 
@@ -183,6 +195,11 @@ namespace TALRORO.DriveMapping.Options
                 // Runs on both success and failure, so Save is enabled again once the request
                 // finishes, times out or is rejected.
                 this.btnSaveChange.IsEnabled = true;
+
+                if (Config.IsResellerVersion)
+                {
+                    WellaNoSystem.Instance.Host = Code.Singleton<WebDAVSystem>.Instance.resellerInfo.WebSiteHost;
+                }
             });
 
 
@@ -288,7 +305,7 @@ namespace TALRORO.DriveMapping.Options
                             this.confirmPSWTextBox.Text = "";
 
                             // Restores the reseller host that was switched earlier in this method.
-                            // This runs only on the path that reaches the change request.
+                            // The failed-check path below restores it as well.
                             if (Config.IsResellerVersion)
                             {
                                 WellaNoSystem.Instance.Host = Code.Singleton<WebDAVSystem>.Instance.resellerInfo.WebSiteHost;
@@ -300,6 +317,11 @@ namespace TALRORO.DriveMapping.Options
                         // Reached when the current password is wrong or the check timed out; both
                         // show the same message.
                         CustomMsgBox.Show(OptionControlBase.GetResString("ChangePWDCurPWDWrong"), this._windowBase, "");
+
+                        if (Config.IsResellerVersion)
+                        {
+                            WellaNoSystem.Instance.Host = Code.Singleton<WebDAVSystem>.Instance.resellerInfo.WebSiteHost;
+                        }
                     }
                     this.btnSaveChange.IsEnabled = true;
                 });
