@@ -121,6 +121,14 @@ namespace Tests
             Assert.Null(Registry.ClassesRoot.OpenSubKey(@"CLSID\" + clsid));
             Assert.False(File.Exists(dir + "CloudDriveLockByOwner.dll"));   // moved aside, then purged:
             new ShellServerRegistrationManager.Application().Run(new[] { "deleteAllFiesType" });
+
+            // Uninstalling all types still unregisters when the proxy service cannot be removed
+            // (Mono has no service uninstall).
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CloudDriveLockByOwner.dll"), dir + "CloudDriveLockByOwner.dll");
+            new ShellServerRegistrationManager.Application().Run(new[] { "install", "CloudDriveLockByOwner.dll" });
+            Assert.NotNull(Registry.LocalMachine.OpenSubKey(overlayKey));
+            new ShellServerRegistrationManager.Application().Run(new[] { "uninstallType", "AllTypes" });
+            Assert.Null(Registry.LocalMachine.OpenSubKey(overlayKey));
         }
 
         /// <summary>

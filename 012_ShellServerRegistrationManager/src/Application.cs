@@ -235,10 +235,12 @@ namespace ShellServerRegistrationManager
         void InstallOrUninstallAllType(bool bIntall)
         {
              
-            // Service removal runs first. An exception here reaches Run's handler, and then none
-            // of the unregistration below runs.
+            // Service removal runs first. An exception here is only logged, and the
+            // unregistration below still runs.
             if (!bIntall)
             {
+                try
+                {
                 //try to delete service
                 File.Delete(@"C:\ProgramData\WellaNo\WebDAVcache\ShellServerRegistrationManagerLog\UninstallService.txt");
 
@@ -258,6 +260,11 @@ namespace ShellServerRegistrationManager
                 Installer.Uninstall(null);
 
                 LogWriterHelper.logWriter.SaveLog("InstallOrUninstallAllType try to delete service", true);
+                }
+                catch (Exception ex)
+                {
+                    LogWriterHelper.logWriter.SaveLog("InstallOrUninstallAllType delete service ex=" + ex.Message + ".", false);
+                }
 
 
             }
