@@ -215,7 +215,7 @@ namespace WebDAVProxyCore.Command
         {
             // Retries are possible only when a body up to 10 MB is buffered; larger bodies are
             // streamed once from the client.
-            int maxRetry = 5;
+            int maxRetry = this._request.ContentLength >= 10 * 1024 * 1024 ? 0 : 5;
             //For upload file, buffer the body in memory so it can be resent.
             System.IO.MemoryStream msBody = new System.IO.MemoryStream();
             if (this._request.ContentLength > 0 && this._request.ContentLength < 10 * 1024 * 1024) //If file is bigger than 10M, we won't offload it.
@@ -232,8 +232,8 @@ namespace WebDAVProxyCore.Command
                 }
                 maxRetry = 5;
             }
-            // Up to 6 attempts with waits of 1, 2, 4, 8, 16 and 32 seconds after each server
-            // disconnect.
+            // Up to 6 attempts with waits of 1, 2, 4, 8 and 16 seconds after each server
+            // disconnect; the last failure is passed on to the caller.
             for (int j = 0; j <= maxRetry; j++)
             {
                 try
@@ -243,6 +243,8 @@ namespace WebDAVProxyCore.Command
                 }
                 catch (ServerDisconnectException)
                 {
+                    if (j >= maxRetry)
+                        throw;
                     // The delay doubles each time: 1000 * 2^j milliseconds, e.g. j = 3 gives 8000
                     // ms.
                     int delayMs = StringUtil.StrToInt(1000 * Math.Pow(2, j));
@@ -409,13 +411,15 @@ namespace WebDAVProxyCore.Command
             }
             catch (System.IO.IOException ex)
             {
-                // A server I/O failure becomes ServerDisconnectException, which RelayRequest
-                // retries.
+                // A server I/O failure before the response header is read becomes
+                // ServerDisconnectException, which RelayRequest retries.
                 serverReply.Close();
                 if (_reqCacheToDelete != null)
                 {
                     _reqCacheToDelete.Delete();
                 }
+                if (responseHeader != null)
+                    throw new Exception("Server disconnected while relaying response, path:" + _request.RequestPath + " " + ex.Message, ex);
                 throw new ServerDisconnectException(ex.Message);
             }
             catch (ClientDisconnectException ex)
