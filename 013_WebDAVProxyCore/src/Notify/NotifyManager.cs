@@ -55,12 +55,12 @@ namespace WebDAVProxyCore.Notify
         {
             try
             {
-                subscriber.Add(client);
+                lock (subscriber) { subscriber.Add(client); }
                 client.RemoteClosedHandler += () =>
                     {
                         // A closed client is dropped from the broadcast list used by Send and
                         // SendAsync.
-                        subscriber.Remove(client);
+                        lock (subscriber) { subscriber.Remove(client); }
                     };
                 client.StopTransferHandler += (stopTransfer) =>
                     {
@@ -152,7 +152,9 @@ namespace WebDAVProxyCore.Notify
         {
             // There is no catch here, so an exception from one client stops the sends to the
             // clients after it and reaches the caller.
-            foreach (var item in subscriber)
+            List<NotifyClient> snapshot;
+            lock (subscriber) { snapshot = subscriber.ToList(); }
+            foreach (var item in snapshot)
             {
                 item.SendMessage(command);
             }
@@ -162,7 +164,9 @@ namespace WebDAVProxyCore.Notify
             try
             {
                 // An exception from one client is logged, but the clients after it are skipped.
-                foreach (var item in subscriber)
+                List<NotifyClient> snapshot;
+                lock (subscriber) { snapshot = subscriber.ToList(); }
+                foreach (var item in snapshot)
                 {
                     item.SendMessageAsync(command);
                 }
