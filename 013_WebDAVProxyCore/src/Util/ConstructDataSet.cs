@@ -197,6 +197,7 @@ namespace WebDAVProxyCore.Util
             count = 0;
             if (string.IsNullOrEmpty(sessionID))
             {
+                fRet = null;
                 for (var times = 0; times < 5; times++)
                 {
                     if (string.IsNullOrEmpty(userLogname) || string.IsNullOrEmpty(password))
