@@ -90,7 +90,11 @@ namespace WebDAVProxyCore.Util
                             using (CryptoStream reader = new CryptoStream(from, decryptor, CryptoStreamMode.Read))
                             {
                                 plainTextBytes = new byte[valueBytes.Length];
-                                decryptedByteCount = reader.Read(plainTextBytes, 0, plainTextBytes.Length);
+                                int read;
+                                while ((read = reader.Read(plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
+                                {
+                                    decryptedByteCount += read;
+                                }
                                 if (decryptedByteCount != valueBytes.Length)
                                 {
                                     var tmpBytes = new byte[decryptedByteCount];
