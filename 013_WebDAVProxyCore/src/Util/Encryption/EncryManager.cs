@@ -53,6 +53,7 @@ namespace WebDAVProxyCore.Util.Encryption
                 }
                 catch (IOException)
                 {
+                    throw;
                 }
                 iPos += 16;
             }
@@ -61,6 +62,8 @@ namespace WebDAVProxyCore.Util.Encryption
             if (iLast > (long)0)
             {
                 btData = new byte[iLast];
+                fileStream.Position = len128;
+                ReadFully(fileStream, btData, 0, btData.Length);
                 for (iPos = len128; iPos < iLen; iPos++)
                 {
                     btData[iPos - len128] = (byte)((byte)255 - btData[iPos - len128]);
@@ -71,6 +74,7 @@ namespace WebDAVProxyCore.Util.Encryption
                 }
                 catch (IOException)
                 {
+                    throw;
                 }
             }
             return 0;
@@ -84,7 +88,10 @@ namespace WebDAVProxyCore.Util.Encryption
             byte[] headerData = new byte[128];
             try
             {
-                inputStream.Read(headerData, 0, headerData.Length);
+                if (ReadFully(inputStream, headerData, 0, headerData.Length) < headerData.Length)
+                {
+                    return -1;
+                }
                 headerInfo.ParseHeader(headerData);
                 long crc = CRC32Util.GetCheckSum(password);
                 if ((long)headerInfo.dwCRCPSW != crc)
@@ -105,6 +112,7 @@ namespace WebDAVProxyCore.Util.Encryption
             }
             catch (Exception)
             {
+                return -1;
             }
             int len128 = (int)(iLen / 16 * 16);
             int iPos = 0;
@@ -134,6 +142,7 @@ namespace WebDAVProxyCore.Util.Encryption
                 }
                 catch (IOException)
                 {
+                    return -1;
                 }
                 iPos += btData.Length;
             }
@@ -144,10 +153,14 @@ namespace WebDAVProxyCore.Util.Encryption
                 btTemp = new byte[iLen - len128];
                 try
                 {
-                    inputStream.Read(btTemp, 0, btTemp.Length);
+                    if (ReadFully(inputStream, btTemp, 0, btTemp.Length) < btTemp.Length)
+                    {
+                        return -1;
+                    }
                 }
                 catch (IOException)
                 {
+                    return -1;
                 }
 				
                 for (iPos = len128; iPos < iLen; iPos++)
@@ -160,9 +173,23 @@ namespace WebDAVProxyCore.Util.Encryption
                 }
                 catch (IOException)
                 {
+                    return -1;
                 }
             }
             return 0;
+        }
+
+        private static int ReadFully(Stream stream, byte[] buffer, int offset, int count)
+        {
+            int total = 0;
+            while (total < count)
+            {
+                int read = stream.Read(buffer, offset + total, count - total);
+                if (read <= 0)
+                    break;
+                total += read;
+            }
+            return total;
         }
     }
 }
