@@ -21,11 +21,11 @@ namespace WebDAVProxyCore.Util
         /// </summary>
         public static TcpState GetState(this TcpClient tcpClient)
         {
-            // Looks the socket up in the machine-wide TCP table by local endpoint; Unknown means
+            // Looks the socket up in the machine-wide TCP table by local and remote endpoint; Unknown means
             // the connection is no longer listed.
             var foo = IPGlobalProperties.GetIPGlobalProperties()
               .GetActiveTcpConnections()
-              .FirstOrDefault(x => x.LocalEndPoint.Equals(tcpClient.Client.LocalEndPoint));
+              .FirstOrDefault(x => x.LocalEndPoint.Equals(tcpClient.Client.LocalEndPoint) && x.RemoteEndPoint.Equals(tcpClient.Client.RemoteEndPoint));
 
             if (foo == null)
                 return TcpState.Unknown;
