@@ -15,7 +15,7 @@ namespace WebDAVProxyCore.Util
             {
                 Directory.CreateDirectory(cachePath);
             }
-            BaseCachePath = Path.Combine(cachePath, WellaNoSystem.Instance?.Customer?.CustomerID.ToString());
+            BaseCachePath = Path.Combine(cachePath, WellaNoSystem.Instance?.Customer?.CustomerID.ToString() ?? string.Empty);
             if (!Directory.Exists(BaseCachePath))
             {
                 Directory.CreateDirectory(BaseCachePath);
