@@ -345,9 +345,8 @@ namespace WebDAVProxyCore.Util
                     drivePath = drivePath.Replace("#WellaNo#", "-");
                     if (cloudFilePath.StartsWith(drivePath + "/", StringComparison.OrdinalIgnoreCase))
                     {
-                        // Replace removes every occurrence of the prefix, not just the leading
-                        // one.
-                        string _filePath = cloudFilePath.Replace(drivePath, "");
+                        // Only the leading prefix is removed; later occurrences are kept.
+                        string _filePath = cloudFilePath.Substring(drivePath.Length);
                         if (_filePath.StartsWith("/"))
                         {
                             _filePath = _filePath.Substring(1);
