@@ -201,6 +201,7 @@ namespace WebDAVProxyCore.Util
                 // 300 seconds. The key name is looked up exactly as spelled.
                 int sendreceivetimeout = StringUtil.StrToInt(DictUtil.GetValueWithDefault("webdavReadWrieTimeout", "300"));
                 regHelper.SetDWORDValue(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Services\WebClient\Parameters", @"SendReceiveTimeoutInSec", sendreceivetimeout);
+                result = (regHelper.strRegError == null);
             }
             catch (System.Exception)
             {
