@@ -38,8 +38,6 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
             // Keys are lower-case so they match the lookup in FindProccess. A null extension
             // throws here.
             fileExtension = fileExtension.ToLower();
-            // An account that cannot be resolved throws here, and the exception is not caught in
-            // Scan.
             GetWindowsIdentity();
 
             FileExtensionAssociatedWithApps fa = new FileExtensionAssociatedWithApps();
@@ -145,8 +143,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
 
 
         /// <summary>
-        /// Looks up the SID once and reuses it afterwards. NTAccount.Translate throws if the
-        /// account name cannot be mapped.
+        /// Looks up the SID of the account this process runs as once and reuses it afterwards.
         /// </summary>
         public void GetWindowsIdentity()
         {
@@ -155,8 +152,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                 return;
             }
 
-            NTAccount f = new NTAccount("WellaNo");
-            SecurityIdentifier s = (SecurityIdentifier)f.Translate(typeof(SecurityIdentifier));
+            SecurityIdentifier s = WindowsIdentity.GetCurrent().User;
             windowsIdentity = s.ToString();
         }
 
