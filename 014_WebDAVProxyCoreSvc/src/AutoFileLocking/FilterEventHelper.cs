@@ -107,7 +107,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                     return;
 
                 // add ".exe"
-                if (!processName.EndsWith(".exe"))
+                if (!processName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                     processName += ".exe";
 
                 blacklist.Add(processName);
@@ -179,7 +179,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
         {
             try
             {
-                if (!processName.EndsWith(".exe"))
+                if (!processName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                     processName += ".exe";
 
                 fileExtension = fileExtension.ToLower();
@@ -251,7 +251,7 @@ namespace WebDAVProxyCoreSvc.AutoFileLocking
                 
 
             // Matches "winword" against "winword.exe" in the list.
-            if (!processName.EndsWith(".exe"))
+            if (!processName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                 processName += ".exe";
 
             lock (lockBlacklist)
