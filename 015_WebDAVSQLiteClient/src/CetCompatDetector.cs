@@ -14,8 +14,8 @@ namespace WebDAV.SQLiteClient
         // PROCESS_MITIGATION_POLICY.ProcessUserShadowStackPolicy
         private const int ProcessUserShadowStackPolicy = 15;
 
-        // Flag bit checked in PE OptionalHeader.DllCharacteristics
-        private const ushort IMAGE_DLLCHARACTERISTICS_EXPLICIT_CET_COMPAT = 0x4000;
+        // Flag bit checked in the PE extended DLL characteristics (debug directory entry)
+        private const ushort IMAGE_DLLCHARACTERISTICS_EXPLICIT_CET_COMPAT = 0x0001;
 
         private static string _logPath;
 
@@ -233,16 +233,43 @@ namespace WebDAV.SQLiteClient
                 // This only checks enough bytes for the magic. The flags offset is checked
                 // separately once the magic is known.
                 if (e_lfanew < 0 || e_lfanew + 24 + 2 > all.Length) return false;
-                // Magic is read at e_lfanew + 28
-                int optHeaderOffset = e_lfanew + 4 + 24;
+                // Magic is read at e_lfanew + 24
+                int optHeaderOffset = e_lfanew + 4 + 20;
                 ushort magic = BitConverter.ToUInt16(all, optHeaderOffset);
-                // Flags are read at offset 70 (PE32+) or 62 (otherwise) from there
-                int dllCharsOff = (magic == 0x20B) ? optHeaderOffset + 70 : optHeaderOffset + 62;
+                // Flags are read at offset 70 (PE32+ and PE32) from there
+                int dllCharsOff = optHeaderOffset + 70;
                 if (dllCharsOff + 2 > all.Length) return false;
-                ushort flags = BitConverter.ToUInt16(all, dllCharsOff);
-                return (flags & IMAGE_DLLCHARACTERISTICS_EXPLICIT_CET_COMPAT) != 0;
+                return (ReadExDllCharacteristics(all, e_lfanew, optHeaderOffset, magic) & IMAGE_DLLCHARACTERISTICS_EXPLICIT_CET_COMPAT) != 0;
             }
             catch { return false; }
+        }
+
+        private static uint ReadExDllCharacteristics(byte[] all, int e_lfanew, int optHeaderOffset, ushort magic)
+        {
+            int dirBase = optHeaderOffset + ((magic == 0x20B) ? 112 : 96);
+            if (BitConverter.ToUInt32(all, dirBase - 4) <= 6) return 0;
+            uint debugRva = BitConverter.ToUInt32(all, dirBase + 6 * 8);
+            uint debugSize = BitConverter.ToUInt32(all, dirBase + 6 * 8 + 4);
+            int sections = BitConverter.ToUInt16(all, e_lfanew + 6);
+            int secBase = optHeaderOffset + BitConverter.ToUInt16(all, e_lfanew + 20);
+            int debugOff = -1;
+            for (int s = 0; s < sections; s++)
+            {
+                int sh = secBase + s * 40;
+                uint va = BitConverter.ToUInt32(all, sh + 12);
+                uint rawSize = BitConverter.ToUInt32(all, sh + 16);
+                uint rawPtr = BitConverter.ToUInt32(all, sh + 20);
+                if (debugRva >= va && debugRva - va < rawSize) { debugOff = (int)(rawPtr + (debugRva - va)); break; }
+            }
+            if (debugOff < 0) return 0;
+            for (uint i = 0; i + 28 <= debugSize; i += 28)
+            {
+                int entry = debugOff + (int)i;
+                if (BitConverter.ToUInt32(all, entry + 12) != 20) continue;
+                if (BitConverter.ToUInt32(all, entry + 16) < 4) return 0;
+                return BitConverter.ToUInt32(all, (int)BitConverter.ToUInt32(all, entry + 24));
+            }
+            return 0;
         }
 
         /// <summary>
