@@ -100,13 +100,14 @@ namespace WebDAV.SQLiteClient
             return _cache.GetCount();
         }
 
-        // Clear all items from the cache
+        // Clear all CloudCache items from the cache
         public static void Clear()
         {
-            // Clear all items from the cache
+            // Clear all CloudCache items from the cache
             foreach (var item in _cache.ToList())
             {
-                _cache.Remove(item.Key);
+                if (item.Key.StartsWith("CloudCache_", StringComparison.Ordinal))
+                    _cache.Remove(item.Key);
             }
         }
 
