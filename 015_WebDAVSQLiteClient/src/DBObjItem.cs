@@ -157,7 +157,7 @@ namespace WebDAV.SQLiteClient
 
         public void CreateShareRootFile()
         {
-            var root = this.SearchFolderByNamePath("My Storage", "\\\\"); //Only My Storage
+            var root = this.SearchFolderByNamePath("WellaNoShare", "\\\\"); //Only the share root
             if (null != root)
                 return;
 
@@ -440,7 +440,7 @@ namespace WebDAV.SQLiteClient
             {
                 // A prefix match removes the path and everything stored under it. Single quotes
                 // are doubled so the value stays inside the literal.
-                string sql = "Delete from " + DBObjItem.DATABASE_NAME + " where ObjPath like '" + keyWords.Replace("'", "''") + "%' and currentUserID=" + this.custID.ToString();
+                string sql = "Delete from " + DBObjItem.DATABASE_NAME + " where (ObjPath = '" + keyWords.Replace("'", "''") + "' or ObjPath like '" + keyWords.Replace("'", "''") + (keyWords.EndsWith(@"\") ? "" : @"\") + "%') and currentUserID=" + this.custID.ToString();
                 this.dbHelper.ExecuteSQL(sql);
                 result.Result = true;
             }
@@ -856,6 +856,7 @@ namespace WebDAV.SQLiteClient
 
                     string sql = "select " + DBObjItem.QUERY_FIELD + " from " + DBObjItem.DATABASE_NAME + " where "
                         + "ObjPath like " + DBHelper.ToSqlStrValue(parentPath + fix) +
+                        " and ObjPath != " + DBHelper.ToSqlStrValue(parentPath) +
                         " and ObjPath not like " + DBHelper.ToSqlStrValue(parentPath + fix + @"\%") +
                         " and currentUserID=" + this.custID.ToString();
 
@@ -900,6 +901,7 @@ namespace WebDAV.SQLiteClient
 
                     string sql = "select COUNT(*) from " + DBObjItem.DATABASE_NAME + " where "
                         + "ObjPath like " + DBHelper.ToSqlStrValue(parentPath + fix) +
+                        " and ObjPath != " + DBHelper.ToSqlStrValue(parentPath) +
                         " and ObjPath not like " + DBHelper.ToSqlStrValue(parentPath + fix + @"\%") +
                         " and currentUserID=" + this.custID.ToString();
 
@@ -1175,8 +1177,8 @@ namespace WebDAV.SQLiteClient
 
             // Loads the renamed row and all rows under it by prefix, so descendants are rewritten
             // too.
-            string sql = string.Format(@"Select {0} from {1} where ObjPath like {2} and currentUserID = {3}", 
-                QUERY_FIELD, DATABASE_NAME, DBHelper.ToSqlStrValue(oldPath+@"%"), custID);
+            string sql = string.Format(@"Select {0} from {1} where (ObjPath = {4} or ObjPath like {2}) and currentUserID = {3}", 
+                QUERY_FIELD, DATABASE_NAME, DBHelper.ToSqlStrValue(oldPath + (oldPath.EndsWith(@"\") ? "" : @"\") + @"%"), custID, DBHelper.ToSqlStrValue(oldPath));
             List<ObjItemBase> items = GetListByCommand(sql);
 
             foreach (ObjItemBase item in items)
@@ -1184,10 +1186,10 @@ namespace WebDAV.SQLiteClient
                 // A row already at the new path is left unchanged.
                 if (item.ObjPath == newPath) continue;
 
-                item.ObjPath = item.ObjPath.Replace(oldPath, newPath);
+                item.ObjPath = newPath + item.ObjPath.Substring(oldPath.Length);
                 // ParentID must be recomputed from the new parent path, since children are looked
                 // up by the hash of that path.
-                item.ParentID = (FileSystemUtil.GetParnetFolderPath(item.ObjPath).GetHashCode());
+                item.ParentID = (FileSystemUtil.GetParnetFolderPath(item.ObjPath).ToLower().GetHashCode());
             }
             UpdateParentPath(items);
         }
