@@ -330,8 +330,8 @@ namespace WebDAV.SQLiteClient
                 string destPath = UtilitySQLiteCommands.ConvertSqlStatementToStrValue(dest??"");
                 string keyPath = UtilitySQLiteCommands.ConvertSqlStatementToStrValue(oldPath+"\\%" ?? "");
 
-                strSQL = string.Format("Update {0} set ServerPath = replace(ServerPath, {1}, {2}) where ( ServerPath={3}) and currentUserID={4}", 
-                    this.tableName, sqlPath, destPath, sqlPath, custID);
+                strSQL = string.Format("Update {0} set ServerPath = {2} || substr(ServerPath, length({1}) + 1) where ( ServerPath={3} or ServerPath like {5}) and currentUserID={4}", 
+                    this.tableName, sqlPath, destPath, sqlPath, custID, keyPath);
 
                 if (bDebug)
                 {
