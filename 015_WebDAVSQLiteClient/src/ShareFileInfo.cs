@@ -105,10 +105,11 @@ namespace WebDAV.SQLiteClient
                     {
                         if (shareFileReader == null)
                         {
-                            shareFileReader = new DBShareFileWithOthers();
+                            DBShareFileWithOthers reader = new DBShareFileWithOthers();
                             // The database is opened inside the lock, before the field is visible
                             // to other threads. No caller can get a reader that isn't open yet.
-                            shareFileReader.OpenDB();
+                            reader.OpenDB();
+                            shareFileReader = reader;
                         }
                     }
                 }
@@ -144,13 +145,14 @@ namespace WebDAV.SQLiteClient
                         // from each creating a writer and each running RemoveAll.
                         if (shareFileWriter == null)
                         {
-                            shareFileWriter = new DBShareFileWithOthers();
-                            shareFileWriter.OpenDB();
-                            shareFileWriter.CreateTable();
+                            DBShareFileWithOthers writer = new DBShareFileWithOthers();
+                            writer.OpenDB();
+                            writer.CreateTable();
                             // Runs once per process, on first access. Any shared-file records left
                             // from an earlier run are wiped, so the table starts empty every
                             // session.
-                            shareFileWriter.RemoveAll();
+                            writer.RemoveAll();
+                            shareFileWriter = writer;
                         }
                     }
                 }
