@@ -7,6 +7,7 @@ using SQLite;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace WebDAV.SQLiteClient
 {
@@ -277,11 +278,22 @@ namespace WebDAV.SQLiteClient
                 BaseSQLiteCommand sqlCmd = new BaseSQLiteCommand(sqlConnect);
                 if (data != null)
                 {
+                    // All keys are replaced in one pass, longest first, so an inserted value is never searched again.
+                    var keys = new List<string>();
                     foreach (var item in data)
+                    {
+                        if (!string.IsNullOrEmpty(item.Key))
+                        {
+                            keys.Add(item.Key);
+                        }
+                    }
+                    keys.Sort((a, b) => b.Length.CompareTo(a.Length));
+                    if (keys.Count > 0)
                     {
                         // A null value becomes the empty literal '' and not SQL NULL, because ??
                         // "" runs before the conversion.
-                        sql = sql.Replace(item.Key, ConvertSqlStatementToStrValue(item.Value?.ToString() ?? "") ?? "");
+                        sql = Regex.Replace(sql, string.Join("|", keys.ConvertAll(k => Regex.Escape(k))),
+                            m => ConvertSqlStatementToStrValue(data[m.Value]?.ToString() ?? "") ?? "");
                     }
                     sqlCmd.CommandText = sql;
                 }
