@@ -1,4 +1,4 @@
-// Tests of the tray app's start (011, issue 7) that run without WPF windows: the Explorer menu
+// Tests of the tray app's start (011) that run without WPF windows: the Explorer menu
 // command dispatch and what a second instance forwards, logon through APIUtil against the stand-in
 // cloud server, the share call and the contact groups of the share dialog, and log-off reaching
 // the proxy's control port and the cloud.
