@@ -625,7 +625,7 @@ namespace WebDAVProxyCore.CommandHandler
                 // The folder ETag starts with the object ID, or a random number when there is no
                 // ID, and is then padded to the length of the ticks-plus-name-hash string. If the
                 // ID is longer, Substring returns an empty tail.
-                string strZZ = "\"" + objItem.ModifyTime.Ticks.ToString() + objItem.ObjName.GetHashCode().ToString() + "\"";
+                string strTicksAndNameHash = "\"" + objItem.ModifyTime.Ticks.ToString() + objItem.ObjName.GetHashCode().ToString() + "\"";
                 string str;
                 if (objItem.ObjID > 0)
                 {
@@ -638,7 +638,7 @@ namespace WebDAVProxyCore.CommandHandler
                     Random r = new Random();
                     str = "\"" + r.Next(100000).ToString();
                 }
-                sb.Append(str + strZZ.Substring(str.Length));
+                sb.Append(str + strTicksAndNameHash.Substring(str.Length));
                 sb.Append("</D:getetag>");
             }
 
