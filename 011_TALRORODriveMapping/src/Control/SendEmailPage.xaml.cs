@@ -263,7 +263,7 @@ namespace TALRORO.DriveMapping.Control
         void CopyLogFilesToUploadFolder()
         {
             string root="";
-            root = root = WebDAVCacheDir.GetCacheRootPath();
+            root = WebDAVCacheDir.GetCacheRootPath();
             if (!Directory.Exists(root))
             {
                 LogUtil.LogError("SendEmailPage, Cache folder is empty");
