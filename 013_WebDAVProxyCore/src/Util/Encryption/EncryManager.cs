@@ -28,7 +28,7 @@ namespace WebDAVProxyCore.Util.Encryption
             {
                 throw err;
             }
-            long iLen = (long)0;
+            long iLen = 0;
 			
             try
             {
@@ -59,7 +59,7 @@ namespace WebDAVProxyCore.Util.Encryption
             }
 			
             long iLast = iLen - len128;
-            if (iLast > (long)0)
+            if (iLast > 0)
             {
                 btData = new byte[iLast];
                 fileStream.Position = len128;
