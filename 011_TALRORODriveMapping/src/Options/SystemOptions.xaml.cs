@@ -345,7 +345,7 @@ namespace TALRORO.DriveMapping.Options
                 // re-established before the success message is shown.
                 if (oriIsNonServiceModel != (bool)cbxNonServiceMode.IsChecked)
                 {
-                    int newProxyPort = 40960;
+                    int newProxyPort = ProxyServer.defaultPort;
                     if ((bool)cbxNonServiceMode.IsChecked == true)
                     {//auto generate port for fast response
                         newProxyPort = TALRORO.DriveMapping.Code.WebDAV.ProxyServer.GenerateCustomPortBySSID();

@@ -598,7 +598,7 @@ namespace TALRORO.DriveMapping.Code.WebDAV.Windows
                 // the loop but only acts on the first pass.
                 if (newPort <= 0)
                 {
-                    newPort = 40960;
+                    newPort = ProxyServer.defaultPort;
                 }
                 string changeDriveURL = url;
                 if (uri.Port != newPort)
@@ -670,7 +670,7 @@ namespace TALRORO.DriveMapping.Code.WebDAV.Windows
                         Uri uri = new Uri(filteredPath);
                         if (newPort <= 0)
                         {
-                            newPort = 40960;
+                            newPort = ProxyServer.defaultPort;
                         }
                         string changeDriveURL = filteredPath;
                         if (uri.Port != newPort)
