@@ -82,24 +82,11 @@ namespace Tests
             string dir = Path.Combine(Path.GetTempPath(), "macapp-" + Guid.NewGuid().ToString("N"));
             string cwd = Path.Combine(dir, "App.app", "Contents");
             Directory.CreateDirectory(cwd);
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MacWebDAVProxy.exe");
-            var psi = new ProcessStartInfo("mono", "\"" + exe + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                WorkingDirectory = cwd,
-            };
-            psi.EnvironmentVariables["WELLANO_WEBDAVCACHE"] = Path.Combine(dir, "cache");
-            using (Process app = Process.Start(psi))
+            using (Process app = StartApp(cwd, Path.Combine(dir, "cache")))
             {
                 try
                 {
-                    string line;
-                    while ((line = app.StandardOutput.ReadLine()) != null && line != "[AppKit] finished launching")
-                    {
-                    }
-                    Assert.NotNull(line);
+                    Assert.True(FinishesLaunching(app));
 
                     using (var client = new TcpClient("127.0.0.1", 40960))
                     {
@@ -132,31 +119,43 @@ namespace Tests
         [Fact]
         public void Launch_FromTheRootFolder_FinishesLaunching()
         {
+            using (Process app = StartApp("/", Path.Combine(Path.GetTempPath(), "macapp-" + Guid.NewGuid().ToString("N"))))
+            {
+                try
+                {
+                    Assert.True(FinishesLaunching(app));
+                }
+                finally
+                {
+                    if (!app.HasExited)
+                        app.Kill();
+                    app.WaitForExit();
+                }
+            }
+        }
+
+        private static Process StartApp(string workingDirectory, string cacheRoot)
+        {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MacWebDAVProxy.exe");
             var psi = new ProcessStartInfo("mono", "\"" + exe + "\"")
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
-                WorkingDirectory = "/",
+                WorkingDirectory = workingDirectory,
             };
-            psi.EnvironmentVariables["WELLANO_WEBDAVCACHE"] = Path.Combine(Path.GetTempPath(), "macapp-" + Guid.NewGuid().ToString("N"));
-            using (Process app = Process.Start(psi))
+            psi.EnvironmentVariables["WELLANO_WEBDAVCACHE"] = cacheRoot;
+            return Process.Start(psi);
+        }
+
+        /// <summary>Reads the app's output up to the end of its launch; false when it ends first.</summary>
+        private static bool FinishesLaunching(Process app)
+        {
+            string line;
+            while ((line = app.StandardOutput.ReadLine()) != null && line != "[AppKit] finished launching")
             {
-                try
-                {
-                    string line;
-                    while ((line = app.StandardOutput.ReadLine()) != null && line != "[AppKit] finished launching")
-                    {
-                    }
-                    Assert.NotNull(line);
-                }
-                finally
-                {
-                    app.Kill();
-                    app.WaitForExit();
-                }
             }
+            return line != null;
         }
     }
 }

@@ -32,7 +32,7 @@ namespace TALRORO.DriveMapping.Code
         public static string api_host = Config.SecureUrlBase;
         /// <summary>
         /// Each of these format strings captures api_host when the class is first used, and
-        /// GetResellerInfo rebuilds them when it changes api_host.
+        /// GetResellerInfo rebuilds the ones in use when it changes api_host.
         /// </summary>
         static string api_Logon = api_host + @"/api/secure/apilogon.aspx?username={0}&password={1}";
         static string api_CustomerInfo = api_host + @"/api/secure/customerinfo.aspx?sesID={0}";
@@ -135,9 +135,7 @@ namespace TALRORO.DriveMapping.Code
                 // persisted as "APIHost". The format strings held in the static fields are rebuilt
                 // from the new host.
                 api_host = (Config.IsTestHost ? "http://" : "https://") + sInfo.WebSiteHost;
-                api_Logon = api_host + @"/api/secure/apilogon.aspx?username={0}&password={1}";
                 api_CustomerInfo = api_host + @"/api/secure/customerinfo.aspx?sesID={0}";
-                api_WebDAVURL = api_host + @"/api/MapDrive/getwebdav.aspx?sesID={0}&action={1}";
                 api_LogOff = api_host + @"/api/secure/apilogon.aspx?sesID={0}&logoff=true";
                 api_mobiletfactorauthentication = api_host + @"/secure/mobiletfactorauthentication.aspx?sesID={0}&DeviceID={1}&DeviceName={2}&ClientType={3}&UserAgent={4}";
                 WellaNoSystem.Instance.Host = sInfo.WebSiteHost;

@@ -140,20 +140,6 @@ namespace TALRORO.DriveMapping.Code
         {
         }
 
-        private static string ReadRawValue(string data, string key, string fallback)
-        {
-            foreach (var line in data.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                var idx = line.IndexOf('=');
-                if (idx > 0 && line.Substring(0, idx).Trim() == key)
-                {
-                    var value = line.Substring(idx + 1).Trim();
-                    return value != "" ? value : fallback;
-                }
-            }
-            return fallback;
-        }
-
 
         /// <summary>
         /// Rebuilds all six settings from the parsed file. On a missing file, an empty file or an
@@ -231,11 +217,14 @@ namespace TALRORO.DriveMapping.Code
                                         }
                                         userPathsToMap += $"{item.RemotePath}:{item.Drive_Letter}:{item.DriveName}";
                                         // History entries take the user auto-map flag and
-                                        // ContinueMapDefaultDrives from the file, falling back to
-                                        // "False" and "True" when a value is missing.
-                                        mapUserDrivesAutomatically = ReadRawValue(data, MAPUSERDRIVESAUTOMATICALLY, "False");
+                                        // ContinueMapDefaultDrives from the file; SaveConfig writes
+                                        // "False" and "True" for a missing value.
+                                        var stored = new AppConfig();
+                                        stored.SetAppConfigFile(path, false);
+                                        stored.ReadConfigNoLockNoThrow();
+                                        mapUserDrivesAutomatically = stored.GetValue(MAPUSERDRIVESAUTOMATICALLY);
 
-                                        continueMapDefaultDrives = ReadRawValue(data, CONTINUEMAPDEFAULTDRIVES, "True");
+                                        continueMapDefaultDrives = stored.GetValue(CONTINUEMAPDEFAULTDRIVES);
                                         break;
                                     default:
                                         break;

@@ -25,11 +25,6 @@ namespace TALRORO.APILibrary.API
             mMaxdownload = maxdownload;
         }
 
-        private static string EscapeValue(object value)
-        {
-            return value == null ? "" : UriUtil.EscapeDataString(value.ToString());
-        }
-
         public override void SendRequestToServer()
         {
             string url = "";
@@ -38,9 +33,9 @@ namespace TALRORO.APILibrary.API
             StringBuilder builder = new StringBuilder();
 
             builder.Append("custID=" + mGroupMember.CustomerID.ToString());
-            builder.Append("&username=" + EscapeValue(mGroupMember.Username));
+            builder.Append("&username=" + UriUtil.EscapeDataString(mGroupMember.Username));
             builder.Append("&password=" + UriUtil.EscapeDataString(mGroupMember.Password));
-            builder.Append("&email=" + EscapeValue(mGroupMember.EmailAddress));
+            builder.Append("&email=" + UriUtil.EscapeDataString(mGroupMember.EmailAddress));
             builder.Append("&userType=" + mGroupMember.UserType);
             builder.Append("&subGroupID=" + mGroupMember.SubGroupID);
             builder.Append("&maxspace=" + mMaxspace.ToString());
@@ -48,16 +43,16 @@ namespace TALRORO.APILibrary.API
        
 
 
-            builder.Append("&firstname=" + EscapeValue(mGroupMember.FirstName));
-            builder.Append("&lastname=" + EscapeValue(mGroupMember.LastName));
-            builder.Append("&address1=" + EscapeValue(mGroupMember.AddressLine1));
-            builder.Append("&address2=" + EscapeValue(mGroupMember.AddressLine2));
-            builder.Append("&phone=" + EscapeValue(mGroupMember.HomePhoneNumber));
-            builder.Append("&mobile=" + EscapeValue(mGroupMember.CellPhoneNumber));
-            builder.Append("&city=" + EscapeValue(mGroupMember.City));
-            builder.Append("&state=" + EscapeValue(mGroupMember.Site));
+            builder.Append("&firstname=" + UriUtil.EscapeDataString(mGroupMember.FirstName));
+            builder.Append("&lastname=" + UriUtil.EscapeDataString(mGroupMember.LastName));
+            builder.Append("&address1=" + UriUtil.EscapeDataString(mGroupMember.AddressLine1));
+            builder.Append("&address2=" + UriUtil.EscapeDataString(mGroupMember.AddressLine2));
+            builder.Append("&phone=" + UriUtil.EscapeDataString(mGroupMember.HomePhoneNumber));
+            builder.Append("&mobile=" + UriUtil.EscapeDataString(mGroupMember.CellPhoneNumber));
+            builder.Append("&city=" + UriUtil.EscapeDataString(mGroupMember.City));
+            builder.Append("&state=" + mGroupMember.Site.ToString());
             builder.Append("&country=" + mGroupMember.CountryID);
-            builder.Append("&zip=" + EscapeValue(mGroupMember.Zip));
+            builder.Append("&zip=" + UriUtil.EscapeDataString(mGroupMember.Zip));
             builder.Append("&source=ADAgent");
 
             string parameters = builder.ToString();
