@@ -79,6 +79,17 @@ namespace Tests
         }
 
         [Fact]
+        public void EncryManager_EncryptedFileDecryptsToItsBytes()
+        {
+            byte[] plain = Encoding.ASCII.GetBytes("forty bytes of a file, two blocks + tail");
+            var encrypted = new MemoryStream();
+            Assert.Equal(0, WebDAVProxyCore.Util.Encryption.EncryManager.EncryBuffer(new MemoryStream(plain), encrypted, "pass"));
+            var decrypted = new MemoryStream();
+            Assert.Equal(0, WebDAVProxyCore.Util.Encryption.EncryManager.DencryBuffer(new MemoryStream(encrypted.ToArray()), decrypted, "pass", (int)encrypted.Length));
+            Assert.Equal(plain, decrypted.ToArray());
+        }
+
+        [Fact]
         public void Execute_LockedFileIsClosed_HandsDecryptedBodyToHook()
         {
             string received = null;

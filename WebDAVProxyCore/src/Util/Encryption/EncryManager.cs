@@ -9,9 +9,10 @@ namespace WebDAVProxyCore.Util.Encryption
 
         public static int EncryBuffer(Stream fileStream, Stream outputStream, string password)
         {
+            object keySchedule = null;
             try 
             {
-                Rijndael.makeKey(Encoding.Default.GetBytes(password), 16, 16);
+                keySchedule = Rijndael.makeKey(Encoding.Default.GetBytes(password), 16, 16);
             }
             catch (Exception) 
             {   
@@ -49,7 +50,8 @@ namespace WebDAVProxyCore.Util.Encryption
 				
                 try
                 {
-                    outputStream.Write(btData, 0, btData.Length);
+                    ReadFully(fileStream, btData, 0, btData.Length);
+                    outputStream.Write(Rijndael.blockEncrypt(btData, 0, keySchedule), 0, btData.Length);
                 }
                 catch (IOException)
                 {

@@ -4,7 +4,8 @@ namespace WebDAVProxyCore.Util.Encryption
 {
     /// <summary>
     /// Single-block Rijndael (AES) in ECB form, as the encrypted-folder format uses it: makeKey
-    /// prepares a key schedule, blockDecrypt turns one 16-byte block back into plain bytes.
+    /// prepares a key schedule, blockEncrypt turns one 16-byte block into cipher bytes and
+    /// blockDecrypt turns it back into plain bytes.
     /// </summary>
     public class Rijndael
     {
@@ -22,13 +23,20 @@ namespace WebDAVProxyCore.Util.Encryption
             alg.BlockSize = blockLen * 8;
             alg.KeySize = keyLen * 8;
             alg.Key = k;
-            return alg.CreateDecryptor();
+            return new System.Security.Cryptography.ICryptoTransform[] { alg.CreateEncryptor(), alg.CreateDecryptor() };
+        }
+
+        public static byte[] blockEncrypt(byte[] buf, int offset, object keySchedule)
+        {
+            byte[] output = new byte[16];
+            ((System.Security.Cryptography.ICryptoTransform[])keySchedule)[0].TransformBlock(buf, offset, 16, output, 0);
+            return output;
         }
 
         public static byte[] blockDecrypt(byte[] buf, int offset, object keySchedule)
         {
             byte[] output = new byte[16];
-            ((System.Security.Cryptography.ICryptoTransform)keySchedule).TransformBlock(buf, offset, 16, output, 0);
+            ((System.Security.Cryptography.ICryptoTransform[])keySchedule)[1].TransformBlock(buf, offset, 16, output, 0);
             return output;
         }
     }
