@@ -566,7 +566,7 @@ namespace TALRORO.DriveMapping.Control
             // The email goes out synchronously on the UI thread before any file is copied. It
             // names the drop box folder in its body so the uploaded files can be matched to the
             // message.
-            Code.Singleton<APIUtil>.Instance.SendEmailToServer(_supportemail, _subject, _body);
+            FuncResult<bool> sendResult = Code.Singleton<APIUtil>.Instance.SendEmailToServer(_supportemail, _subject, _body);
 
             // Copying and uploading run on a pool thread. Every UI update below therefore goes
             // through the Dispatcher.
@@ -721,14 +721,19 @@ namespace TALRORO.DriveMapping.Control
                 }
                 catch (Exception ex)
                 {
+                    bSendSuccessfully = false;
                     LogUtil.LogError(ex.Message + " -- " + ex.StackTrace);
                 }
 
-                // Reached on success, failure and cancel alike. The dialog always reports that the
-                // email was sent, then closes.
+                // Reached on success, failure and cancel alike. The dialog reports success only
+                // when the email went out and every file was uploaded, says nothing after a cancel,
+                // then closes.
                 System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    CustomMsgBox.Show(WindowBase.GetResString("MsgSenEmailSuccess"), MainWindow._mainW);
+                    if (!uploadCancellationSource.Token.IsCancellationRequested)
+                    {
+                        CustomMsgBox.Show(WindowBase.GetResString(sendResult.Result && sendResult.ObjValue && bSendSuccessfully ? "MsgSenEmailSuccess" : "MsgSenEmailFailed"), MainWindow._mainW);
+                    }
                     this.Close();
                 }));
             });
