@@ -160,16 +160,14 @@ namespace DataContract
         }
 
         /// <summary>
-        /// The waiter registers only after the send, so a reply arriving before Wait adds sesID is
-        /// not matched and goes to the normal handlers.
+        /// Wait sends the message once the waiter holds sesID, so even a quick reply is matched.
         /// </summary>
         public CommandBase SendMessageWithAnswer(CommandBase t, string sesID, int timeout)
         {
-            SendMessageWithSession(t, sesID, timeout);
             var awaiter = new SyncAwaiter();
             // With timeout 0 or less, Wait returns without blocking and the result is null, so
             // this returns null.
-            var result = awaiter.Wait(sesID, timeout);
+            var result = awaiter.Wait(sesID, timeout, () => SendMessageWithSession(t, sesID, timeout));
             if (result == null)
             {
                 return null;

@@ -42,13 +42,18 @@ namespace DataContract
         }
 
         BinaryMessage result;
-        public BinaryMessage Wait(string sesID, int timtout)
+        /// <summary>
+        /// send, when given, runs once sesID is registered, so its reply cannot arrive before the
+        /// waiter.
+        /// </summary>
+        public BinaryMessage Wait(string sesID, int timtout, Action send = null)
         {
             bool ret;
-            // A session ID already being waited on is not registered again; the caller gets a
-            // fresh empty message.
+            // A session ID already being waited on is not registered again; the message still goes
+            // out and the caller gets a fresh empty message.
             if (dictWaiters.TryAdd(sesID, this))
             {
+                send?.Invoke();
                 if (timtout > 0)
                 {
                     ret = mre.WaitOne(timtout);
@@ -71,6 +76,7 @@ namespace DataContract
                 return result;
             }
 
+            send?.Invoke();
             return new BinaryMessage();
         }
     }
