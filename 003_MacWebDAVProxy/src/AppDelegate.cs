@@ -367,7 +367,9 @@ namespace MacWebDAVProxy
                 else
                 {
                     // action should be given a delay to allow driver to release the disk name; otherwise the file will still be hold.
-                    while (true)
+                    // It waits at most 30 s, as the app may stay open when the user cancels its save prompt.
+                    DateTime stopWaiting = DateTime.Now.AddSeconds(30);
+                    while (DateTime.Now < stopWaiting)
                     {
                         try
                         {

@@ -266,8 +266,10 @@ namespace MacWebDAVProxy
                     return;
                 }
                 // Terminate is only a request, so it polls every 300 ms until no instance with the
-                // bundle ID is running. This blocks the main thread while it waits.
-                while (true)
+                // bundle ID is running, for at most 30 s: the app may stay open, for example when
+                // the user cancels its save prompt. This blocks the main thread while it waits.
+                DateTime stopWaiting = DateTime.Now.AddSeconds(30);
+                while (DateTime.Now < stopWaiting)
                 {
                     try
                     {
