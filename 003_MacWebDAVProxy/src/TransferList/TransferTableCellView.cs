@@ -59,7 +59,7 @@ namespace MacWebDAVProxy.TransferList
         {
             this.infoCell = new TransferInfoCell();
             this.infoCell.TranslatesAutoresizingMaskIntoConstraints = false;
-
+            AddSubview(this.infoCell);
             this.AddConstraints(
                 new NSLayoutConstraint[] {
                     UILayout.SuperviewLeftAnchor(this.infoCell, this , 0 ,1 ),
@@ -67,8 +67,6 @@ namespace MacWebDAVProxy.TransferList
                     UILayout.SuperviewRightAnchor(this.infoCell, this, 0 ,1 ),
                     UILayout.SuperviewBottomAnchor(this.infoCell, this, 0 ,1 ),
                 });
-
-            AddSubview(this.infoCell);
             infoCell.Setup();
         }
 

@@ -60,16 +60,17 @@ namespace MacWebDAVProxy.TransferList
         {
             infoCell = new TransferInfoCell ();
             infoCell.TranslatesAutoresizingMaskIntoConstraints = false;
-            // Constraints naming infoCell are added before it becomes a subview here, while
-            // CreateOtherInfoCell adds the subview first. Both pin the view to all four edges.
+
+            // The subview is added before the constraints that name it, as in CreateOtherInfoCell.
+            // Both pin the view to all four edges.
+            this.AddSubview (infoCell);
+
             this.AddConstraints (new NSLayoutConstraint[] {
                 UILayout.SuperviewLeftAnchor(infoCell, this, 0.0),
                 UILayout.SuperviewTopAnchor(infoCell, this, 0.0),
                 UILayout.SuperviewRightAnchor(infoCell, this, 0.0),
                 UILayout.SuperviewBottomAnchor(infoCell, this, 0.0),
             });
-                
-            this.AddSubview (infoCell);
             infoCell.Setup ();
         }
 
